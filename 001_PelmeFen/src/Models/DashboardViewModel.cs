@@ -1,0 +1,22 @@
+namespace PelmeFen.Models;
+
+/// <summary>
+/// Counts are set separately from the lists, so they need not match the list lengths.
+/// </summary>
+public class DashboardViewModel
+{
+    public int Domains { get; set; }
+    public int Applications { get; set; }
+    public int Mailboxes { get; set; }
+    public int Certificates { get; set; }
+    /// <summary>
+    /// Kept apart from the two renewal lists below.
+    /// </summary>
+    public int RenewalCount { get; set; }
+    public List<DomainOverview> Webspaces { get; set; } = [];
+    public List<HostingApp> RecentApplications { get; set; } = [];
+    public List<LinuxDeploymentJob> RecentDeployments { get; set; } = [];
+    public string Platform { get; set; } = string.Empty;
+    public List<DomainRecord> DomainRenewals { get; set; } = [];
+    public List<CertificateRecord> CertificateRenewals { get; set; } = [];
+}

@@ -1,0 +1,72 @@
+using Microsoft.Extensions.Configuration;
+using Microsoft.EntityFrameworkCore;
+using PelmeFen.Data;
+using PelmeFen.Models;
+using System.ComponentModel.DataAnnotations;
+
+namespace PelmeFen.Services;
+
+/// <summary>
+/// Builds a planned app and its resolved location without saving either. Each rejection throws
+/// InvalidOperationException with a message meant for the user.
+/// </summary>
+public class AutomaticHostingService(AppDbContext db, IConfiguration config, HostingPaths paths, HostingControlService control)
+{
+    public bool ExecutionEnabled => control.ExecutionEnabled;
+
+    public async Task<(HostingApp App, HostingLocation Location)> PrepareAsync(CreateHostingRequest request)
+    {
+        Validator.ValidateObject(request, new(request), true);
+        var domain = await db.Domains.AsNoTracking()
+            .SingleOrDefaultAsync(x => x.Id == request.DomainRecordId)
+            ?? throw new InvalidOperationException("Select an existing domain first.");
+        var folder = await db.HostingFolderSettings.AsNoTracking()
+            .SingleOrDefaultAsync(x => x.Id == request.FolderProfileId && x.IsActive)
+            ?? throw new InvalidOperationException("Select an active hosting folder profile.");
+        var engine = HostingPaths.Engine(folder.OperatingSystem);
+
+        if (!paths.Compatible(engine))
+            throw new InvalidOperationException($"{engine} is not available on this hosting instance. IIS requires Windows; Nginx and Apache require Linux.");
+
+        var hostname = (string.IsNullOrWhiteSpace(request.Hostname) ? domain.DomainName : request.Hostname)
+            .Trim().TrimEnd('.').ToLowerInvariant();
+        // The leading dot in the suffix check keeps "badexample.com" from passing as a subdomain
+        // of "example.com".
+        if (!HostingInput.IsDomain(hostname) ||
+            (!hostname.Equals(domain.DomainName, StringComparison.OrdinalIgnoreCase) &&
+             !hostname.EndsWith("." + domain.DomainName, StringComparison.OrdinalIgnoreCase)))
+            throw new InvalidOperationException("Enter the selected domain name or a subdomain belonging to it.");
+
+        var application = string.IsNullOrWhiteSpace(request.ApplicationName) ? hostname : request.ApplicationName.Trim();
+        var folderName = HostingPaths.FolderName(folder, domain.DomainName, hostname, application);
+        // IIS paths use backslashes and the others use forward slashes. Trailing separators are
+        // trimmed from the root so the join has exactly one.
+        var physical = engine == "IIS"
+            ? folder.HostingRootFolder.TrimEnd('\\', '/') + "\\" + folderName.Replace('/', '\\')
+            : folder.HostingRootFolder.TrimEnd('/') + "/" + folderName.Replace('\\', '/');
+        var app = new HostingApp
+        {
+            DomainRecordId = domain.Id,
+            HostingFolderSettingId = folder.Id,
+            ApplicationName = application,
+            Platform = request.Platform,
+            OperatingSystem = folder.OperatingSystem,
+            BindingHost = hostname,
+            HttpPort = request.HttpPort,
+            Port = request.BackendPort,
+            HostingRootFolder = folder.HostingRootFolder,
+            MainFolderName = folderName,
+            PhysicalPath = physical,
+            ReverseProxyProfile = engine,
+            DeploymentStatus = "Planned"
+        };
+        var location = await paths.ResolveAsync(app);
+        // This takes the resolved location, so it must run after ResolveAsync.
+        await paths.EnsureExclusiveAsync(app, location);
+        // Only Nginx and Apache get a Linux site configuration. The PHP-FPM socket can be
+        // overridden in configuration.
+        if (engine != "IIS")
+            LinuxWebsiteConfiguration.Build(app, location, config["HostingAgent:PhpFpmSocket"] ?? "/run/php/php8.3-fpm.sock");
+        return (app, location);
+    }
+}
