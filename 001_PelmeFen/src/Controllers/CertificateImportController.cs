@@ -54,7 +54,7 @@ public class CertificateImportController(AppDbContext db, IConfiguration configu
                 // into it.
                 if (OperatingSystem.IsLinux()) File.SetUnixFileMode(directory, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
                 var keyPath = Path.Combine(directory, "privkey.pem"); var certPath = Path.Combine(directory, "fullchain.pem");
-                await ManagedFiles.WriteAsync(keyPath, key, confidential: true);
+                await ManagedFiles.WriteAsync(keyPath, key, secret: true);
                 await ManagedFiles.WriteAsync(certPath, chain);
                 // NotBefore and NotAfter come back in local time, so they are converted to UTC
                 // before being compared or stored. The status is Expired once NotAfter has passed,
@@ -105,7 +105,7 @@ public class CertificateImportController(AppDbContext db, IConfiguration configu
                 var certPath = Path.Combine(directory, "fullchain.pem"); var keyPath = Path.Combine(directory, "privkey.pem");
                 // The uploaded certificate text is stored unchanged, including any chain
                 // certificates it holds.
-                await ManagedFiles.WriteAsync(keyPath, normalizedKey, confidential: true); await ManagedFiles.WriteAsync(certPath, pem);
+                await ManagedFiles.WriteAsync(keyPath, normalizedKey, secret: true); await ManagedFiles.WriteAsync(certPath, pem);
                 var record = new CertificateRecord { DomainRecordId = item.DomainRecordId, CommonName = item.Hostname.ToLowerInvariant(), CertificateType = "Imported PEM", Issuer = certificate.Issuer, ValidFrom = certificate.NotBefore.ToUniversalTime(), ValidTo = certificate.NotAfter.ToUniversalTime(), CertificatePath = certPath, PrivateKeyPath = keyPath, Status = certificate.NotAfter.ToUniversalTime() <= DateTime.UtcNow ? "Expired" : certificate.NotBefore.ToUniversalTime() > DateTime.UtcNow ? "Pending" : "Active" };
                 db.Certificates.Add(record); await db.SaveChangesAsync(); TempData["Message"] = "Certificate and matching key imported. Use Server actions to install the certificate on its website."; return RedirectToAction("Install", "Ssl", new { id = record.Id });
             }
