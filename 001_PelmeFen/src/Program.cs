@@ -4,6 +4,7 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.DataProtection;
 using Microsoft.AspNetCore.RateLimiting;
 using Microsoft.EntityFrameworkCore;
+using PelmeFen.Controllers;
 using PelmeFen.Data;
 using PelmeFen.Services;
 
@@ -11,7 +12,12 @@ var builder = WebApplication.CreateBuilder(args);
 var appData = Path.Combine(builder.Environment.ContentRootPath, "App_Data");
 Directory.CreateDirectory(appData);
 
-builder.Services.AddControllersWithViews(o => o.SuppressImplicitRequiredAttributeForNonNullableReferenceTypes = true);
+builder.Services.AddControllersWithViews(o =>
+{
+    o.SuppressImplicitRequiredAttributeForNonNullableReferenceTypes = true;
+    o.Filters.Add<HostingValidationFilter>();
+    o.Filters.Add<LinuxExecutionFilter>();
+});
 builder.Services.AddHttpContextAccessor();
 builder.Services.AddDbContext<AppDbContext>(o => o.UseSqlite(builder.Configuration.GetConnectionString("DefaultConnection")));
 builder.Services.AddDataProtection().PersistKeysToFileSystem(new DirectoryInfo(Path.Combine(appData, "keys")));
@@ -22,6 +28,21 @@ builder.Services.AddRateLimiter(o => o.AddPolicy("login", context => RateLimitPa
     context.Connection.RemoteIpAddress?.ToString() ?? "", _ => new FixedWindowRateLimiterOptions { PermitLimit = 30, Window = TimeSpan.FromMinutes(1) })));
 
 builder.Services.AddScoped<IHostingAutomationService, HostingAutomationService>();
+builder.Services.AddSingleton<ServerCommandRunner>();
+builder.Services.AddSingleton<IServerCommandRunner>(services => services.GetRequiredService<ServerCommandRunner>());
+builder.Services.AddSingleton<IWindowsCommandRunner, WindowsCommandRunner>();
+builder.Services.AddSingleton<IWindowsCertificateStore, WindowsCertificateStore>();
+builder.Services.AddSingleton<DomainSetupAgentClient>();
+builder.Services.AddHttpClient<SmarterMailClient>();
+builder.Services.AddScoped<HostingPaths>();
+builder.Services.AddScoped<WindowsHostingService>();
+builder.Services.AddScoped<SiteInspectionService>();
+builder.Services.AddScoped<SiteRemediationService>();
+builder.Services.AddScoped<HostingControlService>();
+builder.Services.AddScoped<AutomaticHostingService>();
+builder.Services.AddScoped<HostingWorkerService>();
+builder.Services.AddScoped<DomainSetupService>();
+builder.Services.AddScoped<DomainStatusService>();
 
 var app = builder.Build();
 

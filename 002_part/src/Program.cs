@@ -102,7 +102,7 @@ internal class Program
                     // Trimming and then appending a backslash means the path must lie strictly
                     // below a root. For example, with root C:\Sites, both C:\Sites and C:\Sites2\a
                     // are rejected, while C:\Sites\a is accepted.
-                    if (!allowedRoots.Any(root => path.StartsWith(Path.GetFullPath(root).TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase)) || protectedRoots.Any(root => AgentPaths.Overlaps(path, root))) throw new InvalidOperationException("The selected path is outside worker scope or overlaps a protected panel directory.");
+                    if (!allowedRoots.Any(root => path.StartsWith(Path.GetFullPath(root).TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase)) || protectedRoots.Any(root => AgentPaths.Overlaps(path, root, true))) throw new InvalidOperationException("The selected path is outside worker scope or overlaps a protected panel directory.");
                     if (state.HostingAppId is not null)
                     {
                         var expectedApp = await db.HostingApps.AsNoTracking().SingleOrDefaultAsync(x => x.Id == state.HostingAppId.Value);

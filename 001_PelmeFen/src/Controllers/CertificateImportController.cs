@@ -52,7 +52,7 @@ public class CertificateImportController(AppDbContext db, IConfiguration configu
                 Directory.CreateDirectory(directory);
                 // The directory is restricted to the owner (0700) before the key file is written
                 // into it.
-                if (OperatingSystem.IsLinux()) File.SetUnixFileMode(directory, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+                if (OperatingSystem.IsLinux()) System.IO.File.SetUnixFileMode(directory, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
                 var keyPath = Path.Combine(directory, "privkey.pem"); var certPath = Path.Combine(directory, "fullchain.pem");
                 await ManagedFiles.WriteAsync(keyPath, key, secret: true);
                 await ManagedFiles.WriteAsync(certPath, chain);
@@ -101,7 +101,7 @@ public class CertificateImportController(AppDbContext db, IConfiguration configu
                 var normalizedKey = rsa?.ExportPkcs8PrivateKeyPem() ?? ec?.ExportPkcs8PrivateKeyPem() ?? throw new InvalidOperationException("Use an RSA or ECDSA certificate and matching key.");
                 var root = configuration["HostingAgent:CertificateRoot"]; if (string.IsNullOrWhiteSpace(root)) root = Path.Combine(environment.ContentRootPath, "App_Data", "certificates");
                 var directory = ManagedFiles.Child(root, Guid.NewGuid().ToString("N")); Directory.CreateDirectory(directory);
-                if (OperatingSystem.IsLinux()) File.SetUnixFileMode(directory, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+                if (OperatingSystem.IsLinux()) System.IO.File.SetUnixFileMode(directory, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
                 var certPath = Path.Combine(directory, "fullchain.pem"); var keyPath = Path.Combine(directory, "privkey.pem");
                 // The uploaded certificate text is stored unchanged, including any chain
                 // certificates it holds.

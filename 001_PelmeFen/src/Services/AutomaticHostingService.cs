@@ -69,4 +69,51 @@ public class AutomaticHostingService(AppDbContext db, IConfiguration config, Hos
             LinuxWebsiteConfiguration.Build(app, location, config["HostingAgent:PhpFpmSocket"] ?? "/run/php/php8.3-fpm.sock");
         return (app, location);
     }
+
+    /// <summary>
+    /// Saves the prepared app and runs the Websites configure plan as one logged operation. A
+    /// repeated RequestId returns the operation it already created.
+    /// </summary>
+    public async Task<int> CreateAsync(CreateHostingRequest request, string? approvedPath)
+    {
+        var (app, location) = await PrepareAsync(request);
+        if (approvedPath != null && location.Path != approvedPath)
+            throw new InvalidOperationException("Hosting settings changed after approval.");
+        await HostingExecutionLock.Gate.WaitAsync();
+        try
+        {
+            var existing = await db.HostingOperations.AsNoTracking().FirstOrDefaultAsync(x => x.RequestId == request.RequestId);
+            if (existing != null) return existing.Id;
+            // The app and its Running operation are committed together, so a plan that cannot be
+            // built leaves no record behind.
+            HostingOperation operation; ServerPlan plan;
+            await using (var transaction = await db.Database.BeginTransactionAsync())
+            {
+                db.HostingApps.Add(app);
+                await db.SaveChangesAsync();
+                plan = await control.BuildAsync("Websites", app.Id, "configure");
+                operation = new HostingOperation { RequestId = request.RequestId, Module = "Websites", ResourceId = app.Id, Action = "configure", Status = "Running", Output = plan.Preview };
+                db.HostingOperations.Add(operation);
+                await db.SaveChangesAsync();
+                await transaction.CommitAsync();
+            }
+            try
+            {
+                var result = await plan.Apply(null!);
+                operation.Status = "Succeeded";
+                operation.Output += "\n\nRESULT\n" + result;
+            }
+            catch (Exception ex) when (ex is InvalidOperationException or IOException or UnauthorizedAccessException or System.ComponentModel.Win32Exception or HttpRequestException or TaskCanceledException)
+            {
+                db.ChangeTracker.Clear();
+                operation = await db.HostingOperations.SingleAsync(x => x.Id == operation.Id);
+                operation.Status = "Failed";
+                operation.Output += "\n\nHOSTING CREATION FAILED\n" + ex.Message;
+            }
+            operation.CompletedOn = DateTime.UtcNow;
+            await db.SaveChangesAsync();
+            return operation.Id;
+        }
+        finally { HostingExecutionLock.Gate.Release(); }
+    }
 }

@@ -93,7 +93,7 @@ public class DnsCertificateService(
         if (order.ExpiresOn <= DateTime.UtcNow) { order.Status = "Expired"; order.Message = "This ACME order expired. Start a new request; do not reuse its TXT values."; await db.SaveChangesAsync(); return; }
         var account = Protector.Unprotect(order.ProtectedAccountKey); var key = Protector.Unprotect(order.ProtectedCertificateKey);
         // The first call only reads the order state. Nothing is submitted for validation yet.
-        var current = await acme.AdvanceAsync(account, key, order.OrderUrl, order.Staging, validate: false);
+        var current = await acme.AdvanceAsync(account, key, order.OrderUrl, order.Staging, submit: false);
         if (current.Status == "Failed") { order.Status = "Failed"; order.Message = current.Error; await Log(order, "DNS authorization failed", order.Message); return; }
         if (current.Status != "Issued")
         {
@@ -114,7 +114,7 @@ public class DnsCertificateService(
                 // every value is visible.
                 await db.SaveChangesAsync(); return;
             }
-            current = await acme.AdvanceAsync(account, key, order.OrderUrl, order.Staging, validate: true);
+            current = await acme.AdvanceAsync(account, key, order.OrderUrl, order.Staging, submit: true);
         }
         // A CA "Issued" becomes "Finalizing" here. The order turns "Issued" only after a
         // certificate record exists.

@@ -166,7 +166,7 @@ public class SiteDiagnosticsService(AppDbContext db, IConfiguration config, Site
                 if (!string.IsNullOrEmpty(iis.CertificateDer))
                 {
                     using var cert = new System.Security.Cryptography.X509Certificates.X509Certificate2(Convert.FromBase64String(iis.CertificateDer));
-                    valid = cert.MatchesHostname(app.BindingHost, allowWildcards: true, includeSans: true) &&
+                    valid = cert.MatchesHostname(app.BindingHost, allowWildcards: true) &&
                         iis.CertificateHasPrivateKey && cert.NotBefore.ToUniversalTime() <= DateTime.UtcNow && cert.NotAfter.ToUniversalTime() > DateTime.UtcNow;
                     certDetail = $"{cert.Subject}; expires {cert.NotAfter.ToUniversalTime():yyyy-MM-dd}. Hostname, dates and private-key availability checked.";
                 }

@@ -202,7 +202,7 @@ public class SiteRemediationService(AppDbContext db, IConfiguration config, IWin
                     state.HstsEnabled,
                     state.HttpsRedirect,
                     state.HstsMaxAge
-                }, allowFailure: false);
+                });
                 // The stored application name changes only for runtime, and only after
                 // RunScriptAsync returns. Future configuration then uses the new assembly.
                 if (action == "runtime") { app.ApplicationName = Path.GetFileNameWithoutExtension(assembly); await db.SaveChangesAsync(); }

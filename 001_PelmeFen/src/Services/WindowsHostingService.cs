@@ -68,7 +68,7 @@ public class WindowsHostingService(AppDbContext db, IConfiguration config, IWind
         // This local holds the web.config text and hides the configuration parameter in this
         // method. Setting still reads the application configuration.
         var config = action == "configure" ? WebConfig(app) : null;
-        var payload = new { action, siteName, previousSiteName = existing?.SiteName, poolName, iisSiteId = existing?.IisSiteId, isManaged = existing != null, hostname = app.BindingHost, app.HttpPort, path, platform = app.Platform, previousHost = existing?.Hostname, previousPort = existing?.HttpPort, webConfig = config, welcomePage = app.Platform == "Static Site" ? HostingPaths.WelcomePage(app.BindingHost) : null, phpExecutable = Setting("PhpCgiExecutable", @"C:\PHP\php-cgi.exe") };
+        var payload = new { action, siteName, previousSiteName = existing?.SiteName, poolName, expectedSiteId = existing?.IisSiteId, isManaged = existing != null, hostname = app.BindingHost, app.HttpPort, path, platform = app.Platform, previousHost = existing?.Hostname, previousPort = existing?.HttpPort, webConfig = config, welcomePage = app.Platform == "Static Site" ? HostingPaths.WelcomePage(app.BindingHost) : null, phpExecutable = Setting("PhpCgiExecutable", @"C:\PHP\php-cgi.exe") };
         var preview = "Windows IIS: " + action + "\n" + JsonSerializer.Serialize(payload, new JsonSerializerOptions { WriteIndented = true }) + "\n\nAn isolated application pool uses ApplicationPoolIdentity with read/execute access. Existing application web.config files are preserved. ASP.NET Core needs the Hosting Bundle; PHP needs FastCGI; Node.js/Python reverse proxying needs ARR, URL Rewrite, and a running backend. Configure renames the tracked site to the hostname, enables automatic startup, and starts its application pool and website. Success requires IIS to report Started. Removing an IIS site retains website content.";
         return new ServerPlan {
             Preview = preview,
@@ -83,7 +83,7 @@ public class WindowsHostingService(AppDbContext db, IConfiguration config, IWind
                     existing.ApplicationPoolName = poolName;
                     await db.SaveChangesAsync();
                 }
-                var result = await runner.RunScriptAsync(IisScript, payload with { iisSiteId = existing?.IisSiteId }, false);
+                var result = await runner.RunScriptAsync(IisScript, payload with { expectedSiteId = existing?.IisSiteId }, false);
                 // IIS can accept the commands and still leave the site stopped. Throwing here
                 // leaves the tracking rows unchanged, although the script's server changes have
                 // already been made.
@@ -382,7 +382,7 @@ Get-NetFirewallRule -Name $name | Select-Object Name,DisplayName,Enabled,Directi
                     using var imported = System.Security.Cryptography.X509Certificates.X509Certificate2.CreateFromPemFile(certificate.CertificatePath, certificate.PrivateKeyPath);
                     // The hostname match allows wildcards and ignores the trust chain. The
                     // certificate must be valid now, compared in UTC.
-                    Require(imported.MatchesHostname(app.BindingHost, allowWildcard: true, ignoreTrustChain: true) && imported.NotBefore.ToUniversalTime() <= DateTime.UtcNow && imported.NotAfter.ToUniversalTime() > DateTime.UtcNow, "The imported certificate must cover this hostname and be currently valid.");
+                    Require(imported.MatchesHostname(app.BindingHost, allowWildcards: true) && imported.NotBefore.ToUniversalTime() <= DateTime.UtcNow && imported.NotAfter.ToUniversalTime() > DateTime.UtcNow, "The imported certificate must cover this hostname and be currently valid.");
                     // A fresh password used only to carry the PFX to the script. 32 random bytes
                     // give 64 hex characters, and the password is not saved.
                     var password = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(32));

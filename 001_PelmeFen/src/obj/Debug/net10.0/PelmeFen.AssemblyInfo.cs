@@ -13,7 +13,7 @@ using System.Reflection;
 [assembly: System.Reflection.AssemblyCompanyAttribute("PelmeFen")]
 [assembly: System.Reflection.AssemblyConfigurationAttribute("Debug")]
 [assembly: System.Reflection.AssemblyFileVersionAttribute("1.0.0.0")]
-[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+1eec76e21e889bc67188229f333315a57ec28646")]
+[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+181c618cf867ed98d1b7052de4966203fabefd22")]
 [assembly: System.Reflection.AssemblyProductAttribute("PelmeFen")]
 [assembly: System.Reflection.AssemblyTitleAttribute("PelmeFen")]
 [assembly: System.Reflection.AssemblyVersionAttribute("1.0.0.0")]
