@@ -60,7 +60,7 @@ public class CertificateImportController(AppDbContext db, IConfiguration configu
                 // before being compared or stored. The status is Expired once NotAfter has passed,
                 // Pending before NotBefore, and Active otherwise.
                 var record = new CertificateRecord { DomainRecordId = item.DomainRecordId, CommonName = item.Hostname.ToLowerInvariant(), CertificateType = "Imported PFX", Issuer = leaf.Issuer, ValidFrom = leaf.NotBefore.ToUniversalTime(), ValidTo = leaf.NotAfter.ToUniversalTime(), CertificatePath = certPath, PrivateKeyPath = keyPath, Status = leaf.NotAfter.ToUniversalTime() <= DateTime.UtcNow ? "Expired" : leaf.NotBefore.ToUniversalTime() > DateTime.UtcNow ? "Pending" : "Active" };
-                db.Certificates.Add(record); await db.SaveChangesAsync(); TempData["Message"] = "PFX certificate imported. Use Install on website to bind it in IIS. The PFX password was not retained."; return RedirectToAction("Install", "Ssl", new { id = record.Id });
+                db.Certificates.Add(record); await db.SaveChangesAsync(); TempData["Message"] = "PFX certificate imported. Use Install on website to bind it in IIS. The PFX password was not retained."; return RedirectToAction("Install", "Ssl", new { certificateId = record.Id });
             }
             catch (Exception ex) when (ex is CryptographicException or InvalidOperationException or IOException or UnauthorizedAccessException)
             { logger.LogWarning(ex, "PFX certificate import failed. Uploaded data and passwords are excluded."); ModelState.AddModelError(string.Empty, "PFX import failed. Check the password, hostname, certificate/key pair, and storage permissions."); }
@@ -107,7 +107,7 @@ public class CertificateImportController(AppDbContext db, IConfiguration configu
                 // certificates it holds.
                 await ManagedFiles.WriteAsync(keyPath, normalizedKey, secret: true); await ManagedFiles.WriteAsync(certPath, pem);
                 var record = new CertificateRecord { DomainRecordId = item.DomainRecordId, CommonName = item.Hostname.ToLowerInvariant(), CertificateType = "Imported PEM", Issuer = certificate.Issuer, ValidFrom = certificate.NotBefore.ToUniversalTime(), ValidTo = certificate.NotAfter.ToUniversalTime(), CertificatePath = certPath, PrivateKeyPath = keyPath, Status = certificate.NotAfter.ToUniversalTime() <= DateTime.UtcNow ? "Expired" : certificate.NotBefore.ToUniversalTime() > DateTime.UtcNow ? "Pending" : "Active" };
-                db.Certificates.Add(record); await db.SaveChangesAsync(); TempData["Message"] = "Certificate and matching key imported. Use Server actions to install the certificate on its website."; return RedirectToAction("Install", "Ssl", new { id = record.Id });
+                db.Certificates.Add(record); await db.SaveChangesAsync(); TempData["Message"] = "Certificate and matching key imported. Use Server actions to install the certificate on its website."; return RedirectToAction("Install", "Ssl", new { certificateId = record.Id });
             }
             catch (Exception ex) when (ex is CryptographicException or InvalidOperationException or IOException or UnauthorizedAccessException) { ModelState.AddModelError(string.Empty, ex is CryptographicException ? "Invalid PEM certificate, encrypted key, or mismatched private key." : ex.Message); }
         }

@@ -56,7 +56,7 @@ public class CertificateToolsController(AppDbContext db, IHttpClientFactory http
         // Both checks add to ModelState, so a single redirect reports every failure together.
         if (!item.ApprovePrivateKeyExport) ModelState.AddModelError(string.Empty, "Explicitly approve exporting the private key.");
         if (item.Password.Any(char.IsControl)) ModelState.AddModelError(nameof(item.Password), "Use a password without control characters.");
-        if (!ModelState.IsValid) { TempData["Message"] = "Private-key export needs explicit approval and a password of 12–128 characters."; return RedirectToAction("Index", new { item.CertificateId }); }
+        if (!ModelState.IsValid) { TempData["Message"] = "Private-key export needs explicit approval and a password of 12–128 characters."; return RedirectToAction("Index", new { id = item.CertificateId }); }
         var cert = await db.Certificates.FindAsync(item.CertificateId);
         if (cert is null) return NotFound();
         try
@@ -69,7 +69,7 @@ public class CertificateToolsController(AppDbContext db, IHttpClientFactory http
             return File(bytes, "application/x-pkcs12", $"certificate-{cert.Id}.pfx");
         }
         catch (Exception ex) when (ex is InvalidOperationException or IOException or System.Security.Cryptography.CryptographicException or UnauthorizedAccessException)
-        { TempData["Message"] = "PFX export failed. The key may be non-exportable; use the original certificate/key pair or PFX from your issuer."; return RedirectToAction("Index", new { item.CertificateId }); }
+        { TempData["Message"] = "PFX export failed. The key may be non-exportable; use the original certificate/key pair or PFX from your issuer."; return RedirectToAction("Index", new { id = item.CertificateId }); }
         finally { item.Password = ""; ModelState.Remove(nameof(item.Password)); }
     }
 

@@ -81,7 +81,7 @@ public class SslController : Controller
             certificate.SubjectAlternativeNames=string.Join(',',CertificateNames.ForRequest(app!,item));
             certificate.AcmeContactEmail=item.ContactEmail.Trim();
             await _db.SaveChangesAsync();
-            return RedirectToAction("Prepare","HostingOperations",new{Module="SSL",ObjectId=certificate.Id,Action=action});
+            return RedirectToAction("Prepare","HostingOperations",new{module="SSL",resourceId=certificate.Id,operation=action});
         }
         finally { HostingExecutionLock.Gate.Release(); }
     }
@@ -122,7 +122,7 @@ public class SslController : Controller
                 // The binding is saved before queueing, so the install operation acts on this
                 // site.
                 certificate.HostingAppId=app.Id; await _db.SaveChangesAsync();
-                return RedirectToAction("Prepare","HostingOperations",new{Module="SSL",ObjectId=certificate.Id,Action="install"});
+                return RedirectToAction("Prepare","HostingOperations",new{module="SSL",resourceId=certificate.Id,operation="install"});
             }
             catch (Exception ex) when (ex is InvalidOperationException or System.Security.Cryptography.CryptographicException or IOException or UnauthorizedAccessException)
             {
