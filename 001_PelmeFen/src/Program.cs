@@ -39,7 +39,6 @@ builder.Services.AddScoped<WindowsHostingService>();
 builder.Services.AddScoped<SiteInspectionService>();
 builder.Services.AddScoped<SiteRemediationService>();
 builder.Services.AddScoped<HostingControlService>();
-builder.Services.AddScoped<DnsCertificateService>();
 builder.Services.AddScoped<AutomaticHostingService>();
 builder.Services.AddScoped<HostingWorkerService>();
 builder.Services.AddScoped<DomainSetupService>();
