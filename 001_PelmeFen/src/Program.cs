@@ -43,6 +43,10 @@ builder.Services.AddScoped<AutomaticHostingService>();
 builder.Services.AddScoped<HostingWorkerService>();
 builder.Services.AddScoped<DomainSetupService>();
 builder.Services.AddScoped<DomainStatusService>();
+builder.Services.AddHttpClient<ISiteNetworkDiagnostics, PublicSiteNetworkDiagnostics>();
+builder.Services.AddHttpClient<IDnsTxtLookup, PublicDnsTxtLookup>();
+builder.Services.AddHttpClient("CertificateDns", (services, client) => client.BaseAddress = new Uri(DnsOverHttps.GoogleResolver(services.GetRequiredService<IConfiguration>())));
+builder.Services.AddScoped<SiteDiagnosticsService>();
 
 var app = builder.Build();
 

@@ -98,7 +98,7 @@ public class CertificateToolsController(AppDbContext db, IHttpClientFactory http
             using var client = http.CreateClient("CertificateDns");
             // JSON DNS query for the zone's SOA. do=true asks for DNSSEC data, and the name is
             // escaped so it stays a single query parameter.
-            var body = await client.GetStringAsync("https://dns.google/resolve?name=" + Uri.EscapeDataString(cert.DomainRecord.DomainName) + "&type=SOA&do=true");
+            var body = await client.GetStringAsync("?name=" + Uri.EscapeDataString(cert.DomainRecord.DomainName) + "&type=SOA&do=true");
             using var json = JsonDocument.Parse(body);
             var root = json.RootElement;
             // Status 0 means the lookup succeeded. The AD flag must also be present and true. A
