@@ -88,7 +88,7 @@ public class PublicSiteNetworkDiagnostics(HttpClient http, IConfiguration config
             }
             catch (Exception ex) when (ex is HttpRequestException or IOException || ex is OperationCanceledException && !cancellationToken.IsCancellationRequested)
             {
-                errors.Add($"{address}: {(ex is OperationCanceledException ? "no answer within the time limit" : ex.Message + (ex.InnerException is null ? "" : " " + ex.InnerException.Message))}");
+                errors.Add($"{address}: {(ex is OperationCanceledException ? "no answer within the time limit" : (ex.InnerException ?? ex).Message)}");
             }
         }
         return new SiteWebResult(null, Error: errors.Count == 0 ? "No address to probe." : "No answer. " + string.Join(" ", errors));

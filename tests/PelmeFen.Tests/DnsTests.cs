@@ -1,0 +1,178 @@
+using System.Net;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using PelmeFen.Data;
+using PelmeFen.Services;
+using PelmeFen.Stubs;
+
+namespace PelmeFen.Tests;
+
+public class DnsTests
+{
+    /// <summary>
+    /// The DNS-over-HTTPS stand-in on 127.0.0.1, answering from a records file of its own.
+    /// </summary>
+    sealed class StandIn : IAsyncDisposable
+    {
+        public string Records { get; } = Path.GetTempFileName();
+        readonly WebApplication app;
+        public string Url => app.Urls.First();
+
+        StandIn(string records)
+        {
+            File.WriteAllText(Records, records);
+            app = DnsStandIn.Build(["--urls", "http://127.0.0.1:0", "--records", Records]);
+        }
+
+        public static async Task<StandIn> StartAsync(string records)
+        {
+            var standIn = new StandIn(records);
+            await standIn.app.StartAsync();
+            return standIn;
+        }
+
+        public async ValueTask DisposeAsync()
+        {
+            await app.DisposeAsync();
+            File.Delete(Records);
+        }
+    }
+
+    static async Task<WebApplication> SiteAsync(Action<WebApplication> configure, Action<Microsoft.AspNetCore.Server.Kestrel.Core.KestrelServerOptions>? listen = null)
+    {
+        var builder = WebApplication.CreateBuilder();
+        if (listen is null) builder.WebHost.UseUrls("http://127.0.0.1:0"); else builder.WebHost.ConfigureKestrel(listen);
+        var site = builder.Build();
+        configure(site);
+        await site.StartAsync();
+        return site;
+    }
+
+    [Fact]
+    public async Task TxtLookupReadsBothResolversAndJoinsSplitStrings()
+    {
+        await using var google = await StandIn.StartAsync("_acme-challenge.example.com TXT 300 \"abc\" \"def\"\n");
+        await using var cloudflare = await StandIn.StartAsync("# another view\n_acme-challenge.example.com TXT 300 \"xyz\"\n");
+        using var panel = new PanelFactory();
+        panel.Settings["HostingAgent:GoogleDnsResolver"] = google.Url + "/resolve";
+        panel.Settings["HostingAgent:CloudflareDnsResolver"] = cloudflare.Url + "/dns-query";
+        var seen = await panel.Services.GetRequiredService<IDnsTxtLookup>().LookupAsync("_acme-challenge.example.com");
+        Assert.Equal(["abcdef"], seen.Google);
+        Assert.Equal(["xyz"], seen.Cloudflare);
+    }
+
+    [Fact]
+    public async Task NxdomainAndServfailMapToTheirConstants()
+    {
+        await using var dns = await StandIn.StartAsync("example.com A 300 127.0.0.1\nbroken.example.com SERVFAIL 0 -\n");
+        var config = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?> { ["HostingAgent:GoogleDnsResolver"] = dns.Url + "/resolve" }).Build();
+        var network = new PublicSiteNetworkDiagnostics(new HttpClient(), config);
+        Assert.Equal(SiteDnsStatus.Nxdomain, (await network.ResolveAsync("missing.example.com")).Status);
+        Assert.Equal(SiteDnsStatus.ServFail, (await network.ResolveAsync("broken.example.com")).Status);
+    }
+
+    [Fact]
+    public async Task ProbeReadsSecurityHeadersAndInsecureReferencesWithoutFollowingARedirect()
+    {
+        await using var site = await SiteAsync(s =>
+        {
+            s.MapGet("/next", () => "followed");
+            s.MapGet("/", (HttpContext context) =>
+            {
+                // Only a request for the probed hostname gets the page.
+                if (context.Request.Host.Host != "site.example") return Results.NotFound();
+                context.Response.Headers["Strict-Transport-Security"] = "max-age=31536000";
+                context.Response.Headers["Content-Security-Policy"] = "upgrade-insecure-requests";
+                context.Response.Headers.Location = "/next";
+                return Results.Content("<img src=\"http://cdn.example/a.png\"><a href=\"https://ok.example/\"></a><script>new WebSocket('ws://chat.example')</script>", "text/html", null, 302);
+            });
+        });
+        var network = new PublicSiteNetworkDiagnostics(new HttpClient(), new ConfigurationBuilder().Build());
+        var result = await network.ProbeAsync("site.example", false, [new Uri(site.Urls.First()).Authority]);
+        Assert.Equal(302, result.Status);
+        Assert.Equal("/next", result.Redirect);
+        Assert.Equal("max-age=31536000", result.Hsts);
+        Assert.Equal("upgrade-insecure-requests", result.ContentSecurityPolicy);
+        Assert.True(result.HtmlScanned);
+        Assert.Equal(2, result.InsecureReferences);
+    }
+
+    [Fact]
+    public async Task HttpsProbeRefusesAnUntrustedCertificate()
+    {
+        using var key = RSA.Create(2048);
+        var request = new CertificateRequest("CN=site.example", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        var names = new SubjectAlternativeNameBuilder();
+        names.AddDnsName("site.example");
+        request.CertificateExtensions.Add(names.Build());
+        using var certificate = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
+        await using var site = await SiteAsync(s => s.MapGet("/", () => "hello"), o => o.Listen(IPAddress.Loopback, 0, l => l.UseHttps(certificate)));
+        var network = new PublicSiteNetworkDiagnostics(new HttpClient(), new ConfigurationBuilder().Build());
+        var result = await network.ProbeAsync("site.example", true, [new Uri(site.Urls.First()).Authority]);
+        Assert.Null(result.Status);
+        Assert.Contains("certificate", result.Error);
+    }
+
+    [Theory]
+    [InlineData("127.0.0.1", false)] // loopback
+    [InlineData("::1", false)]
+    [InlineData("10.1.2.3", false)] // private
+    [InlineData("172.16.5.4", false)]
+    [InlineData("192.168.1.1", false)]
+    [InlineData("::ffff:192.168.1.1", false)]
+    [InlineData("100.64.0.1", false)] // shared (CGNAT)
+    [InlineData("169.254.10.1", false)] // link-local
+    [InlineData("fe80::1", false)]
+    [InlineData("fd12:3456::1", false)] // unique-local
+    [InlineData("224.0.0.251", false)] // multicast
+    [InlineData("ff02::1", false)]
+    [InlineData("0.0.0.0", false)] // unspecified
+    [InlineData("::", false)]
+    [InlineData("192.0.2.10", false)] // documentation
+    [InlineData("198.51.100.7", false)]
+    [InlineData("203.0.113.9", false)]
+    [InlineData("2001:db8::1", false)]
+    [InlineData("8.8.8.8", true)] // public
+    [InlineData("172.32.0.1", true)]
+    [InlineData("100.128.0.1", true)]
+    [InlineData("2606:4700::1111", true)]
+    public void IsPublicAddressRefusesEachReservedRange(string address, bool expected)
+    {
+        Assert.Equal(expected, PublicSiteNetworkDiagnostics.IsPublicAddress(IPAddress.Parse(address)));
+    }
+
+    [Fact]
+    public async Task LiveDiagnosticsTakeTheDnsFindingFromThePublicResolver()
+    {
+        await using var dns = await StandIn.StartAsync("example.com A 300 127.0.0.1\nexample.com NS 300 ns1.example.com.\n");
+        using var panel = new PanelFactory();
+        panel.Settings["HostingAgent:Provider"] = "Linux";
+        panel.Settings["HostingAgent:Mode"] = "Live";
+        panel.Settings["HostingAgent:EnableCommandExecution"] = "true";
+        panel.Settings["HostingAgent:GoogleDnsResolver"] = dns.Url + "/resolve";
+        using var scope = panel.Services.CreateScope();
+        var appId = (await scope.ServiceProvider.GetRequiredService<AppDbContext>().HostingApps.SingleAsync(a => a.BindingHost == "example.com")).Id;
+        var diagnostics = scope.ServiceProvider.GetRequiredService<SiteDiagnosticsService>();
+
+        var known = await diagnostics.RunAsync(appId);
+        var found = known.Findings.Single(f => f.Code == "dns");
+        Assert.Equal("Pass", found.Status);
+        Assert.Contains("Addresses: 127.0.0.1.", found.Detail);
+        Assert.Contains("ns1.example.com", found.Detail);
+        Assert.Contains(known.Findings, f => f.Code == "http");
+        Assert.Contains(known.Findings, f => f.Code == "https");
+
+        File.WriteAllText(dns.Records, "# example.com is gone\n");
+        var unknown = await diagnostics.RunAsync(appId);
+        var missing = unknown.Findings.Single(f => f.Code == "dns");
+        Assert.Equal("Fail", missing.Status);
+        Assert.StartsWith("NXDOMAIN", missing.Detail);
+        Assert.Contains(unknown.Findings, f => f.Code == "website" && f.Status == "Not checked");
+    }
+}
