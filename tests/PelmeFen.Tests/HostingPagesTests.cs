@@ -8,8 +8,35 @@ using PelmeFen.Models;
 
 namespace PelmeFen.Tests;
 
-public class HostingPagesTests
+public class HostingPagesTests : IClassFixture<HostingPagesTests.StubCommands>
 {
+    /// <summary>
+    /// A temporary folder of stand-in nginx and systemctl scripts put first on PATH while this
+    /// class runs; each prints its name and arguments and succeeds.
+    /// </summary>
+    public sealed class StubCommands : IDisposable
+    {
+        private readonly string bin = Directory.CreateTempSubdirectory("pelmefen-bin-").FullName;
+        private readonly string? path = Environment.GetEnvironmentVariable("PATH");
+
+        public StubCommands()
+        {
+            foreach (var command in new[] { "nginx", "systemctl" })
+            {
+                var script = Path.Combine(bin, command);
+                File.WriteAllText(script, $"#!/bin/sh\necho \"stub {command} $*\"\n");
+                File.SetUnixFileMode(script, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+            }
+            Environment.SetEnvironmentVariable("PATH", bin + Path.PathSeparator + path);
+        }
+
+        public void Dispose()
+        {
+            Environment.SetEnvironmentVariable("PATH", path);
+            Directory.Delete(bin, true);
+        }
+    }
+
     [Fact]
     public async Task HostingIsPreviewedAndCreationIsRefusedInSimulation()
     {
@@ -342,8 +369,8 @@ public class HostingPagesTests
     }
 
     /// <summary>
-    /// Live Linux execution with every root under the panel's temporary folder and stand-in
-    /// nginx and systemctl scripts first on PATH.
+    /// Live Linux execution with every root under the panel's temporary folder; the class fixture
+    /// puts the stand-in commands on PATH.
     /// </summary>
     private static PanelFactory Live()
     {
@@ -354,23 +381,8 @@ public class HostingPagesTests
             panel.Settings["HostingAgent:" + key] = Directory.CreateDirectory(Path.Combine(panel.DataFolder, folder)).FullName;
         panel.Settings["HostingAgent:DnsZoneInclude"] = Path.Combine(panel.DataFolder, "zones", "pelmefen-zones.conf");
         panel.Settings["HostingAgent:DnsKeyFile"] = Path.Combine(panel.DataFolder, "zones", "pelmefen.key");
-        _ = StubBin.Value;
         return panel;
     }
-
-    private static readonly Lazy<string> StubBin = new(() =>
-    {
-        var bin = Directory.CreateTempSubdirectory("pelmefen-bin-").FullName;
-        foreach (var command in new[] { "nginx", "systemctl" })
-        {
-            var script = Path.Combine(bin, command);
-            File.WriteAllText(script, $"#!/bin/sh\necho \"stub {command} $*\"\n");
-            File.SetUnixFileMode(script, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
-        }
-        Environment.SetEnvironmentVariable("PATH", bin + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
-        AppDomain.CurrentDomain.ProcessExit += (_, _) => Directory.Delete(bin, true);
-        return bin;
-    });
 
     private static AppDbContext Db(PanelFactory panel) =>
         panel.Services.CreateScope().ServiceProvider.GetRequiredService<AppDbContext>();
