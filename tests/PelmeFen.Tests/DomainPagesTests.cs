@@ -1,0 +1,370 @@
+using System.Net;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text.Json;
+using System.Text.RegularExpressions;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using PelmeFen.Data;
+using PelmeFen.Services;
+
+namespace PelmeFen.Tests;
+
+public class DomainPagesTests
+{
+    [Fact]
+    public async Task DomainDetailsShowsItsApplicationsRecordsAndServerActions()
+    {
+        using var panel = new PanelFactory();
+        var client = await panel.SignedInClientAsync();
+        var page = await (await client.GetAsync($"/Domains/Details/{DomainId(panel, "example.com")}")).ReadPageAsync();
+        Assert.Contains("Demo Website", page);
+        Assert.Contains("192.0.2.10", page);
+        Assert.Contains("module=DNSZone", page);
+    }
+
+    [Fact]
+    public async Task AddingADomainRefusesANonDomainAndTheSameNameTwice()
+    {
+        using var panel = new PanelFactory();
+        var client = await panel.SignedInClientAsync();
+        var form = await (await client.GetAsync("/Domains/Create")).ReadPageAsync();
+        var refused = await (await client.Submit(form, "/Domains/Create", new() { ["DomainName"] = "https://not a domain/" })).ReadPageAsync();
+        Assert.Contains("Enter a valid domain without a URL scheme or path.", refused);
+
+        var list = await (await client.Submit(form, "/Domains/Create", new() { ["DomainName"] = "New-Shop.Example.NET.", ["OwnerName"] = "Shop Owner" })).ReadPageAsync();
+        Assert.Contains("new-shop.example.net", list);
+        var twice = await (await client.Submit(form, "/Domains/Create", new() { ["DomainName"] = "new-shop.example.net" })).ReadPageAsync();
+        Assert.Contains("This domain already exists.", twice);
+    }
+
+    [Fact]
+    public async Task EditingADomainKeepsTheFieldsItDoesNotChange()
+    {
+        using var panel = new PanelFactory();
+        var client = await panel.SignedInClientAsync();
+        var id = DomainId(panel, "example.com");
+        using (var scope = panel.Services.CreateScope())
+        {
+            var db = scope.ServiceProvider.GetRequiredService<AppDbContext>();
+            (await db.Domains.FindAsync(id))!.Notes = "Renewal handled by the customer.";
+            await db.SaveChangesAsync();
+        }
+        var form = await (await client.GetAsync($"/Domains/Edit/{id}")).ReadPageAsync();
+        await (await client.Submit(form, $"/Domains/Edit/{id}", new() { ["Registrar"] = "Other Registrar" })).ReadPageAsync();
+        var saved = Domain(panel, id);
+        Assert.Equal("Other Registrar", saved.Registrar);
+        Assert.Equal("Renewal handled by the customer.", saved.Notes);
+        Assert.Equal("Demo Customer", saved.OwnerName);
+        Assert.NotNull(saved.ExpiryDate);
+    }
+
+    [Fact]
+    public async Task DeletingADomainIsRefusedWhileRecordsUseItAndWorksWhenFree()
+    {
+        using var panel = new PanelFactory();
+        var client = await panel.SignedInClientAsync();
+        var refused = await (await client.PostFormAsync($"/Domains/Delete/{DomainId(panel, "example.com")}", new(), "/Domains")).ReadPageAsync();
+        Assert.Contains("Remove the related services or applied server configuration before deleting this record.", refused);
+        Assert.True(DomainId(panel, "example.com") > 0);
+
+        var form = await (await client.GetAsync("/Domains/Create")).ReadPageAsync();
+        await client.Submit(form, "/Domains/Create", new() { ["DomainName"] = "free.example.org" });
+        await (await client.PostFormAsync($"/Domains/Delete/{DomainId(panel, "free.example.org")}", new(), "/Domains")).ReadPageAsync();
+        Assert.Equal(0, DomainId(panel, "free.example.org"));
+    }
+
+    [Fact]
+    public async Task DnsRecordsOfADomainAreListed()
+    {
+        using var panel = new PanelFactory();
+        var client = await panel.SignedInClientAsync();
+        var page = await (await client.GetAsync($"/SubDomains?domainId={DomainId(panel, "example.com")}")).ReadPageAsync();
+        Assert.Contains("192.0.2.10", page);
+        Assert.Contains("module=DNS&resourceId=", page);
+    }
+
+    [Fact]
+    public async Task AddingADnsRecordRefusesAValueWrongForItsType()
+    {
+        using var panel = new PanelFactory();
+        var client = await panel.SignedInClientAsync();
+        var domainId = DomainId(panel, "example.com");
+        var form = await (await client.GetAsync($"/SubDomains/Create?domainId={domainId}")).ReadPageAsync();
+        var refused = await (await client.Submit(form, "/SubDomains/Create", new() { ["HostName"] = "shop", ["RecordType"] = "A", ["TargetValue"] = "shop.example.net" })).ReadPageAsync();
+        Assert.Contains("A records require an IPv4 address.", refused);
+
+        await (await client.Submit(form, "/SubDomains/Create", new() { ["HostName"] = "shop", ["RecordType"] = "CNAME", ["TargetValue"] = "shops.example.net" })).ReadPageAsync();
+        Assert.Contains("shops.example.net", await (await client.GetAsync($"/SubDomains?domainId={domainId}")).ReadPageAsync());
+    }
+
+    [Fact]
+    public async Task EditingADnsRecordSavesIt()
+    {
+        using var panel = new PanelFactory();
+        var client = await panel.SignedInClientAsync();
+        var id = RecordId(panel, "www");
+        var form = await (await client.GetAsync($"/SubDomains/Edit/{id}")).ReadPageAsync();
+        await (await client.Submit(form, $"/SubDomains/Edit/{id}", new() { ["TargetValue"] = "192.0.2.44", ["Ttl"] = "600" })).ReadPageAsync();
+        using var scope = panel.Services.CreateScope();
+        var record = await scope.ServiceProvider.GetRequiredService<AppDbContext>().SubDomains.SingleAsync(x => x.Id == id);
+        Assert.Equal(("192.0.2.44", 600, "www", DomainId(panel, "example.com")), (record.TargetValue, record.Ttl, record.HostName, record.DomainRecordId));
+    }
+
+    [Fact]
+    public async Task DeletingADnsRecordRemovesIt()
+    {
+        using var panel = new PanelFactory();
+        var client = await panel.SignedInClientAsync();
+        var id = RecordId(panel, "www");
+        await (await client.PostFormAsync($"/SubDomains/Delete/{id}", new(), "/SubDomains")).ReadPageAsync();
+        Assert.Equal(0, RecordId(panel, "www"));
+    }
+
+    [Fact]
+    public async Task InSimulationOnlyADomainOnlySetupStartsAndItsUncheckedServicesArriveAsFalse()
+    {
+        using var panel = new PanelFactory();
+        var client = await panel.SignedInClientAsync();
+        var form = await (await client.GetAsync("/DomainSetup/Create")).ReadPageAsync();
+        var fields = new Dictionary<string, string> { ["DomainName"] = "quiet.example.org", ["WebsiteAddress"] = "192.0.2.20", ["NameServers"] = "ns1.example.net", ["ApproveSetup"] = "true" };
+        var refused = await (await client.Submit(form, "/DomainSetup/Create", fields)).ReadPageAsync();
+        Assert.Contains("Live execution is disabled. Enable the configured hosting provider before starting complete setup.", refused);
+
+        var progress = await (await client.Submit(form, "/DomainSetup/Create", fields, "CreateHosting", "CreateDns", "CreateCertificate")).ReadPageAsync();
+        Assert.Contains("Setting up quiet.example.org", progress);
+        var state = SetupState(panel, Setup(panel, "quiet.example.org").Id);
+        Assert.False(state.Settings.CreateHosting || state.Settings.CreateDns || state.Settings.CreateCertificate);
+        Assert.Equal("Succeeded", Setup(panel, "quiet.example.org").Status);
+    }
+
+    [Fact]
+    public async Task LiveSetupRunsHostingZoneDnsAndCertificateOneByOne()
+    {
+        using var panel = LivePanel(out var stubs);
+        var client = await panel.SignedInClientAsync();
+        var id = await StartLiveSetupAsync(panel, client, "live.example.org", "run");
+        var page = await (await client.GetAsync($"/DomainSetup/Details/{id}?run=all")).ReadPageAsync();
+        Assert.Contains("data-auto-run=\"true\"", page);
+        Assert.Contains("/js/domain-setup.js", page);
+        for (var round = 0; round < 4; round++)
+        {
+            var expected = Regex.Match(page, "name=\"expectedStep\" type=\"hidden\" value=\"(-?\\d+)\"").Groups[1].Value;
+            page = await (await client.Submit(page, $"/DomainSetup/Next/{id}", new() { ["expectedStep"] = expected })).ReadPageAsync();
+        }
+        var status = JsonDocument.Parse(await client.GetStringAsync($"/DomainSetup/Status/{id}")).RootElement;
+        Assert.Equal("Succeeded", status.GetProperty("status").GetString());
+        var steps = status.GetProperty("steps").EnumerateArray().ToDictionary(x => x.GetProperty("key").GetString()!, x => x.GetProperty("status").GetString());
+        Assert.Equal(["Succeeded", "Succeeded", "Succeeded", "Succeeded"], new[] { steps["hosting"], steps["zone"], steps["dns"], steps["certificate"] });
+        var calls = File.ReadAllLines(Path.Combine(stubs, "calls.log")).Select(x => x.Split(' ')[0]).ToList();
+        Assert.True(calls.IndexOf("nginx") < calls.IndexOf("named-checkzone") && calls.IndexOf("named-checkzone") < calls.IndexOf("nsupdate") && calls.IndexOf("nsupdate") < calls.IndexOf("certbot"), string.Join(",", calls));
+    }
+
+    [Fact]
+    public async Task WithRequiredApprovalTheSetupWaitsUntilApprovedForItsOwnRequest()
+    {
+        using var panel = LivePanel(out _, ("HostingAgent:RequireDomainApproval", "true"));
+        var client = await panel.SignedInClientAsync();
+        var id = await StartLiveSetupAsync(panel, client, "approve.example.org", "start", "CreateDns", "CreateCertificate");
+        var page = await (await client.GetAsync($"/DomainSetup/Details/{id}")).ReadPageAsync();
+        var waiting = await (await client.Submit(page, $"/DomainSetup/Next/{id}", new())).ReadPageAsync();
+        Assert.Contains("Approve this domain's selected services in the portal before continuing.", waiting);
+
+        var otherRequest = await (await client.Submit(page, $"/DomainSetup/ApproveDomain/{id}", new() { ["approveDomain"] = "true", ["requestId"] = Guid.NewGuid().ToString("N") })).ReadPageAsync();
+        Assert.Contains("Setup changed or is running; review its saved selections first.", otherRequest);
+        var approved = await (await client.Submit(page, $"/DomainSetup/ApproveDomain/{id}", new() { ["approveDomain"] = "true" })).ReadPageAsync();
+        Assert.Contains("Domain setup approved by admin", approved);
+        Assert.Contains("data-auto-run=\"true\"", approved);
+        await (await client.Submit(approved, $"/DomainSetup/Next/{id}", new())).ReadPageAsync();
+        Assert.Equal("Succeeded", Step(panel, id, "hosting"));
+    }
+
+    [Fact]
+    public async Task ContinuingOneStepRunsOnlyThatStep()
+    {
+        using var panel = LivePanel(out _);
+        var client = await panel.SignedInClientAsync();
+        var id = await StartLiveSetupAsync(panel, client, "step.example.org", "start");
+        var page = await (await client.GetAsync($"/DomainSetup/Details/{id}")).ReadPageAsync();
+        await (await client.Submit(page, $"/DomainSetup/ContinueStep/{id}", new() { ["stepKey"] = "zone" }, form: 1)).ReadPageAsync();
+        Assert.Equal(("Succeeded", "Pending"), (Step(panel, id, "zone"), Step(panel, id, "hosting")));
+    }
+
+    [Fact]
+    public async Task AFailedStepIsRetriedOnlyWithConsent()
+    {
+        using var panel = LivePanel(out var stubs);
+        var client = await panel.SignedInClientAsync();
+        var id = await StartLiveSetupAsync(panel, client, "retry.example.org", "start", "CreateDns", "CreateCertificate");
+        File.WriteAllText(Path.Combine(stubs, "fail"), "");
+        var page = await (await client.GetAsync($"/DomainSetup/Details/{id}")).ReadPageAsync();
+        page = await (await client.Submit(page, $"/DomainSetup/Next/{id}", new())).ReadPageAsync();
+        Assert.Equal("Failed", Step(panel, id, "hosting"));
+        Assert.Contains("Retry this item", page);
+
+        File.Delete(Path.Combine(stubs, "fail"));
+        var refused = await (await client.Submit(page, $"/DomainSetup/ContinueStep/{id}", new() { ["stepKey"] = "hosting" }, form: 0)).ReadPageAsync();
+        Assert.Contains("Approve retrying this failed selected item first.", refused);
+        await (await client.Submit(page, $"/DomainSetup/ContinueStep/{id}", new() { ["stepKey"] = "hosting", ["approveRetry"] = "true" }, form: 0)).ReadPageAsync();
+        Assert.Equal("Succeeded", Step(panel, id, "hosting"));
+    }
+
+    [Fact]
+    public async Task DomainStatusBoardSearchesFiltersAndSavesComments()
+    {
+        using var panel = new PanelFactory();
+        var client = await panel.SignedInClientAsync();
+        var id = DomainId(panel, "example.com");
+        var board = await (await client.GetAsync("/DomainStatus")).ReadPageAsync();
+        Assert.Contains($"id=\"domain-{id}\"", board);
+        Assert.DoesNotContain("example.com", await (await client.GetAsync("/DomainStatus?q=nothing-like-it")).ReadPageAsync());
+        Assert.Contains($"id=\"domain-{id}\"", await (await client.GetAsync("/DomainStatus?filter=attention&q=EXAMPLE")).ReadPageAsync());
+        Assert.DoesNotContain($"id=\"domain-{id}\"", await (await client.GetAsync("/DomainStatus?filter=verification")).ReadPageAsync());
+
+        var saved = await (await client.Submit(board, $"/DomainStatus/Comment/{id}", new() { ["comment"] = "  Customer asked for HTTPS.  " })).ReadPageAsync();
+        Assert.Contains("Domain comments saved.", saved);
+        var tooLong = await (await client.Submit(board, $"/DomainStatus/Comment/{id}", new() { ["comment"] = new string('x', 4001) })).ReadPageAsync();
+        Assert.Contains("Comments must be at most 4000 characters.", tooLong);
+        Assert.Equal("Customer asked for HTTPS.", Domain(panel, id).Notes);
+    }
+
+    /// <summary>
+    /// A panel executing Linux commands live, with every root under its own temporary folder and
+    /// tiny scripts for nginx, systemctl, BIND tools, chown and certbot first on PATH. Each script
+    /// logs its call and fails while a file named "fail" sits beside it.
+    /// </summary>
+    static PanelFactory LivePanel(out string stubs, params (string Key, string Value)[] settings)
+    {
+        var panel = new PanelFactory();
+        var root = panel.DataFolder;
+        stubs = Directory.CreateDirectory(Path.Combine(root, "bin")).FullName;
+        foreach (var tool in new[] { "nginx", "systemctl", "named-checkzone", "named-checkconf", "rndc", "nsupdate", "chown", "certbot" })
+        {
+            var script = Path.Combine(stubs, tool);
+            File.WriteAllText(script, $"#!/bin/sh\ncat >/dev/null\necho \"{tool} $*\" >> \"{stubs}/calls.log\"\nif [ -e \"{stubs}/fail\" ]; then echo \"{tool} stand-in failed\" >&2; exit 1; fi\nexit 0\n");
+            File.SetUnixFileMode(script, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        }
+        Environment.SetEnvironmentVariable("PATH", stubs + ":" + Environment.GetEnvironmentVariable("PATH"));
+        foreach (var folder in new[] { "sites", "nginx", "zones", "bind", "letsencrypt" }) Directory.CreateDirectory(Path.Combine(root, folder));
+        panel.Settings["HostingAgent:Provider"] = "Linux";
+        panel.Settings["HostingAgent:Mode"] = "Live";
+        panel.Settings["HostingAgent:EnableCommandExecution"] = "true";
+        panel.Settings["HostingAgent:LinuxRoot"] = Path.Combine(root, "sites");
+        panel.Settings["HostingAgent:NginxConfigRoot"] = Path.Combine(root, "nginx");
+        panel.Settings["HostingAgent:DnsZoneRoot"] = Path.Combine(root, "zones");
+        panel.Settings["HostingAgent:DnsZoneInclude"] = Path.Combine(root, "bind", "pelmefen-zones.conf");
+        panel.Settings["HostingAgent:DnsKeyFile"] = Path.Combine(root, "bind", "pelmefen.key");
+        panel.Settings["HostingAgent:LetsEncryptRoot"] = Path.Combine(root, "letsencrypt");
+        panel.Settings["HostingAgent:AcmeEmail"] = "admin@example.org";
+        panel.Settings["HostingAgent:PublicIpAddress"] = "192.0.2.20";
+        foreach (var (key, value) in settings) panel.Settings[key] = value;
+        return panel;
+    }
+
+    /// <summary>
+    /// Points the default Linux folder profile under the panel's folder, leaves a certificate
+    /// where the certbot script would, and starts a setup through the form.
+    /// </summary>
+    static async Task<int> StartLiveSetupAsync(PanelFactory panel, HttpClient client, string domain, string submitAction, params string[] uncheck)
+    {
+        using (var scope = panel.Services.CreateScope())
+        {
+            var db = scope.ServiceProvider.GetRequiredService<AppDbContext>();
+            (await db.HostingFolderSettings.SingleAsync(x => x.ProfileName == "Linux Default")).HostingRootFolder = Path.Combine(panel.DataFolder, "sites");
+            await db.SaveChangesAsync();
+        }
+        var live = Directory.CreateDirectory(Path.Combine(panel.DataFolder, "letsencrypt", domain)).FullName;
+        using var key = RSA.Create(2048);
+        var request = new CertificateRequest("CN=" + domain, key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        var names = new SubjectAlternativeNameBuilder();
+        names.AddDnsName(domain);
+        request.CertificateExtensions.Add(names.Build());
+        using var certificate = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(90));
+        File.WriteAllText(Path.Combine(live, "fullchain.pem"), certificate.ExportCertificatePem());
+        File.WriteAllText(Path.Combine(live, "privkey.pem"), key.ExportPkcs8PrivateKeyPem());
+
+        var form = await (await client.GetAsync("/DomainSetup/Create")).ReadPageAsync();
+        var page = await (await client.Submit(form, "/DomainSetup/Create", new() { ["DomainName"] = domain, ["NameServers"] = "ns1.example.net, ns2.example.net", ["AcceptAcmeTerms"] = "true", ["ApproveSetup"] = "true", ["submitAction"] = submitAction }, uncheck)).ReadPageAsync();
+        Assert.Contains("Setting up " + domain, page);
+        return Setup(panel, domain).Id;
+    }
+
+    static int DomainId(PanelFactory panel, string name)
+    {
+        using var scope = panel.Services.CreateScope();
+        return scope.ServiceProvider.GetRequiredService<AppDbContext>().Domains.Where(x => x.DomainName == name).Select(x => x.Id).SingleOrDefault();
+    }
+
+    static PelmeFen.Models.DomainRecord Domain(PanelFactory panel, int id)
+    {
+        using var scope = panel.Services.CreateScope();
+        return scope.ServiceProvider.GetRequiredService<AppDbContext>().Domains.AsNoTracking().Single(x => x.Id == id);
+    }
+
+    static int RecordId(PanelFactory panel, string host)
+    {
+        using var scope = panel.Services.CreateScope();
+        return scope.ServiceProvider.GetRequiredService<AppDbContext>().SubDomains.Where(x => x.HostName == host).Select(x => x.Id).SingleOrDefault();
+    }
+
+    static PelmeFen.Models.HostingOperation Setup(PanelFactory panel, string domain)
+    {
+        using var scope = panel.Services.CreateScope();
+        var db = scope.ServiceProvider.GetRequiredService<AppDbContext>();
+        var domainId = db.Domains.Single(x => x.DomainName == domain).Id;
+        return db.HostingOperations.AsNoTracking().Single(x => x.Module == "DomainSetup" && x.ResourceId == domainId);
+    }
+
+    static PelmeFen.Models.DomainSetupState SetupState(PanelFactory panel, int id)
+    {
+        using var scope = panel.Services.CreateScope();
+        return DomainSetupService.Read(scope.ServiceProvider.GetRequiredService<AppDbContext>().HostingOperations.AsNoTracking().Single(x => x.Id == id));
+    }
+
+    static string Step(PanelFactory panel, int id, string key) => SetupState(panel, id).Steps.Single(x => x.Key == key).Status;
+}
+
+static class FormSubmitting
+{
+    /// <summary>
+    /// Posts the form (the n-th one with that action) as a browser would: its fields as rendered,
+    /// with the changes applied and the named checkboxes left unchecked, so those post only what
+    /// the form itself carries for them.
+    /// </summary>
+    public static Task<HttpResponseMessage> Submit(this HttpClient client, string page, string action, Dictionary<string, string> changes, params string[] uncheck) => client.Submit(page, action, changes, 0, uncheck);
+
+    public static Task<HttpResponseMessage> Submit(this HttpClient client, string page, string action, Dictionary<string, string> changes, int form, params string[] uncheck)
+    {
+        var forms = Regex.Matches(page, "<form[^>]*action=\"" + Regex.Escape(action) + "\"[^>]*>(.*?)</form>", RegexOptions.Singleline);
+        Assert.True(forms.Count > form, "No form posts to " + action);
+        var html = forms[form].Groups[1].Value;
+        var fields = new List<KeyValuePair<string, string>>();
+        foreach (Match input in Regex.Matches(html, "<input[^>]*>"))
+        {
+            var (name, type) = (Attribute(input.Value, "name"), Attribute(input.Value, "type"));
+            if (name == null || type == "submit") continue;
+            if (type is "checkbox" && (!Regex.IsMatch(input.Value, "\\schecked") || uncheck.Contains(name))) continue;
+            fields.Add(new(name, Attribute(input.Value, "value") ?? ""));
+        }
+        foreach (Match select in Regex.Matches(html, "<select[^>]*name=\"([^\"]+)\"[^>]*>(.*?)</select>", RegexOptions.Singleline))
+        {
+            var options = Regex.Matches(select.Groups[2].Value, "(<option[^>]*>)([^<]*)");
+            var chosen = options.FirstOrDefault(x => x.Groups[1].Value.Contains("selected")) ?? options.FirstOrDefault();
+            if (chosen != null) fields.Add(new(select.Groups[1].Value, Attribute(chosen.Groups[1].Value, "value") ?? chosen.Groups[2].Value));
+        }
+        foreach (Match area in Regex.Matches(html, "<textarea[^>]*name=\"([^\"]+)\"[^>]*>(.*?)</textarea>", RegexOptions.Singleline))
+            fields.Add(new(area.Groups[1].Value, area.Groups[2].Value.TrimStart('\n')));
+        foreach (var change in changes)
+        {
+            fields.RemoveAll(x => x.Key == change.Key);
+            fields.Add(new(change.Key, change.Value));
+        }
+        return client.PostAsync(action, new FormUrlEncodedContent(fields));
+    }
+
+    static string? Attribute(string tag, string name)
+    {
+        var match = Regex.Match(tag, "\\s" + name + "=\"([^\"]*)\"");
+        return match.Success ? WebUtility.HtmlDecode(match.Groups[1].Value) : null;
+    }
+}
