@@ -3,6 +3,9 @@ using System.Text.RegularExpressions;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 
+// Live tests put their stand-in programs first on the process-wide PATH, so classes run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace PelmeFen.Tests;
 
 /// <summary>
