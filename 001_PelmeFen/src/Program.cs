@@ -34,6 +34,7 @@ builder.Services.AddSingleton<IWindowsCommandRunner, WindowsCommandRunner>();
 builder.Services.AddSingleton<IWindowsCertificateStore, WindowsCertificateStore>();
 builder.Services.AddSingleton<DomainSetupAgentClient>();
 builder.Services.AddHttpClient<SmarterMailClient>();
+builder.Services.AddHttpClient<LicenseClient>();
 builder.Services.AddScoped<HostingPaths>();
 builder.Services.AddScoped<WindowsHostingService>();
 builder.Services.AddScoped<SiteInspectionService>();
