@@ -1,0 +1,130 @@
+using System.Net;
+using System.Text.RegularExpressions;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using PelmeFen.Data;
+
+namespace PelmeFen.Tests;
+
+public class AdminPagesTests
+{
+    private static T Read<T>(PanelFactory panel, Func<AppDbContext, T> query)
+    {
+        using var scope = panel.Services.CreateScope();
+        return query(scope.ServiceProvider.GetRequiredService<AppDbContext>());
+    }
+
+    /// <summary>
+    /// The fields a browser would post from the page's form (the first one with inputs): checked
+    /// boxes and the hidden false behind them, first value of a name wins. The token is added on
+    /// posting.
+    /// </summary>
+    private static async Task<Dictionary<string, string>> FormAsync(HttpClient client, string url, Dictionary<string, string> changes)
+    {
+        var page = await client.GetStringAsync(url);
+        var form = Regex.Match(page, "<main>.*?<form [^>]*>(.*?)</form>", RegexOptions.Singleline).Groups[1].Value;
+        var fields = new Dictionary<string, string>();
+        foreach (Match input in Regex.Matches(form, "<input [^>]*>"))
+        {
+            string? Attribute(string name) => Regex.Match(input.Value, $" {name}=\"([^\"]*)\"") is { Success: true } m ? WebUtility.HtmlDecode(m.Groups[1].Value) : null;
+            if (Attribute("name") is not { } name || name == "__RequestVerificationToken" || (Attribute("type") == "checkbox" && !input.Value.Contains("checked"))) continue;
+            fields.TryAdd(name, Attribute("value") ?? "");
+        }
+        foreach (var change in changes) fields[change.Key] = change.Value;
+        return fields;
+    }
+
+    [Fact]
+    public async Task SettingIsAddedEditedAndDeleted()
+    {
+        using var panel = new PanelFactory();
+        var client = await panel.SignedInClientAsync();
+        var list = await (await client.PostFormAsync("/Settings/Create", await FormAsync(client, "/Settings/Create", new() { ["Category"] = "Backups", ["SettingKey"] = "RetentionDays", ["SettingValue"] = "30" }))).ReadPageAsync();
+        Assert.Contains("RetentionDays", list);
+        var id = Read(panel, db => db.HostingSettings.Single(x => x.SettingKey == "RetentionDays").Id);
+
+        var edit = $"/Settings/Edit/{id}";
+        await (await client.PostFormAsync(edit, await FormAsync(client, edit, new() { ["SettingValue"] = "45" }))).ReadPageAsync();
+        Assert.Equal(("Backups", "45", 5), Read(panel, db => (db.HostingSettings.Single(x => x.Id == id).Category, db.HostingSettings.Single(x => x.Id == id).SettingValue, db.HostingSettings.Count())));
+
+        Assert.DoesNotContain("RetentionDays", await (await client.PostFormAsync($"/Settings/Delete/{id}", new(), "/Settings")).ReadPageAsync());
+    }
+
+    [Fact]
+    public async Task IpAddressIsAddedEditedAndDeletedWithTheDefaultMoving()
+    {
+        using var panel = new PanelFactory();
+        var client = await panel.SignedInClientAsync();
+        var seeded = Read(panel, db => db.IpAddressSettings.Single().Id);
+
+        var create = await FormAsync(client, "/IpAddresses/Create", new() { ["IpAddress"] = "198.51.100.20", ["Purpose"] = "Staging sites", ["IsDefault"] = "true" });
+        Assert.Contains("198.51.100.20", await (await client.PostFormAsync("/IpAddresses/Create", create)).ReadPageAsync());
+        var added = Read(panel, db => db.IpAddressSettings.Single(x => x.IpAddress == "198.51.100.20").Id);
+        Assert.Equal(added, Read(panel, db => db.IpAddressSettings.Single(x => x.IsDefault).Id));
+
+        var edit = $"/IpAddresses/Edit/{added}";
+        var cleared = await FormAsync(client, edit, new() { ["ServerName"] = "web-stage-01", ["IsDefault"] = "false", ["IsActive"] = "false" });
+        await (await client.PostFormAsync(edit, cleared)).ReadPageAsync();
+        var row = Read(panel, db => db.IpAddressSettings.AsNoTracking().Single(x => x.Id == added));
+        Assert.Equal(("web-stage-01", "Staging sites", false, false), (row.ServerName, row.Purpose, row.IsDefault, row.IsActive));
+
+        var seededEdit = $"/IpAddresses/Edit/{seeded}";
+        await (await client.PostFormAsync(seededEdit, await FormAsync(client, seededEdit, new() { ["IsDefault"] = "true" }))).ReadPageAsync();
+        Assert.Equal(seeded, Read(panel, db => db.IpAddressSettings.Single(x => x.IsDefault).Id));
+
+        Assert.DoesNotContain("198.51.100.20", await (await client.PostFormAsync($"/IpAddresses/Delete/{added}", new(), "/IpAddresses")).ReadPageAsync());
+    }
+
+    [Fact]
+    public async Task NameServerIsAddedEditedAndDeletedWithTheDefaultMoving()
+    {
+        using var panel = new PanelFactory();
+        var client = await panel.SignedInClientAsync();
+        var seeded = Read(panel, db => db.NameServerSettings.Single().Id);
+
+        var create = await FormAsync(client, "/NameServers/Create", new() { ["ProviderName"] = "Local BIND", ["PrimaryNameServer"] = "ns1.example.net", ["IsDefault"] = "true" });
+        Assert.Contains("Local BIND", await (await client.PostFormAsync("/NameServers/Create", create)).ReadPageAsync());
+        var added = Read(panel, db => db.NameServerSettings.Single(x => x.ProviderName == "Local BIND").Id);
+        Assert.Equal(added, Read(panel, db => db.NameServerSettings.Single(x => x.IsDefault).Id));
+
+        var edit = $"/NameServers/Edit/{added}";
+        await (await client.PostFormAsync(edit, await FormAsync(client, edit, new() { ["SecondaryNameServer"] = "ns2.example.net" }))).ReadPageAsync();
+        var row = Read(panel, db => db.NameServerSettings.AsNoTracking().Single(x => x.Id == added));
+        Assert.Equal(("ns1.example.net", "ns2.example.net", true), (row.PrimaryNameServer, row.SecondaryNameServer, row.IsDefault));
+
+        var seededEdit = $"/NameServers/Edit/{seeded}";
+        await (await client.PostFormAsync(seededEdit, await FormAsync(client, seededEdit, new() { ["IsDefault"] = "true" }))).ReadPageAsync();
+        Assert.Equal(seeded, Read(panel, db => db.NameServerSettings.Single(x => x.IsDefault).Id));
+
+        Assert.DoesNotContain("Local BIND", await (await client.PostFormAsync($"/NameServers/Delete/{added}", new(), "/NameServers")).ReadPageAsync());
+    }
+
+    [Fact]
+    public async Task ActivityLogShowsWhoChangedWhat()
+    {
+        using var panel = new PanelFactory();
+        var client = await panel.SignedInClientAsync();
+        await client.PostFormAsync("/Settings/Create", new() { ["Category"] = "General", ["SettingKey"] = "Motd", ["SettingValue"] = "Hello", ["Description"] = "" });
+        var page = await (await client.GetAsync("/Activity")).ReadPageAsync();
+        Assert.Matches(@"<td>HostingSetting</td><td>Added</td><td>Hosting panel record changed.</td><td>admin</td>", page);
+    }
+
+    [Fact]
+    public async Task ServerSetupRecordsTheWorkerApprovalOnlyWithTheBoxChecked()
+    {
+        using var panel = new PanelFactory();
+        var client = await panel.SignedInClientAsync();
+        var page = await (await client.GetAsync("/ServerSetup")).ReadPageAsync();
+        Assert.Contains("Runtime platform", page);
+        Assert.Contains("id=\"hosting-worker\"", page);
+
+        var refused = await (await client.PostFormAsync("/ServerSetup/ApproveWorker", new(), "/ServerSetup")).ReadPageAsync();
+        Assert.Contains("Select the permission checkbox to record approval.", refused);
+        Assert.False(Read(panel, db => db.HostingOperations.Any(x => x.Module == "WorkerPermission")));
+
+        var approved = await (await client.PostFormAsync("/ServerSetup/ApproveWorker", new() { ["approveWorker"] = "true" }, "/ServerSetup")).ReadPageAsync();
+        Assert.Contains("Permission recorded.", approved);
+        Assert.Contains("Approved — installation pending", approved);
+        Assert.Equal("Approved — installation pending", Read(panel, db => db.HostingOperations.Single(x => x.Module == "WorkerPermission").Status));
+    }
+}
