@@ -15,14 +15,15 @@ public class AdminPagesTests
     }
 
     /// <summary>
-    /// The fields a browser would post from the page's form (the first one with inputs): checked
-    /// boxes and the hidden false behind them, first value of a name wins. The token is added on
-    /// posting.
+    /// Fills in the first form on the page at url with the changes and posts it where it points,
+    /// as a browser would: checked boxes and the hidden false behind them, first value of a name
+    /// wins.
     /// </summary>
-    private static async Task<Dictionary<string, string>> FormAsync(HttpClient client, string url, Dictionary<string, string> changes)
+    private static async Task<HttpResponseMessage> SubmitAsync(HttpClient client, string url, Dictionary<string, string> changes)
     {
         var page = await client.GetStringAsync(url);
-        var form = Regex.Match(page, "<main>.*?<form [^>]*>(.*?)</form>", RegexOptions.Singleline).Groups[1].Value;
+        var match = Regex.Match(page, "<main>.*?<form [^>]*action=\"([^\"]+)\"[^>]*>(.*?)</form>", RegexOptions.Singleline);
+        var form = match.Groups[2].Value;
         var fields = new Dictionary<string, string>();
         foreach (Match input in Regex.Matches(form, "<input [^>]*>"))
         {
@@ -31,7 +32,7 @@ public class AdminPagesTests
             fields.TryAdd(name, Attribute("value") ?? "");
         }
         foreach (var change in changes) fields[change.Key] = change.Value;
-        return fields;
+        return await client.PostFormAsync(WebUtility.HtmlDecode(match.Groups[1].Value), fields, url);
     }
 
     [Fact]
@@ -39,12 +40,12 @@ public class AdminPagesTests
     {
         using var panel = new PanelFactory();
         var client = await panel.SignedInClientAsync();
-        var list = await (await client.PostFormAsync("/Settings/Create", await FormAsync(client, "/Settings/Create", new() { ["Category"] = "Backups", ["SettingKey"] = "RetentionDays", ["SettingValue"] = "30" }))).ReadPageAsync();
+        var list = await (await SubmitAsync(client, "/Settings/Create", new() { ["Category"] = "Backups", ["SettingKey"] = "RetentionDays", ["SettingValue"] = "30" })).ReadPageAsync();
         Assert.Contains("RetentionDays", list);
         var id = Read(panel, db => db.HostingSettings.Single(x => x.SettingKey == "RetentionDays").Id);
 
         var edit = $"/Settings/Edit/{id}";
-        await (await client.PostFormAsync(edit, await FormAsync(client, edit, new() { ["SettingValue"] = "45" }))).ReadPageAsync();
+        await (await SubmitAsync(client, edit, new() { ["SettingValue"] = "45" })).ReadPageAsync();
         Assert.Equal(("Backups", "45", 5), Read(panel, db => (db.HostingSettings.Single(x => x.Id == id).Category, db.HostingSettings.Single(x => x.Id == id).SettingValue, db.HostingSettings.Count())));
 
         Assert.DoesNotContain("RetentionDays", await (await client.PostFormAsync($"/Settings/Delete/{id}", new(), "/Settings")).ReadPageAsync());
@@ -57,19 +58,17 @@ public class AdminPagesTests
         var client = await panel.SignedInClientAsync();
         var seeded = Read(panel, db => db.IpAddressSettings.Single().Id);
 
-        var create = await FormAsync(client, "/IpAddresses/Create", new() { ["IpAddress"] = "198.51.100.20", ["Purpose"] = "Staging sites", ["IsDefault"] = "true" });
-        Assert.Contains("198.51.100.20", await (await client.PostFormAsync("/IpAddresses/Create", create)).ReadPageAsync());
+        Assert.Contains("198.51.100.20", await (await SubmitAsync(client, "/IpAddresses/Create", new() { ["IpAddress"] = "198.51.100.20", ["Purpose"] = "Staging sites", ["IsDefault"] = "true" })).ReadPageAsync());
         var added = Read(panel, db => db.IpAddressSettings.Single(x => x.IpAddress == "198.51.100.20").Id);
         Assert.Equal(added, Read(panel, db => db.IpAddressSettings.Single(x => x.IsDefault).Id));
 
         var edit = $"/IpAddresses/Edit/{added}";
-        var cleared = await FormAsync(client, edit, new() { ["ServerName"] = "web-stage-01", ["IsDefault"] = "false", ["IsActive"] = "false" });
-        await (await client.PostFormAsync(edit, cleared)).ReadPageAsync();
+        await (await SubmitAsync(client, edit, new() { ["ServerName"] = "web-stage-01", ["IsDefault"] = "false", ["IsActive"] = "false" })).ReadPageAsync();
         var row = Read(panel, db => db.IpAddressSettings.AsNoTracking().Single(x => x.Id == added));
         Assert.Equal(("web-stage-01", "Staging sites", false, false), (row.ServerName, row.Purpose, row.IsDefault, row.IsActive));
 
         var seededEdit = $"/IpAddresses/Edit/{seeded}";
-        await (await client.PostFormAsync(seededEdit, await FormAsync(client, seededEdit, new() { ["IsDefault"] = "true" }))).ReadPageAsync();
+        await (await SubmitAsync(client, seededEdit, new() { ["IsDefault"] = "true" })).ReadPageAsync();
         Assert.Equal(seeded, Read(panel, db => db.IpAddressSettings.Single(x => x.IsDefault).Id));
 
         Assert.DoesNotContain("198.51.100.20", await (await client.PostFormAsync($"/IpAddresses/Delete/{added}", new(), "/IpAddresses")).ReadPageAsync());
@@ -82,18 +81,17 @@ public class AdminPagesTests
         var client = await panel.SignedInClientAsync();
         var seeded = Read(panel, db => db.NameServerSettings.Single().Id);
 
-        var create = await FormAsync(client, "/NameServers/Create", new() { ["ProviderName"] = "Local BIND", ["PrimaryNameServer"] = "ns1.example.net", ["IsDefault"] = "true" });
-        Assert.Contains("Local BIND", await (await client.PostFormAsync("/NameServers/Create", create)).ReadPageAsync());
+        Assert.Contains("Local BIND", await (await SubmitAsync(client, "/NameServers/Create", new() { ["ProviderName"] = "Local BIND", ["PrimaryNameServer"] = "ns1.example.net", ["IsDefault"] = "true" })).ReadPageAsync());
         var added = Read(panel, db => db.NameServerSettings.Single(x => x.ProviderName == "Local BIND").Id);
         Assert.Equal(added, Read(panel, db => db.NameServerSettings.Single(x => x.IsDefault).Id));
 
         var edit = $"/NameServers/Edit/{added}";
-        await (await client.PostFormAsync(edit, await FormAsync(client, edit, new() { ["SecondaryNameServer"] = "ns2.example.net" }))).ReadPageAsync();
+        await (await SubmitAsync(client, edit, new() { ["SecondaryNameServer"] = "ns2.example.net" })).ReadPageAsync();
         var row = Read(panel, db => db.NameServerSettings.AsNoTracking().Single(x => x.Id == added));
         Assert.Equal(("ns1.example.net", "ns2.example.net", true), (row.PrimaryNameServer, row.SecondaryNameServer, row.IsDefault));
 
         var seededEdit = $"/NameServers/Edit/{seeded}";
-        await (await client.PostFormAsync(seededEdit, await FormAsync(client, seededEdit, new() { ["IsDefault"] = "true" }))).ReadPageAsync();
+        await (await SubmitAsync(client, seededEdit, new() { ["IsDefault"] = "true" })).ReadPageAsync();
         Assert.Equal(seeded, Read(panel, db => db.NameServerSettings.Single(x => x.IsDefault).Id));
 
         Assert.DoesNotContain("Local BIND", await (await client.PostFormAsync($"/NameServers/Delete/{added}", new(), "/NameServers")).ReadPageAsync());
