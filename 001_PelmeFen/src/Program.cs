@@ -43,6 +43,7 @@ builder.Services.AddScoped<AutomaticHostingService>();
 builder.Services.AddScoped<HostingWorkerService>();
 builder.Services.AddScoped<DomainSetupService>();
 builder.Services.AddScoped<DomainStatusService>();
+builder.Services.AddScoped<LinuxHostingService>();
 
 var app = builder.Build();
 
