@@ -76,14 +76,16 @@ public class AutomaticHostingService(AppDbContext db, IConfiguration config, Hos
     /// </summary>
     public async Task<int> CreateAsync(CreateHostingRequest request, string? approvedPath)
     {
-        var (app, location) = await PrepareAsync(request);
-        if (approvedPath != null && location.Path != approvedPath)
-            throw new InvalidOperationException("Hosting settings changed after approval.");
         await HostingExecutionLock.Gate.WaitAsync();
         try
         {
+            // Looked up before PrepareAsync, whose overlap check would refuse the app this request
+            // already saved.
             var existing = await db.HostingOperations.AsNoTracking().FirstOrDefaultAsync(x => x.RequestId == request.RequestId);
             if (existing != null) return existing.Id;
+            var (app, location) = await PrepareAsync(request);
+            if (approvedPath != null && location.Path != approvedPath)
+                throw new InvalidOperationException("Hosting settings changed after approval.");
             // The app and its Running operation are committed together, so a plan that cannot be
             // built leaves no record behind.
             HostingOperation operation; ServerPlan plan;
