@@ -103,7 +103,7 @@ public class LinuxDeploymentPagesTests
         Assert.Contains("Extracted site.zip into " + target, uploaded);
         Assert.Equal("hello", File.ReadAllText(Path.Combine(target, "wwwroot", "index.html")));
         var escaped = await (await UploadAsync(client, id, Zip(("../escaped.txt", "no")))).ReadPageAsync();
-        Assert.Contains("Failed", escaped);
+        Assert.Contains("outside the specified destination directory", escaped);
         Assert.False(File.Exists(Path.Combine(panel.DataFolder, "sites", "escaped.txt")));
 
         Assert.Contains("Service file created: " + Path.Combine(units, "shop.service"), await (await client.PostFormAsync($"/LinuxDeployments/CreateServiceFile/{id}", new(), details)).ReadPageAsync());
