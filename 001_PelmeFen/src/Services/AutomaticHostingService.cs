@@ -79,8 +79,8 @@ public class AutomaticHostingService(AppDbContext db, IConfiguration config, Hos
         await HostingExecutionLock.Gate.WaitAsync();
         try
         {
-            // Looked up before PrepareAsync, whose overlap check would refuse the app this request
-            // already saved.
+            // A repeated request returns its operation before the new site would be checked
+            // against the one it already created.
             var existing = await db.HostingOperations.AsNoTracking().FirstOrDefaultAsync(x => x.RequestId == request.RequestId);
             if (existing != null) return existing.Id;
             var (app, location) = await PrepareAsync(request);
