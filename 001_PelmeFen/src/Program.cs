@@ -48,6 +48,7 @@ builder.Services.AddHttpClient<ISiteNetworkDiagnostics, PublicSiteNetworkDiagnos
 builder.Services.AddHttpClient<IDnsTxtLookup, PublicDnsTxtLookup>();
 builder.Services.AddHttpClient("CertificateDns", (services, client) => client.BaseAddress = new Uri(DnsOverHttps.GoogleResolver(services.GetRequiredService<IConfiguration>())));
 builder.Services.AddScoped<SiteDiagnosticsService>();
+builder.Services.AddScoped<LinuxHostingService>();
 
 var app = builder.Build();
 
