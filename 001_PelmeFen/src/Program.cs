@@ -34,6 +34,7 @@ builder.Services.AddSingleton<IWindowsCommandRunner, WindowsCommandRunner>();
 builder.Services.AddSingleton<IWindowsCertificateStore, WindowsCertificateStore>();
 builder.Services.AddSingleton<DomainSetupAgentClient>();
 builder.Services.AddHttpClient<SmarterMailClient>();
+builder.Services.AddHttpClient<LicenseClient>();
 builder.Services.AddScoped<HostingPaths>();
 builder.Services.AddScoped<WindowsHostingService>();
 builder.Services.AddScoped<SiteInspectionService>();
@@ -43,6 +44,13 @@ builder.Services.AddScoped<AutomaticHostingService>();
 builder.Services.AddScoped<HostingWorkerService>();
 builder.Services.AddScoped<DomainSetupService>();
 builder.Services.AddScoped<DomainStatusService>();
+builder.Services.AddHttpClient<ISiteNetworkDiagnostics, PublicSiteNetworkDiagnostics>();
+builder.Services.AddHttpClient<IDnsTxtLookup, PublicDnsTxtLookup>();
+builder.Services.AddHttpClient("CertificateDns", (services, client) => client.BaseAddress = new Uri(DnsOverHttps.GoogleResolver(services.GetRequiredService<IConfiguration>())));
+builder.Services.AddScoped<SiteDiagnosticsService>();
+builder.Services.AddScoped<LinuxHostingService>();
+builder.Services.AddHttpClient<IDnsAcmeClient, CertesDnsAcmeClient>();
+builder.Services.AddScoped<DnsCertificateService>();
 
 var app = builder.Build();
 
