@@ -53,6 +53,7 @@ public class CertificatePagesTests
         var response = await ImportPem(client, panel, certificate.ExportCertificatePem(), key);
         var id = Read(panel, db => db.Certificates.Single(c => c.CertificateType == "Imported PEM").Id);
         Assert.Equal($"/Ssl/Install?certificateId={id}", response.RequestMessage!.RequestUri!.PathAndQuery);
+        Assert.Contains($"<option selected=\"selected\" value=\"{id}\">", await response.ReadPageAsync());
     }
 
     [Fact]
@@ -110,6 +111,63 @@ public class CertificatePagesTests
         Assert.False(Read(panel, db => db.AuditLogs.Any(a => a.Module == "CertificateExport")));
     }
 
+    [Fact]
+    public async Task LetsEncryptOverHttpOpensTheIssueReview()
+    {
+        using var panel = Panel("Linux");
+        var client = await panel.SignedInClientAsync();
+        var appId = App(panel);
+
+        var response = await client.PostFormAsync("/Ssl/LetsEncrypt", new() { ["HostingAppId"] = appId, ["ContactEmail"] = "admin@example.com", ["ValidationMethod"] = "Http" }, $"/Ssl/LetsEncrypt?appId={appId}");
+        var id = Read(panel, db => db.Certificates.Single(c => c.CertificateType == "Let's Encrypt").Id);
+        Assert.Equal($"/HostingOperations/Prepare?module=SSL&resourceId={id}&operation=issue", response.RequestMessage!.RequestUri!.PathAndQuery);
+        Assert.Contains("certbot --nginx", await response.ReadPageAsync());
+    }
+
+    [Fact]
+    public async Task LetsEncryptOverDnsDraftsAnOrderAndOpensIt()
+    {
+        using var panel = Panel();
+        var client = await panel.SignedInClientAsync();
+        var appId = App(panel);
+
+        var response = await client.PostFormAsync("/Ssl/LetsEncrypt", new() { ["HostingAppId"] = appId, ["ContactEmail"] = "admin@example.com", ["ValidationMethod"] = "Dns", ["IncludeWww"] = "true" }, $"/Ssl/LetsEncrypt?appId={appId}");
+        var page = await response.ReadPageAsync();
+        var order = Read(panel, db => db.DnsCertificateOrders.Single());
+        Assert.Equal(($"/DnsCertificates/Details/{order.Id}", "Draft"), (response.RequestMessage!.RequestUri!.AbsolutePath, order.Status));
+        Assert.Contains("example.com, www.example.com", page);
+        Assert.Contains("Start order", page);
+    }
+
+    [Fact]
+    public async Task InstallOnAWebsiteOpensTheInstallReview()
+    {
+        using var panel = Panel("Windows");
+        var client = await panel.SignedInClientAsync();
+        var (certificate, key) = SelfSigned("example.com");
+        await ImportPem(client, panel, certificate.ExportCertificatePem(), key, "example.com");
+        var id = Read(panel, db => db.Certificates.Single(c => c.CertificateType == "Imported PEM").Id);
+
+        var response = await client.PostFormAsync("/Ssl/Install", new() { ["CertificateId"] = id.ToString(), ["HostingAppId"] = App(panel) }, $"/Ssl/Install?certificateId={id}");
+        Assert.Equal($"/HostingOperations/Prepare?module=SSL&resourceId={id}&operation=install", response.RequestMessage!.RequestUri!.PathAndQuery);
+        Assert.Contains("Windows certificate: install", await response.ReadPageAsync());
+    }
+
+    [Fact]
+    public async Task SiteDiagnosticsInSimulationAreSavedAsSimulatedAndShown()
+    {
+        using var panel = Panel();
+        var client = await panel.SignedInClientAsync();
+        var appId = App(panel);
+
+        var response = await client.PostFormAsync($"/SiteDiagnostics/Run/{appId}", new(), $"/SiteDiagnostics/Index/{appId}");
+        var page = await response.ReadPageAsync();
+        var operation = Read(panel, db => db.HostingOperations.Single(o => o.Module == "SiteDiagnostics"));
+        Assert.Equal(($"/SiteDiagnostics/Results/{operation.Id}", "Simulated"), (response.RequestMessage!.RequestUri!.AbsolutePath, operation.Status));
+        Assert.Contains("Hosting record", page);
+        Assert.Contains("simulated, for example.com", page);
+    }
+
     /// <summary>
     /// Imported key files go to the test's own folder, not below the panel's content root.
     /// </summary>
@@ -127,6 +185,8 @@ public class CertificatePagesTests
         return read(scope.ServiceProvider.GetRequiredService<AppDbContext>());
     }
 
+    private static string App(PanelFactory panel) => Read(panel, db => db.HostingApps.Single(a => a.ApplicationName == "Demo Website").Id.ToString());
+
     private static string Domain(PanelFactory panel) => Read(panel, db => db.Domains.Single(d => d.DomainName == "example.com").Id.ToString());
 
     private static (X509Certificate2 Certificate, string KeyPem) SelfSigned(params string[] names)
@@ -139,8 +199,8 @@ public class CertificatePagesTests
         return (request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(30)), rsa.ExportPkcs8PrivateKeyPem());
     }
 
-    private static Task<HttpResponseMessage> ImportPem(HttpClient client, PanelFactory panel, string certificatePem, string keyPem) =>
-        PostMultipartAsync(client, "/CertificateImport/Create", new() { ["DomainRecordId"] = Domain(panel), ["Hostname"] = "www.example.com" },
+    private static Task<HttpResponseMessage> ImportPem(HttpClient client, PanelFactory panel, string certificatePem, string keyPem, string hostname = "www.example.com") =>
+        PostMultipartAsync(client, "/CertificateImport/Create", new() { ["DomainRecordId"] = Domain(panel), ["Hostname"] = hostname },
             ("CertificateFile", "fullchain.pem", Encoding.ASCII.GetBytes(certificatePem)), ("PrivateKeyFile", "privkey.pem", Encoding.ASCII.GetBytes(keyPem)));
 
     private static Task<HttpResponseMessage> ImportPfx(HttpClient client, PanelFactory panel, byte[] pfx, string password) =>
