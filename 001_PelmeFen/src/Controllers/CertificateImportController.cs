@@ -52,9 +52,9 @@ public class CertificateImportController(AppDbContext db, IConfiguration configu
                 Directory.CreateDirectory(directory);
                 // The directory is restricted to the owner (0700) before the key file is written
                 // into it.
-                if (OperatingSystem.IsLinux()) File.SetUnixFileMode(directory, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+                if (OperatingSystem.IsLinux()) System.IO.File.SetUnixFileMode(directory, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
                 var keyPath = Path.Combine(directory, "privkey.pem"); var certPath = Path.Combine(directory, "fullchain.pem");
-                await ManagedFiles.WriteAsync(keyPath, key, confidential: true);
+                await ManagedFiles.WriteAsync(keyPath, key, secret: true);
                 await ManagedFiles.WriteAsync(certPath, chain);
                 // NotBefore and NotAfter come back in local time, so they are converted to UTC
                 // before being compared or stored. The status is Expired once NotAfter has passed,
@@ -101,11 +101,11 @@ public class CertificateImportController(AppDbContext db, IConfiguration configu
                 var normalizedKey = rsa?.ExportPkcs8PrivateKeyPem() ?? ec?.ExportPkcs8PrivateKeyPem() ?? throw new InvalidOperationException("Use an RSA or ECDSA certificate and matching key.");
                 var root = configuration["HostingAgent:CertificateRoot"]; if (string.IsNullOrWhiteSpace(root)) root = Path.Combine(environment.ContentRootPath, "App_Data", "certificates");
                 var directory = ManagedFiles.Child(root, Guid.NewGuid().ToString("N")); Directory.CreateDirectory(directory);
-                if (OperatingSystem.IsLinux()) File.SetUnixFileMode(directory, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+                if (OperatingSystem.IsLinux()) System.IO.File.SetUnixFileMode(directory, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
                 var certPath = Path.Combine(directory, "fullchain.pem"); var keyPath = Path.Combine(directory, "privkey.pem");
                 // The uploaded certificate text is stored unchanged, including any chain
                 // certificates it holds.
-                await ManagedFiles.WriteAsync(keyPath, normalizedKey, confidential: true); await ManagedFiles.WriteAsync(certPath, pem);
+                await ManagedFiles.WriteAsync(keyPath, normalizedKey, secret: true); await ManagedFiles.WriteAsync(certPath, pem);
                 var record = new CertificateRecord { DomainRecordId = item.DomainRecordId, CommonName = item.Hostname.ToLowerInvariant(), CertificateType = "Imported PEM", Issuer = certificate.Issuer, ValidFrom = certificate.NotBefore.ToUniversalTime(), ValidTo = certificate.NotAfter.ToUniversalTime(), CertificatePath = certPath, PrivateKeyPath = keyPath, Status = certificate.NotAfter.ToUniversalTime() <= DateTime.UtcNow ? "Expired" : certificate.NotBefore.ToUniversalTime() > DateTime.UtcNow ? "Pending" : "Active" };
                 db.Certificates.Add(record); await db.SaveChangesAsync(); TempData["Message"] = "Certificate and matching key imported. Use Server actions to install the certificate on its website."; return RedirectToAction("Install", "Ssl", new { id = record.Id });
             }
