@@ -13,7 +13,6 @@ live=$repo/.live
 port=${PELMEFEN_PORT:-5080} dns_port=${PELMEFEN_DNS_PORT:-5053} licence_port=${PELMEFEN_LICENCE_PORT:-5054}
 
 mkdir -p "$live"/{www,nginx,apache,bind/zones,letsencrypt/live,mail/config,vmail,certificates,repair-backups,run/php,log,dns}
-echo '*' > "$live/.gitignore"
 [ -f "$live/dns/records" ] || printf '# <name> <TYPE> <ttl> <data>, read by stubs/DnsServer, dig and nsupdate\n' > "$live/dns/records"
 [ -f "$live/bind/pelmefen.key" ] || printf 'key "pelmefen" {\n\talgorithm hmac-sha256;\n\tsecret "%s";\n};\n' "$(openssl rand -base64 32)" > "$live/bind/pelmefen.key"
 [ -f "$live/setup-token" ] || openssl rand -hex 16 > "$live/setup-token"
