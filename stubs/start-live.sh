@@ -36,6 +36,8 @@ export HostingAgent__MailRoot=$live/vmail
 export HostingAgent__CertificateRoot=$live/certificates
 export HostingAgent__RepairBackupRoot=$live/repair-backups
 export HostingAgent__PhpFpmSocket=$live/run/php/php-fpm.sock
+export HostingAgent__GoogleDnsResolver=http://127.0.0.1:$dns_port/resolve
+export HostingAgent__CloudflareDnsResolver=http://127.0.0.1:$dns_port/dns-query
 export HostingAgent__AcmeEmail=${HostingAgent__AcmeEmail:-hostmaster@example.com}
 
 pids=()
@@ -44,7 +46,7 @@ pids=()
 trap 'for p in "${pids[@]}"; do kill -- "-$p" 2>/dev/null || true; done' EXIT
 trap 'exit 130' INT TERM
 
-setsid dotnet run --project "$repo/stubs/DnsServer" --no-launch-profile -- --urls "http://127.0.0.1:$dns_port" &
+setsid dotnet run --project "$repo/stubs/DnsServer" --no-launch-profile -- --urls "http://127.0.0.1:$dns_port" --records "$PELMEFEN_DNS_RECORDS" &
 pids+=($!)
 setsid dotnet run --project "$repo/stubs/LicenseServer" --no-launch-profile -- --urls "http://127.0.0.1:$licence_port" &
 pids+=($!)
