@@ -10,7 +10,7 @@
 set -euo pipefail
 repo=$(cd "$(dirname "$0")/.." && pwd)
 live=$repo/.live
-port=${PELMEFEN_PORT:-5080} dns_port=${PELMEFEN_DNS_PORT:-5053} licence_port=${PELMEFEN_LICENCE_PORT:-5054}
+port=${PELMEFEN_PORT:-5080} dns_port=${PELMEFEN_DNS_PORT:-5053} licence_port=${PELMEFEN_LICENCE_PORT:-5190}
 
 mkdir -p "$live"/{www,nginx,apache,bind/zones,letsencrypt/live,mail/config,vmail,certificates,repair-backups,run/php,log,dns}
 [ -f "$live/dns/records" ] || printf '# <name> <TYPE> <ttl> <data>, read by stubs/DnsServer, dig and nsupdate\n' > "$live/dns/records"
@@ -38,6 +38,7 @@ export HostingAgent__RepairBackupRoot=$live/repair-backups
 export HostingAgent__PhpFpmSocket=$live/run/php/php-fpm.sock
 export HostingAgent__GoogleDnsResolver=http://127.0.0.1:$dns_port/resolve
 export HostingAgent__CloudflareDnsResolver=http://127.0.0.1:$dns_port/dns-query
+export Licensing__ServerUrl=http://127.0.0.1:$licence_port/ Licensing__PortalUrl=http://127.0.0.1:$licence_port/
 export HostingAgent__AcmeEmail=${HostingAgent__AcmeEmail:-hostmaster@example.com}
 
 pids=()

@@ -34,6 +34,7 @@ builder.Services.AddSingleton<IWindowsCommandRunner, WindowsCommandRunner>();
 builder.Services.AddSingleton<IWindowsCertificateStore, WindowsCertificateStore>();
 builder.Services.AddSingleton<DomainSetupAgentClient>();
 builder.Services.AddHttpClient<SmarterMailClient>();
+builder.Services.AddHttpClient<LicenseClient>();
 builder.Services.AddScoped<HostingPaths>();
 builder.Services.AddScoped<WindowsHostingService>();
 builder.Services.AddScoped<SiteInspectionService>();
@@ -47,6 +48,7 @@ builder.Services.AddHttpClient<ISiteNetworkDiagnostics, PublicSiteNetworkDiagnos
 builder.Services.AddHttpClient<IDnsTxtLookup, PublicDnsTxtLookup>();
 builder.Services.AddHttpClient("CertificateDns", (services, client) => client.BaseAddress = new Uri(DnsOverHttps.GoogleResolver(services.GetRequiredService<IConfiguration>())));
 builder.Services.AddScoped<SiteDiagnosticsService>();
+builder.Services.AddScoped<LinuxHostingService>();
 
 var app = builder.Build();
 

@@ -7,17 +7,9 @@ using PelmeFen.Services;
 namespace PelmeFen.Tests;
 
 /// <summary>
-/// The stand-ins in stubs/bin read their folders from the environment, which the whole test run
-/// shares, so these tests run apart from the others.
-/// </summary>
-[CollectionDefinition(nameof(LiveLinuxTests), DisableParallelization = true)]
-public class LiveLinuxCollection;
-
-/// <summary>
 /// The panel live on Linux through its real startup, with stubs/bin first on PATH and every
 /// folder it writes in a temporary folder.
 /// </summary>
-[Collection(nameof(LiveLinuxTests))]
 public class LiveLinuxTests : IDisposable
 {
     static readonly string Stubs = FindStubs();
@@ -153,6 +145,25 @@ public class LiveLinuxTests : IDisposable
         await Run("Firewall", rule.Id, "apply");
         Assert.Equal("Applied", rule.AppliedStatus);
         Assert.Matches($@"8443/tcp +ALLOW IN +Anywhere +# PelmeFen-{rule.Id}", await Run("Firewall", 0, "status"));
+    }
+
+    [Fact]
+    public async Task DeploymentRunsAllItsSteps()
+    {
+        var publish = Directory.CreateDirectory(Path.Combine(Root, "publish")).FullName;
+        File.WriteAllText(Path.Combine(publish, "Shop.dll"), "published");
+        var units = Directory.CreateDirectory(Path.Combine(Root, "units")).FullName;
+        db.LinuxServerSettings.Single().SystemdFolder = units;
+        var job = new LinuxDeploymentJob { ApplicationName = "Shop", ServiceName = "shop", ApplicationPort = 5020, SourceFolder = publish, TargetFolder = Path.Combine(Root, "www", "shop") };
+        db.LinuxDeploymentJobs.Add(job);
+        await db.SaveChangesAsync();
+        var client = await panel.SignedInClientAsync();
+        var page = await (await client.PostFormAsync($"/LinuxDeployments/RunAll/{job.Id}", new(), $"/LinuxDeployments/Details/{job.Id}")).ReadPageAsync();
+        Assert.Contains("All Steps Executed", page);
+        Assert.Contains("Active: active (running)", page);
+        Assert.Equal("published", File.ReadAllText(Path.Combine(Root, "www", "shop", "Shop.dll")));
+        Assert.True(File.Exists(Path.Combine(units, "shop.service")));
+        Assert.Contains("systemctl daemon-reload\nsystemctl enable shop\nsystemctl start shop\nsystemctl status shop --no-pager\n", Calls);
     }
 
     [Fact]
