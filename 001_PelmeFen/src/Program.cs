@@ -49,6 +49,8 @@ builder.Services.AddHttpClient<IDnsTxtLookup, PublicDnsTxtLookup>();
 builder.Services.AddHttpClient("CertificateDns", (services, client) => client.BaseAddress = new Uri(DnsOverHttps.GoogleResolver(services.GetRequiredService<IConfiguration>())));
 builder.Services.AddScoped<SiteDiagnosticsService>();
 builder.Services.AddScoped<LinuxHostingService>();
+builder.Services.AddHttpClient<IDnsAcmeClient, CertesDnsAcmeClient>();
+builder.Services.AddScoped<DnsCertificateService>();
 
 var app = builder.Build();
 
