@@ -113,6 +113,41 @@ public class DnsCertificateTests
     }
 
     [Fact]
+    public async Task OrderIsDraftedStartedContinuedAndIssuedThroughThePages()
+    {
+        await using var dns = await Dns.StartAsync();
+        using var panel = LivePanel(dns);
+        var client = await panel.SignedInClientAsync();
+        using var scope = panel.Services.CreateScope();
+        var appId = (await scope.ServiceProvider.GetRequiredService<AppDbContext>().HostingApps.SingleAsync(x => x.BindingHost == "example.com")).Id;
+        async Task<string> Draft(bool wildcard) => (await client.PostFormAsync("/Ssl/LetsEncrypt", new() { ["HostingAppId"] = appId.ToString(), ["ContactEmail"] = "admin@example.com", ["ValidationMethod"] = "Dns", ["IncludeWildcard"] = wildcard.ToString() }, $"/Ssl/LetsEncrypt?appId={appId}")).RequestMessage!.RequestUri!.AbsolutePath;
+        async Task<string> Post(string action, string details, Dictionary<string, string> fields) => await (await client.PostFormAsync(details.Replace("Details", action), fields, details)).ReadPageAsync();
+        var details = await Draft(wildcard: true);
+        var id = int.Parse(details.Split('/')[^1]);
+
+        Assert.Contains("Approve the certificate request and accept the ACME terms before creating an order.", await Post("Start", details, new() { ["approve"] = "true" }));
+        var started = await Post("Start", details, new() { ["approve"] = "true", ["acceptTerms"] = "true" });
+        var proofs = JsonSerializer.Deserialize<List<DnsCertificateProof>>((await ReadAsync(scope.ServiceProvider, id)).ProofsJson)!;
+        Assert.Equal(2, proofs.Count);
+        Assert.All(proofs, p => Assert.Contains($"<code>{p.Name}</code></td><td><code>{p.Value}</code>", started));
+
+        dns.Publish(proofs[0]);
+        var waiting = await Post("Continue", details, new() { ["approve"] = "true" });
+        Assert.Contains("Awaiting TXT", waiting);
+        Assert.Contains("Required TXT values are not visible on both public resolvers yet.", waiting);
+        Assert.Matches($"<code>{proofs[1].Value}</code></td><td>[^<]*</td><td>Not yet</td>", waiting);
+
+        dns.Publish(proofs[1]);
+        Assert.Contains("<span class=\"badge\">Issued</span>", await Post("Continue", details, new() { ["approve"] = "true" }));
+        var order = await ReadAsync(scope.ServiceProvider, id);
+        var record = await scope.ServiceProvider.GetRequiredService<AppDbContext>().Certificates.AsNoTracking().SingleAsync(x => x.Id == order.CertificateRecordId);
+        Assert.True(File.Exists(record.CertificatePath) && File.Exists(record.PrivateKeyPath));
+
+        var other = await Draft(wildcard: false);
+        Assert.Contains("<span class=\"badge\">Cancelled</span>", await Post("Cancel", other, new()));
+    }
+
+    [Fact]
     public async Task IssuedLeafNamesEveryOrderNameAndCarriesTheStoredKey()
     {
         await using var dns = await Dns.StartAsync();

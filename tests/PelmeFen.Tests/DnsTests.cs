@@ -147,32 +147,61 @@ public class DnsTests
         Assert.Equal(expected, PublicSiteNetworkDiagnostics.IsPublicAddress(IPAddress.Parse(address)));
     }
 
-    [Fact]
-    public async Task LiveDiagnosticsTakeTheDnsFindingFromThePublicResolver()
+    /// <summary>
+    /// The panel live on Linux with the stand-in as its Google resolver.
+    /// </summary>
+    static PanelFactory LivePanel(StandIn dns)
     {
-        await using var dns = await StandIn.StartAsync("example.com A 300 127.0.0.1\nexample.com NS 300 ns1.example.com.\n");
-        using var panel = new PanelFactory();
+        var panel = new PanelFactory();
         panel.Settings["HostingAgent:Provider"] = "Linux";
         panel.Settings["HostingAgent:Mode"] = "Live";
         panel.Settings["HostingAgent:EnableCommandExecution"] = "true";
         panel.Settings["HostingAgent:GoogleDnsResolver"] = dns.Url + "/resolve";
-        using var scope = panel.Services.CreateScope();
-        var appId = (await scope.ServiceProvider.GetRequiredService<AppDbContext>().HostingApps.SingleAsync(a => a.BindingHost == "example.com")).Id;
-        var diagnostics = scope.ServiceProvider.GetRequiredService<SiteDiagnosticsService>();
+        return panel;
+    }
 
-        var known = await diagnostics.RunAsync(appId);
-        var found = known.Findings.Single(f => f.Code == "dns");
-        Assert.Equal("Pass", found.Status);
-        Assert.Contains("Addresses: 127.0.0.1.", found.Detail);
-        Assert.Contains("ns1.example.com", found.Detail);
-        Assert.Contains(known.Findings, f => f.Code == "http");
-        Assert.Contains(known.Findings, f => f.Code == "https");
+    static int Read(PanelFactory panel, Func<AppDbContext, int> read)
+    {
+        using var scope = panel.Services.CreateScope();
+        return read(scope.ServiceProvider.GetRequiredService<AppDbContext>());
+    }
+
+    [Fact]
+    public async Task LiveDiagnosticsRunFromTheFormTakeTheDnsFindingFromThePublicResolver()
+    {
+        await using var dns = await StandIn.StartAsync("example.com A 300 127.0.0.1\nexample.com NS 300 ns1.example.com.\n");
+        using var panel = LivePanel(dns);
+        var client = await panel.SignedInClientAsync();
+        var appId = Read(panel, db => db.HostingApps.Single(a => a.BindingHost == "example.com").Id);
+        async Task<string> Run() => await (await client.PostFormAsync($"/SiteDiagnostics/Run/{appId}", new(), $"/SiteDiagnostics/Index/{appId}")).ReadPageAsync();
+
+        var known = await Run();
+        Assert.Contains("live, for example.com.", known);
+        Assert.Matches(@"<td>Public DNS</td>\s*<td><span class=""badge"">Pass</span></td>\s*<td>Addresses: 127\.0\.0\.1\. Authoritative nameservers: ns1\.example\.com", known);
+        Assert.Contains("<td>Public HTTP response</td>", known);
+        Assert.Contains("<td>Public HTTPS response</td>", known);
 
         File.WriteAllText(dns.Records, "# example.com is gone\n");
-        var unknown = await diagnostics.RunAsync(appId);
-        var missing = unknown.Findings.Single(f => f.Code == "dns");
-        Assert.Equal("Fail", missing.Status);
-        Assert.StartsWith("NXDOMAIN", missing.Detail);
-        Assert.Contains(unknown.Findings, f => f.Code == "website" && f.Status == "Not checked");
+        var unknown = await Run();
+        Assert.Matches(@"<td>Public DNS</td>\s*<td><span class=""badge"">Fail</span></td>\s*<td>NXDOMAIN", unknown);
+        Assert.Matches(@"<td>Public website response</td>\s*<td><span class=""badge"">Not checked</span>", unknown);
+    }
+
+    [Fact]
+    public async Task DnssecCheckReadsTheAuthenticatedFlagOfTheCertificatesDomain()
+    {
+        await using var dns = await StandIn.StartAsync("example.com SOA 300 ns1.example.com. hostmaster.example.com. 1 3600 600 86400 300\nexample.com DS 300 2371 13 2 0123456789abcdef\n");
+        using var panel = LivePanel(dns);
+        var client = await panel.SignedInClientAsync();
+        using var key = ECDsa.Create();
+        var pem = Path.Combine(panel.DataFolder, "example.pem");
+        File.WriteAllText(pem, new CertificateRequest("CN=example.com", key, HashAlgorithmName.SHA256).CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1)).ExportCertificatePem());
+        var id = Read(panel, db => db.Certificates.Single(c => c.CommonName == "example.com").Id);
+        Read(panel, db => db.Certificates.Where(c => c.Id == id).ExecuteUpdate(s => s.SetProperty(c => c.CertificatePath, pem)));
+        async Task<string> Check() => await (await client.PostFormAsync($"/CertificateTools/CheckDnssec/{id}", new(), $"/CertificateTools/Index/{id}")).ReadPageAsync();
+
+        Assert.Contains("DNSSEC: The validating resolver authenticated this zone's DNSSEC response.", await Check());
+        File.WriteAllText(dns.Records, "example.com SOA 300 ns1.example.com. hostmaster.example.com. 1 3600 600 86400 300\n");
+        Assert.Contains("DNSSEC: DNSSEC authentication was not established.", await Check());
     }
 }

@@ -1,3 +1,4 @@
+using System.Text.RegularExpressions;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using PelmeFen.Data;
@@ -107,17 +108,32 @@ public class LiveLinuxTests : IDisposable
         Assert.Contains("www.example.org.\t3600\tIN\tA\t192.0.2.20", await Run("DNS", record.Id, "lookup"));
     }
 
+    /// <summary>
+    /// Runs the operation on the review page a form post led to, live, as its Execute form posts it.
+    /// </summary>
+    static async Task<string> ExecuteLive(HttpClient client, HttpResponseMessage review, bool acceptTerms = false)
+    {
+        var fields = Regex.Matches(await review.ReadPageAsync(), "<input type=\"hidden\"[^>]* name=\"(\\w+)\" value=\"([^\"]*)\"").ToDictionary(m => m.Groups[1].Value, m => m.Groups[2].Value);
+        fields["ApplyChanges"] = "true";
+        if (acceptTerms) fields["AcceptAcmeTerms"] = "true";
+        return await (await client.PostFormAsync("/HostingOperations/Execute", fields, review.RequestMessage!.RequestUri!.PathAndQuery)).ReadPageAsync();
+    }
+
     [Fact]
-    public async Task IssuedCertificateIsInstalledOnTheSite()
+    public async Task CertificateRequestedAndInstalledThroughThePagesReachesTheSiteFile()
     {
         var app = await Website();
-        var certificate = new CertificateRecord { DomainRecordId = domain.Id, HostingAppId = app.Id, CommonName = "www.example.org" };
-        db.Certificates.Add(certificate);
-        await db.SaveChangesAsync();
-        await Run("SSL", certificate.Id, "issue");
+        await Run("Websites", app.Id, "configure");
+        var client = await panel.SignedInClientAsync();
+        var issue = await client.PostFormAsync("/Ssl/LetsEncrypt", new() { ["HostingAppId"] = app.Id.ToString(), ["ContactEmail"] = "hostmaster@example.org", ["ValidationMethod"] = "Http" }, $"/Ssl/LetsEncrypt?appId={app.Id}");
+        Assert.Contains("Succeeded", await ExecuteLive(client, issue, acceptTerms: true));
+        var certificate = await db.Certificates.AsNoTracking().SingleAsync(x => x.HostingAppId == app.Id);
         Assert.Equal("Active", certificate.Status);
         Assert.Equal(Path.Combine(Root, "letsencrypt", "www.example.org", "fullchain.pem"), certificate.CertificatePath);
-        await Run("SSL", certificate.Id, "install");
+        Assert.True(certificate.ValidTo > DateTime.UtcNow.AddDays(80));
+
+        var install = await client.PostFormAsync("/Ssl/Install", new() { ["CertificateId"] = certificate.Id.ToString(), ["HostingAppId"] = app.Id.ToString() }, $"/Ssl/Install?certificateId={certificate.Id}");
+        Assert.Contains("Succeeded", await ExecuteLive(client, install));
         var site = File.ReadAllText(Path.Combine(Root, "nginx", $"pelmefen-{app.Id}.conf"));
         Assert.Contains("listen 443 ssl;", site);
         Assert.Contains("ssl_certificate_key " + certificate.PrivateKeyPath + ";", site);
