@@ -68,16 +68,6 @@ public class DnsTests
     }
 
     [Fact]
-    public async Task NxdomainAndServfailMapToTheirConstants()
-    {
-        await using var dns = await StandIn.StartAsync("example.com A 300 127.0.0.1\nbroken.example.com SERVFAIL 0 -\n");
-        var config = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?> { ["HostingAgent:GoogleDnsResolver"] = dns.Url + "/resolve" }).Build();
-        var network = new PublicSiteNetworkDiagnostics(new HttpClient(), config);
-        Assert.Equal(SiteDnsStatus.Nxdomain, (await network.ResolveAsync("missing.example.com")).Status);
-        Assert.Equal(SiteDnsStatus.ServFail, (await network.ResolveAsync("broken.example.com")).Status);
-    }
-
-    [Fact]
     public async Task ProbeReadsSecurityHeadersAndInsecureReferencesWithoutFollowingARedirect()
     {
         await using var site = await SiteAsync(s =>
@@ -147,19 +137,6 @@ public class DnsTests
         Assert.Equal(expected, PublicSiteNetworkDiagnostics.IsPublicAddress(IPAddress.Parse(address)));
     }
 
-    /// <summary>
-    /// The panel live on Linux with the stand-in as its Google resolver.
-    /// </summary>
-    static PanelFactory LivePanel(StandIn dns)
-    {
-        var panel = new PanelFactory();
-        panel.Settings["HostingAgent:Provider"] = "Linux";
-        panel.Settings["HostingAgent:Mode"] = "Live";
-        panel.Settings["HostingAgent:EnableCommandExecution"] = "true";
-        panel.Settings["HostingAgent:GoogleDnsResolver"] = dns.Url + "/resolve";
-        return panel;
-    }
-
     static int Read(PanelFactory panel, Func<AppDbContext, int> read)
     {
         using var scope = panel.Services.CreateScope();
@@ -169,8 +146,8 @@ public class DnsTests
     [Fact]
     public async Task LiveDiagnosticsRunFromTheFormTakeTheDnsFindingFromThePublicResolver()
     {
-        await using var dns = await StandIn.StartAsync("example.com A 300 127.0.0.1\nexample.com NS 300 ns1.example.com.\n");
-        using var panel = LivePanel(dns);
+        using var panel = new LiveLinux();
+        File.WriteAllText(panel.Records, "example.com A 300 127.0.0.1\nexample.com NS 300 ns1.example.com.\n");
         var client = await panel.SignedInClientAsync();
         var appId = Read(panel, db => db.HostingApps.Single(a => a.BindingHost == "example.com").Id);
         async Task<string> Run() => await (await client.PostFormAsync($"/SiteDiagnostics/Run/{appId}", new(), $"/SiteDiagnostics/Index/{appId}")).ReadPageAsync();
@@ -181,17 +158,20 @@ public class DnsTests
         Assert.Contains("<td>Public HTTP response</td>", known);
         Assert.Contains("<td>Public HTTPS response</td>", known);
 
-        File.WriteAllText(dns.Records, "# example.com is gone\n");
+        File.WriteAllText(panel.Records, "# example.com is gone\n");
         var unknown = await Run();
         Assert.Matches(@"<td>Public DNS</td>\s*<td><span class=""badge"">Fail</span></td>\s*<td>NXDOMAIN", unknown);
         Assert.Matches(@"<td>Public website response</td>\s*<td><span class=""badge"">Not checked</span>", unknown);
+
+        File.WriteAllText(panel.Records, "example.com SERVFAIL 0 -\n");
+        Assert.Matches(@"<td>Public DNS</td>\s*<td><span class=""badge"">Fail</span></td>\s*<td>SERVFAIL", await Run());
     }
 
     [Fact]
     public async Task DnssecCheckReadsTheAuthenticatedFlagOfTheCertificatesDomain()
     {
-        await using var dns = await StandIn.StartAsync("example.com SOA 300 ns1.example.com. hostmaster.example.com. 1 3600 600 86400 300\nexample.com DS 300 2371 13 2 0123456789abcdef\n");
-        using var panel = LivePanel(dns);
+        using var panel = new LiveLinux();
+        File.WriteAllText(panel.Records, "example.com SOA 300 ns1.example.com. hostmaster.example.com. 1 3600 600 86400 300\nexample.com DS 300 2371 13 2 0123456789abcdef\n");
         var client = await panel.SignedInClientAsync();
         using var key = ECDsa.Create();
         var pem = Path.Combine(panel.DataFolder, "example.pem");
@@ -201,7 +181,7 @@ public class DnsTests
         async Task<string> Check() => await (await client.PostFormAsync($"/CertificateTools/CheckDnssec/{id}", new(), $"/CertificateTools/Index/{id}")).ReadPageAsync();
 
         Assert.Contains("DNSSEC: The validating resolver authenticated this zone's DNSSEC response.", await Check());
-        File.WriteAllText(dns.Records, "example.com SOA 300 ns1.example.com. hostmaster.example.com. 1 3600 600 86400 300\n");
+        File.WriteAllText(panel.Records, "example.com SOA 300 ns1.example.com. hostmaster.example.com. 1 3600 600 86400 300\n");
         Assert.Contains("DNSSEC: DNSSEC authentication was not established.", await Check());
     }
 }

@@ -1,6 +1,4 @@
 using System.Net;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using Microsoft.EntityFrameworkCore;
@@ -141,7 +139,7 @@ public class DomainPagesTests
     [Fact]
     public async Task LiveSetupRunsHostingZoneDnsAndCertificateOneByOne()
     {
-        using var panel = LivePanel(out var stubs);
+        using var panel = LivePanel();
         var client = await panel.SignedInClientAsync();
         var id = await StartLiveSetupAsync(panel, client, "live.example.org", "run");
         var page = await (await client.GetAsync($"/DomainSetup/Details/{id}?run=all")).ReadPageAsync();
@@ -156,14 +154,14 @@ public class DomainPagesTests
         Assert.Equal("Succeeded", status.GetProperty("status").GetString());
         var steps = status.GetProperty("steps").EnumerateArray().ToDictionary(x => x.GetProperty("key").GetString()!, x => x.GetProperty("status").GetString());
         Assert.Equal(["Succeeded", "Succeeded", "Succeeded", "Succeeded"], new[] { steps["hosting"], steps["zone"], steps["dns"], steps["certificate"] });
-        var calls = File.ReadAllLines(Path.Combine(stubs, "calls.log")).Select(x => x.Split(' ')[0]).ToList();
+        var calls = panel.Calls.Split('\n').Select(x => x.Split(' ')[0]).ToList();
         Assert.True(calls.IndexOf("nginx") < calls.IndexOf("named-checkzone") && calls.IndexOf("named-checkzone") < calls.IndexOf("nsupdate") && calls.IndexOf("nsupdate") < calls.IndexOf("certbot"), string.Join(",", calls));
     }
 
     [Fact]
     public async Task WithRequiredApprovalTheSetupWaitsUntilApprovedForItsOwnRequest()
     {
-        using var panel = LivePanel(out _, ("HostingAgent:RequireDomainApproval", "true"));
+        using var panel = LivePanel(("HostingAgent:RequireDomainApproval", "true"));
         var client = await panel.SignedInClientAsync();
         var id = await StartLiveSetupAsync(panel, client, "approve.example.org", "start", "CreateDns", "CreateCertificate");
         var page = await (await client.GetAsync($"/DomainSetup/Details/{id}")).ReadPageAsync();
@@ -182,7 +180,7 @@ public class DomainPagesTests
     [Fact]
     public async Task ContinuingOneStepRunsOnlyThatStep()
     {
-        using var panel = LivePanel(out _);
+        using var panel = LivePanel();
         var client = await panel.SignedInClientAsync();
         var id = await StartLiveSetupAsync(panel, client, "step.example.org", "start");
         var page = await (await client.GetAsync($"/DomainSetup/Details/{id}")).ReadPageAsync();
@@ -193,16 +191,16 @@ public class DomainPagesTests
     [Fact]
     public async Task AFailedStepIsRetriedOnlyWithConsent()
     {
-        using var panel = LivePanel(out var stubs);
+        using var panel = LivePanel();
         var client = await panel.SignedInClientAsync();
         var id = await StartLiveSetupAsync(panel, client, "retry.example.org", "start", "CreateDns", "CreateCertificate");
-        File.WriteAllText(Path.Combine(stubs, "fail"), "");
+        panel.Fail("nginx", "nginx: [emerg] unknown directive");
         var page = await (await client.GetAsync($"/DomainSetup/Details/{id}")).ReadPageAsync();
         page = await (await client.Submit(page, $"/DomainSetup/Next/{id}", new())).ReadPageAsync();
         Assert.Equal("Failed", Step(panel, id, "hosting"));
         Assert.Contains("Retry this item", page);
 
-        File.Delete(Path.Combine(stubs, "fail"));
+        panel.Mend("nginx");
         var refused = await (await client.Submit(page, $"/DomainSetup/ContinueStep/{id}", new() { ["stepKey"] = "hosting" }, form: 0)).ReadPageAsync();
         Assert.Contains("Approve retrying this failed selected item first.", refused);
         await (await client.Submit(page, $"/DomainSetup/ContinueStep/{id}", new() { ["stepKey"] = "hosting", ["approveRetry"] = "true" }, form: 0)).ReadPageAsync();
@@ -229,60 +227,28 @@ public class DomainPagesTests
     }
 
     /// <summary>
-    /// A panel executing Linux commands live, with every root under its own temporary folder and
-    /// tiny scripts for nginx, systemctl, BIND tools, chown and certbot first on PATH. Each script
-    /// logs its call and fails while a file named "fail" sits beside it.
+    /// The live panel, with a public address for new setups.
     /// </summary>
-    static PanelFactory LivePanel(out string stubs, params (string Key, string Value)[] settings)
+    static LiveLinux LivePanel(params (string Key, string Value)[] settings)
     {
-        var panel = new PanelFactory();
-        var root = panel.DataFolder;
-        stubs = Directory.CreateDirectory(Path.Combine(root, "bin")).FullName;
-        foreach (var tool in new[] { "nginx", "systemctl", "named-checkzone", "named-checkconf", "rndc", "nsupdate", "chown", "certbot" })
-        {
-            var script = Path.Combine(stubs, tool);
-            File.WriteAllText(script, $"#!/bin/sh\ncat >/dev/null\necho \"{tool} $*\" >> \"{stubs}/calls.log\"\nif [ -e \"{stubs}/fail\" ]; then echo \"{tool} stand-in failed\" >&2; exit 1; fi\nexit 0\n");
-            File.SetUnixFileMode(script, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
-        }
-        Environment.SetEnvironmentVariable("PATH", stubs + ":" + Environment.GetEnvironmentVariable("PATH"));
-        foreach (var folder in new[] { "sites", "nginx", "zones", "bind", "letsencrypt" }) Directory.CreateDirectory(Path.Combine(root, folder));
-        panel.Settings["HostingAgent:Provider"] = "Linux";
-        panel.Settings["HostingAgent:Mode"] = "Live";
-        panel.Settings["HostingAgent:EnableCommandExecution"] = "true";
-        panel.Settings["HostingAgent:LinuxRoot"] = Path.Combine(root, "sites");
-        panel.Settings["HostingAgent:NginxConfigRoot"] = Path.Combine(root, "nginx");
-        panel.Settings["HostingAgent:DnsZoneRoot"] = Path.Combine(root, "zones");
-        panel.Settings["HostingAgent:DnsZoneInclude"] = Path.Combine(root, "bind", "pelmefen-zones.conf");
-        panel.Settings["HostingAgent:DnsKeyFile"] = Path.Combine(root, "bind", "pelmefen.key");
-        panel.Settings["HostingAgent:LetsEncryptRoot"] = Path.Combine(root, "letsencrypt");
-        panel.Settings["HostingAgent:AcmeEmail"] = "admin@example.org";
+        var panel = new LiveLinux();
         panel.Settings["HostingAgent:PublicIpAddress"] = "192.0.2.20";
         foreach (var (key, value) in settings) panel.Settings[key] = value;
         return panel;
     }
 
     /// <summary>
-    /// Points the default Linux folder profile under the panel's folder, leaves a certificate
-    /// where the certbot script would, and starts a setup through the form.
+    /// Points the default Linux folder profile under the panel's website root and starts a setup
+    /// through the form.
     /// </summary>
-    static async Task<int> StartLiveSetupAsync(PanelFactory panel, HttpClient client, string domain, string submitAction, params string[] uncheck)
+    static async Task<int> StartLiveSetupAsync(LiveLinux panel, HttpClient client, string domain, string submitAction, params string[] uncheck)
     {
         using (var scope = panel.Services.CreateScope())
         {
             var db = scope.ServiceProvider.GetRequiredService<AppDbContext>();
-            (await db.HostingFolderSettings.SingleAsync(x => x.ProfileName == "Linux Default")).HostingRootFolder = Path.Combine(panel.DataFolder, "sites");
+            (await db.HostingFolderSettings.SingleAsync(x => x.ProfileName == "Linux Default")).HostingRootFolder = Path.Combine(panel.Root, "www");
             await db.SaveChangesAsync();
         }
-        var live = Directory.CreateDirectory(Path.Combine(panel.DataFolder, "letsencrypt", domain)).FullName;
-        using var key = RSA.Create(2048);
-        var request = new CertificateRequest("CN=" + domain, key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-        var names = new SubjectAlternativeNameBuilder();
-        names.AddDnsName(domain);
-        request.CertificateExtensions.Add(names.Build());
-        using var certificate = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(90));
-        File.WriteAllText(Path.Combine(live, "fullchain.pem"), certificate.ExportCertificatePem());
-        File.WriteAllText(Path.Combine(live, "privkey.pem"), key.ExportPkcs8PrivateKeyPem());
-
         var form = await (await client.GetAsync("/DomainSetup/Create")).ReadPageAsync();
         var page = await (await client.Submit(form, "/DomainSetup/Create", new() { ["DomainName"] = domain, ["NameServers"] = "ns1.example.net, ns2.example.net", ["AcceptAcmeTerms"] = "true", ["ApproveSetup"] = "true", ["submitAction"] = submitAction }, uncheck)).ReadPageAsync();
         Assert.Contains("Setting up " + domain, page);

@@ -8,39 +8,12 @@ using PelmeFen.Models;
 
 namespace PelmeFen.Tests;
 
-public class HostingPagesTests : IClassFixture<HostingPagesTests.StubCommands>
+public class HostingPagesTests
 {
-    /// <summary>
-    /// A temporary folder of stand-in nginx and systemctl scripts put first on PATH while this
-    /// class runs; each prints its name and arguments and succeeds.
-    /// </summary>
-    public sealed class StubCommands : IDisposable
-    {
-        private readonly string bin = Directory.CreateTempSubdirectory("pelmefen-bin-").FullName;
-        private readonly string? path = Environment.GetEnvironmentVariable("PATH");
-
-        public StubCommands()
-        {
-            foreach (var command in new[] { "nginx", "systemctl" })
-            {
-                var script = Path.Combine(bin, command);
-                File.WriteAllText(script, $"#!/bin/sh\necho \"stub {command} $*\"\n");
-                File.SetUnixFileMode(script, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
-            }
-            Environment.SetEnvironmentVariable("PATH", bin + Path.PathSeparator + path);
-        }
-
-        public void Dispose()
-        {
-            Environment.SetEnvironmentVariable("PATH", path);
-            Directory.Delete(bin, true);
-        }
-    }
-
     [Fact]
     public async Task HostingIsPreviewedAndCreationIsRefusedInSimulation()
     {
-        using var panel = Simulation();
+        using var panel = new PanelFactory();
         var client = await panel.SignedInClientAsync();
         var fields = Fields(await client.GetStringAsync("/Hosting/Create?domainId=1"), "/Hosting/Create");
         fields["Hostname"] = "shop.example.com";
@@ -57,7 +30,7 @@ public class HostingPagesTests : IClassFixture<HostingPagesTests.StubCommands>
     [Fact]
     public async Task HostnameOutsideTheDomainIsRefused()
     {
-        using var panel = Simulation();
+        using var panel = new PanelFactory();
         var client = await panel.SignedInClientAsync();
         var fields = Fields(await client.GetStringAsync("/Hosting/Create?domainId=1"), "/Hosting/Create");
         fields["Hostname"] = "shop.example.org";
@@ -70,9 +43,9 @@ public class HostingPagesTests : IClassFixture<HostingPagesTests.StubCommands>
     [Fact]
     public async Task HostingIsCreatedAndConfiguredLive()
     {
-        using var panel = Live();
+        using var panel = new LiveLinux();
         var client = await panel.SignedInClientAsync();
-        var profileId = await AddProfileAsync(client, panel, "Test sites", Path.Combine(panel.DataFolder, "sites"));
+        var profileId = await AddProfileAsync(client, panel, "Test sites", Path.Combine(panel.Root, "www"));
         var fields = Fields(await client.GetStringAsync($"/Hosting/Create?domainId=1&profileId={profileId}"), "/Hosting/Create");
         fields["Hostname"] = "shop.example.com";
         fields["submitAction"] = "create";
@@ -82,14 +55,14 @@ public class HostingPagesTests : IClassFixture<HostingPagesTests.StubCommands>
 
         var app = Db(panel).HostingApps.Single(x => x.BindingHost == "shop.example.com");
         Assert.Equal("Configured", app.DeploymentStatus);
-        Assert.True(File.Exists(Path.Combine(panel.DataFolder, "nginx", $"pelmefen-{app.Id}.conf")));
-        Assert.True(File.Exists(Path.Combine(panel.DataFolder, "sites", "shop.example.com", "index.html")));
+        Assert.True(File.Exists(Path.Combine(panel.Root, "nginx", $"pelmefen-{app.Id}.conf")));
+        Assert.True(File.Exists(Path.Combine(panel.Root, "www", "shop.example.com", "index.html")));
     }
 
     [Fact]
     public async Task ApplicationsAreListedSearchedAddedEditedAndDeleted()
     {
-        using var panel = Simulation();
+        using var panel = new PanelFactory();
         var client = await panel.SignedInClientAsync();
         Assert.Contains("Demo Website", await (await client.GetAsync("/HostingApps?q=DEMO")).ReadPageAsync());
         Assert.Contains("No applications found.", await (await client.GetAsync("/HostingApps?q=nothing-like-it")).ReadPageAsync());
@@ -114,7 +87,7 @@ public class HostingPagesTests : IClassFixture<HostingPagesTests.StubCommands>
     [Fact]
     public async Task ConfiguredApplicationCannotBeDeleted()
     {
-        using var panel = Simulation();
+        using var panel = new PanelFactory();
         var client = await panel.SignedInClientAsync();
         var demo = Db(panel).HostingApps.Single(x => x.ApplicationName == "Demo Website");
         var page = await (await client.PostFormAsync($"/HostingApps/Delete/{demo.Id}", new(), "/HostingApps")).ReadPageAsync();
@@ -125,7 +98,7 @@ public class HostingPagesTests : IClassFixture<HostingPagesTests.StubCommands>
     [Fact]
     public async Task FolderProfilesAreAddedEditedAndDeleted()
     {
-        using var panel = Simulation();
+        using var panel = new PanelFactory();
         var client = await panel.SignedInClientAsync();
         var id = await AddProfileAsync(client, panel, "Second Linux", "/srv/sites");
         Assert.Contains("Second Linux", await (await client.GetAsync("/HostingFolders")).ReadPageAsync());
@@ -142,7 +115,7 @@ public class HostingPagesTests : IClassFixture<HostingPagesTests.StubCommands>
     [Fact]
     public async Task DefaultFlagMovesBetweenProfilesOfOneServerPlatform()
     {
-        using var panel = Simulation();
+        using var panel = new PanelFactory();
         var client = await panel.SignedInClientAsync();
         var seeded = Db(panel).HostingFolderSettings.Single(x => x.ProfileName == "Linux Default");
         var id = await AddProfileAsync(client, panel, "Second Linux", "/srv/sites");
@@ -158,7 +131,7 @@ public class HostingPagesTests : IClassFixture<HostingPagesTests.StubCommands>
     [Fact]
     public async Task RelativeLinuxRootIsRefused()
     {
-        using var panel = Simulation();
+        using var panel = new PanelFactory();
         var client = await panel.SignedInClientAsync();
         var fields = Fields(await client.GetStringAsync("/HostingFolders/Create"), "/HostingFolders/Create");
         (fields["ProfileName"], fields["OperatingSystem"], fields["HostingRootFolder"]) = ("Relative", "Linux Nginx", "var/www");
@@ -170,7 +143,7 @@ public class HostingPagesTests : IClassFixture<HostingPagesTests.StubCommands>
     [Fact]
     public async Task ReferencedProfileCannotBeDeleted()
     {
-        using var panel = Simulation();
+        using var panel = new PanelFactory();
         var client = await panel.SignedInClientAsync();
         var id = await AddProfileAsync(client, panel, "Used profile", "/srv/sites");
         using (var scope = panel.Services.CreateScope())
@@ -187,7 +160,7 @@ public class HostingPagesTests : IClassFixture<HostingPagesTests.StubCommands>
     [Fact]
     public async Task MailAccountsAreAddedEditedAndDeleted()
     {
-        using var panel = Simulation();
+        using var panel = new PanelFactory();
         var client = await panel.SignedInClientAsync();
         Assert.Contains("admin@example.com", await (await client.GetAsync("/Emails?domainId=1")).ReadPageAsync());
         var fields = Fields(await client.GetStringAsync("/Emails/Create?domainId=1"), "/Emails/Create");
@@ -208,7 +181,7 @@ public class HostingPagesTests : IClassFixture<HostingPagesTests.StubCommands>
     [Fact]
     public async Task MailAddressOutsideItsDomainIsRefused()
     {
-        using var panel = Simulation();
+        using var panel = new PanelFactory();
         var client = await panel.SignedInClientAsync();
         var fields = Fields(await client.GetStringAsync("/Emails/Create?domainId=1"), "/Emails/Create");
         fields["EmailAddress"] = "sales@example.org";
@@ -220,7 +193,7 @@ public class HostingPagesTests : IClassFixture<HostingPagesTests.StubCommands>
     [Fact]
     public async Task FirewallRulesAreAddedEditedAndDeleted()
     {
-        using var panel = Simulation();
+        using var panel = new PanelFactory();
         var client = await panel.SignedInClientAsync();
         var id = await AddRuleAsync(client, panel, "Web");
         var fields = Fields(await client.GetStringAsync($"/Firewall/Edit/{id}"), "/Firewall/Save");
@@ -235,7 +208,7 @@ public class HostingPagesTests : IClassFixture<HostingPagesTests.StubCommands>
     [Fact]
     public async Task AppliedFirewallRuleCannotBeChangedOrDeleted()
     {
-        using var panel = Simulation();
+        using var panel = new PanelFactory();
         var client = await panel.SignedInClientAsync();
         var id = await AddRuleAsync(client, panel, "Web");
         var fields = Fields(await client.GetStringAsync($"/Firewall/Edit/{id}"), "/Firewall/Save");
@@ -254,7 +227,7 @@ public class HostingPagesTests : IClassFixture<HostingPagesTests.StubCommands>
     [Fact]
     public async Task OperationIsPreparedFromItsLinkSavedAsSimulationAndLogged()
     {
-        using var panel = Simulation();
+        using var panel = new PanelFactory();
         var client = await panel.SignedInClientAsync();
         var id = await AddRuleAsync(client, panel, "Web");
         var list = await (await client.GetAsync("/Firewall")).ReadPageAsync();
@@ -273,7 +246,7 @@ public class HostingPagesTests : IClassFixture<HostingPagesTests.StubCommands>
     [Fact]
     public async Task RepeatedRequestIdReturnsTheSameOperation()
     {
-        using var panel = Simulation();
+        using var panel = new PanelFactory();
         var client = await panel.SignedInClientAsync();
         var link = "/HostingOperations/Prepare?module=Firewall&resourceId=0&operation=status";
         var fields = Fields(await client.GetStringAsync(link), "/HostingOperations/Execute");
@@ -286,16 +259,13 @@ public class HostingPagesTests : IClassFixture<HostingPagesTests.StubCommands>
     [Fact]
     public async Task OperationIsExecutedLive()
     {
-        using var panel = Live();
+        using var panel = new LiveLinux();
         var client = await panel.SignedInClientAsync();
         var demo = Db(panel).HostingApps.Single(x => x.ApplicationName == "Demo Website");
         var list = await (await client.GetAsync("/HostingApps")).ReadPageAsync();
         var link = Regex.Match(list, $"href=\"(/HostingOperations/Prepare\\?module=Websites&resourceId={demo.Id}&operation=restart)\"").Groups[1].Value;
-        var fields = Fields(await client.GetStringAsync(link), "/HostingOperations/Execute");
-        fields["ApplyChanges"] = "true";
-        var details = await (await client.PostFormAsync("/HostingOperations/Execute", fields, link)).ReadPageAsync();
-        Assert.Contains("Succeeded", details);
-        Assert.Contains("stub systemctl restart pelmefen-example.service", details);
+        Assert.Contains("Succeeded", await LiveLinux.ExecuteAsync(client, await client.GetAsync(link)));
+        Assert.Contains("systemctl restart pelmefen-example.service --no-pager\n", panel.Calls);
     }
 
     [Fact]
@@ -326,9 +296,9 @@ public class HostingPagesTests : IClassFixture<HostingPagesTests.StubCommands>
     [Fact]
     public async Task WebsiteFilesAreBrowsedUploadedDownloadedAndDeleted()
     {
-        using var panel = Live();
+        using var panel = new LiveLinux();
         var client = await panel.SignedInClientAsync();
-        var site = Path.Combine(panel.DataFolder, "sites", "files.example.com");
+        var site = Path.Combine(panel.Root, "www", "files.example.com");
         Directory.CreateDirectory(Path.Combine(site, "css"));
         File.WriteAllText(Path.Combine(site, "css", "site.css"), "body{}");
         int id;
@@ -359,29 +329,6 @@ public class HostingPagesTests : IClassFixture<HostingPagesTests.StubCommands>
         Assert.True(File.Exists(Path.Combine(site, "css", "site.css")));
         await (await client.PostFormAsync("/WebFiles/Delete", new() { ["id"] = $"{id}", ["relative"] = "css/site.css", ["applyChanges"] = "true" }, listing)).ReadPageAsync();
         Assert.False(File.Exists(Path.Combine(site, "css", "site.css")));
-    }
-
-    private static PanelFactory Simulation()
-    {
-        var panel = new PanelFactory();
-        panel.Settings["HostingAgent:Provider"] = "Linux";
-        return panel;
-    }
-
-    /// <summary>
-    /// Live Linux execution with every root under the panel's temporary folder; the class fixture
-    /// puts the stand-in commands on PATH.
-    /// </summary>
-    private static PanelFactory Live()
-    {
-        var panel = Simulation();
-        panel.Settings["HostingAgent:Mode"] = "Live";
-        panel.Settings["HostingAgent:EnableCommandExecution"] = "true";
-        foreach (var (key, folder) in new[] { ("LinuxRoot", "sites"), ("NginxConfigRoot", "nginx"), ("ApacheConfigRoot", "apache"), ("DnsZoneRoot", "zones"), ("LetsEncryptRoot", "letsencrypt"), ("MailRoot", "vmail"), ("MailConfigRoot", "mail") })
-            panel.Settings["HostingAgent:" + key] = Directory.CreateDirectory(Path.Combine(panel.DataFolder, folder)).FullName;
-        panel.Settings["HostingAgent:DnsZoneInclude"] = Path.Combine(panel.DataFolder, "zones", "pelmefen-zones.conf");
-        panel.Settings["HostingAgent:DnsKeyFile"] = Path.Combine(panel.DataFolder, "zones", "pelmefen.key");
-        return panel;
     }
 
     private static AppDbContext Db(PanelFactory panel) =>

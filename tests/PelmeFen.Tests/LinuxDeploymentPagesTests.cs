@@ -70,28 +70,31 @@ public class LinuxDeploymentPagesTests
         }
     }
 
+    /// <summary>
+    /// A deployment job "Shop" whose publish folder holds Shop.dll, deploying under the live
+    /// panel's website root with its service file in a folder of its own.
+    /// </summary>
+    static async Task<(int Id, string Target, string Units)> AddJobAsync(LiveLinux panel)
+    {
+        var publish = Directory.CreateDirectory(Path.Combine(panel.Root, "publish dir")).FullName;
+        File.WriteAllText(Path.Combine(publish, "Shop.dll"), "published");
+        var units = Directory.CreateDirectory(Path.Combine(panel.Root, "units")).FullName;
+        var target = Path.Combine(panel.Root, "www", "shop");
+        using var scope = panel.Services.CreateScope();
+        var db = scope.ServiceProvider.GetRequiredService<AppDbContext>();
+        db.LinuxServerSettings.Single().SystemdFolder = units;
+        var job = new LinuxDeploymentJob { ApplicationName = "Shop", ServiceName = "shop", ApplicationPort = 5020, SourceFolder = publish, TargetFolder = target };
+        db.LinuxDeploymentJobs.Add(job);
+        await db.SaveChangesAsync();
+        return (job.Id, target, units);
+    }
+
     [Fact]
     public async Task StepsRunLiveOnThisMachine()
     {
-        using var panel = new PanelFactory();
-        panel.Settings["HostingAgent:Provider"] = "Linux";
-        panel.Settings["HostingAgent:Mode"] = "Live";
-        panel.Settings["HostingAgent:EnableCommandExecution"] = "true";
-        var publish = Directory.CreateDirectory(Path.Combine(panel.DataFolder, "publish dir")).FullName;
-        File.WriteAllText(Path.Combine(publish, "Shop.dll"), "published");
-        var units = Directory.CreateDirectory(Path.Combine(panel.DataFolder, "units")).FullName;
-        var target = Path.Combine(panel.DataFolder, "sites", "shop");
+        using var panel = new LiveLinux();
         var client = await panel.SignedInClientAsync();
-        int id;
-        using (var scope = panel.Services.CreateScope())
-        {
-            var db = scope.ServiceProvider.GetRequiredService<AppDbContext>();
-            db.LinuxServerSettings.Single().SystemdFolder = units;
-            var job = new LinuxDeploymentJob { ApplicationName = "Shop", ServiceName = "shop", ApplicationPort = 5020, SourceFolder = publish, TargetFolder = target };
-            db.LinuxDeploymentJobs.Add(job);
-            await db.SaveChangesAsync();
-            id = job.Id;
-        }
+        var (id, target, units) = await AddJobAsync(panel);
         var details = $"/LinuxDeployments/Details/{id}";
 
         Assert.Contains("Folder ready: " + target, await (await client.PostFormAsync($"/LinuxDeployments/CreateFolder/{id}", new(), details)).ReadPageAsync());
@@ -104,10 +107,24 @@ public class LinuxDeploymentPagesTests
         Assert.Equal("hello", File.ReadAllText(Path.Combine(target, "wwwroot", "index.html")));
         var escaped = await (await UploadAsync(client, id, Zip(("../escaped.txt", "no")))).ReadPageAsync();
         Assert.Contains("outside the specified destination directory", escaped);
-        Assert.False(File.Exists(Path.Combine(panel.DataFolder, "sites", "escaped.txt")));
+        Assert.False(File.Exists(Path.Combine(panel.Root, "www", "escaped.txt")));
 
         Assert.Contains("Service file created: " + Path.Combine(units, "shop.service"), await (await client.PostFormAsync($"/LinuxDeployments/CreateServiceFile/{id}", new(), details)).ReadPageAsync());
         Assert.Contains("ExecStart=/usr/bin/dotnet " + target + "/Shop.dll", File.ReadAllText(Path.Combine(units, "shop.service")));
+    }
+
+    [Fact]
+    public async Task RunAllRunsEveryStepAndStartsTheService()
+    {
+        using var panel = new LiveLinux();
+        var client = await panel.SignedInClientAsync();
+        var (id, target, units) = await AddJobAsync(panel);
+        var page = await (await client.PostFormAsync($"/LinuxDeployments/RunAll/{id}", new(), $"/LinuxDeployments/Details/{id}")).ReadPageAsync();
+        Assert.Contains("All Steps Executed", page);
+        Assert.Contains("Active: active (running)", page);
+        Assert.Equal("published", File.ReadAllText(Path.Combine(target, "Shop.dll")));
+        Assert.True(File.Exists(Path.Combine(units, "shop.service")));
+        Assert.Contains("systemctl daemon-reload\nsystemctl enable shop\nsystemctl start shop\nsystemctl status shop --no-pager\n", panel.Calls);
     }
 
     static byte[] Zip(params (string Name, string Text)[] entries)

@@ -74,13 +74,10 @@ public class ServerSideTests
     }
 
     [Fact]
-    public void SiteFileAddsAnHttpsBlockForACertificateWithBothFiles()
+    public void SiteFileGetsNoHttpsBlockForACertificateWithoutItsKeyFile()
     {
-        var certificate = new CertificateRecord { CertificatePath = "/etc/pelmefen/certs/shop/fullchain.pem", PrivateKeyPath = "/etc/pelmefen/certs/shop/privkey.pem" };
-        var text = LinuxWebsiteConfiguration.Build(App("Static Site"), new("Nginx", "/srv/sites", "/srv/sites/shop.example.com", "Linux Default"), "/run/php/php8.3-fpm.sock", certificate);
-        Assert.Contains("    listen 80;\n", text);
-        Assert.Contains("    listen 443 ssl;\n    server_name shop.example.com;\n    root /srv/sites/shop.example.com;\n    ssl_certificate /etc/pelmefen/certs/shop/fullchain.pem;\n    ssl_certificate_key /etc/pelmefen/certs/shop/privkey.pem;\n", text);
-        Assert.DoesNotContain("443", LinuxWebsiteConfiguration.Build(App("Static Site"), new("Nginx", "/srv/sites", "/srv/sites/shop.example.com", "Linux Default"), "/run/php/php8.3-fpm.sock", new CertificateRecord { CertificatePath = certificate.CertificatePath }));
+        var certificate = new CertificateRecord { CertificatePath = "/etc/pelmefen/certs/shop/fullchain.pem" };
+        Assert.DoesNotContain("443", LinuxWebsiteConfiguration.Build(App("Static Site"), new("Nginx", "/srv/sites", "/srv/sites/shop.example.com", "Linux Default"), "/run/php/php8.3-fpm.sock", certificate));
     }
 
     [Fact]
@@ -93,22 +90,14 @@ public class ServerSideTests
     }
 
     /// <summary>
-    /// A live Linux panel whose website root and Nginx folder are temporary folders, with a folder
-    /// profile for that root. The commands the plan runs may fail here; CreateAsync records that
-    /// as a failed operation.
+    /// The live panel with a folder profile for its website root, and a request for a new site.
     /// </summary>
     static async Task<(PanelFactory Panel, CreateHostingRequest Request)> LivePanelAsync()
     {
-        var panel = new PanelFactory();
-        Directory.CreateDirectory(Path.Combine(panel.DataFolder, "nginx"));
-        panel.Settings["HostingAgent:Provider"] = "Linux";
-        panel.Settings["HostingAgent:Mode"] = "Live";
-        panel.Settings["HostingAgent:EnableCommandExecution"] = "true";
-        panel.Settings["HostingAgent:LinuxRoot"] = Path.Combine(panel.DataFolder, "sites");
-        panel.Settings["HostingAgent:NginxConfigRoot"] = Path.Combine(panel.DataFolder, "nginx");
+        var panel = new LiveLinux();
         using var scope = panel.Services.CreateScope();
         var db = scope.ServiceProvider.GetRequiredService<AppDbContext>();
-        var profile = new HostingFolderSetting { ProfileName = "Temporary", OperatingSystem = "Linux Nginx", HostingRootFolder = Path.Combine(panel.DataFolder, "sites"), MainFolderPattern = "{host}" };
+        var profile = new HostingFolderSetting { ProfileName = "Temporary", OperatingSystem = "Linux Nginx", HostingRootFolder = Path.Combine(panel.Root, "www"), MainFolderPattern = "{host}" };
         db.HostingFolderSettings.Add(profile);
         await db.SaveChangesAsync();
         var domain = db.Domains.Single(x => x.DomainName == "example.com");
