@@ -1,52 +1,21 @@
-using System.Net;
-using System.Text.RegularExpressions;
 using Microsoft.EntityFrameworkCore;
-using Microsoft.Extensions.DependencyInjection;
-using PelmeFen.Data;
 
 namespace PelmeFen.Tests;
 
 public class AdminPagesTests
 {
-    private static T Read<T>(PanelFactory panel, Func<AppDbContext, T> query)
-    {
-        using var scope = panel.Services.CreateScope();
-        return query(scope.ServiceProvider.GetRequiredService<AppDbContext>());
-    }
-
-    /// <summary>
-    /// Fills in the first form on the page at url with the changes and posts it where it points,
-    /// as a browser would: checked boxes and the hidden false behind them, first value of a name
-    /// wins.
-    /// </summary>
-    private static async Task<HttpResponseMessage> SubmitAsync(HttpClient client, string url, Dictionary<string, string> changes)
-    {
-        var page = await client.GetStringAsync(url);
-        var match = Regex.Match(page, "<main>.*?<form [^>]*action=\"([^\"]+)\"[^>]*>(.*?)</form>", RegexOptions.Singleline);
-        var form = match.Groups[2].Value;
-        var fields = new Dictionary<string, string>();
-        foreach (Match input in Regex.Matches(form, "<input [^>]*>"))
-        {
-            string? Attribute(string name) => Regex.Match(input.Value, $" {name}=\"([^\"]*)\"") is { Success: true } m ? WebUtility.HtmlDecode(m.Groups[1].Value) : null;
-            if (Attribute("name") is not { } name || name == "__RequestVerificationToken" || (Attribute("type") == "checkbox" && !input.Value.Contains("checked"))) continue;
-            fields.TryAdd(name, Attribute("value") ?? "");
-        }
-        foreach (var change in changes) fields[change.Key] = change.Value;
-        return await client.PostFormAsync(WebUtility.HtmlDecode(match.Groups[1].Value), fields, url);
-    }
-
     [Fact]
     public async Task SettingIsAddedEditedAndDeleted()
     {
         using var panel = new PanelFactory();
         var client = await panel.SignedInClientAsync();
-        var list = await (await SubmitAsync(client, "/Settings/Create", new() { ["Category"] = "Backups", ["SettingKey"] = "RetentionDays", ["SettingValue"] = "30" })).ReadPageAsync();
+        var list = await (await client.SubmitAsync(await client.GetStringAsync("/Settings/Create"), "/Settings/Create", new() { ["Category"] = "Backups", ["SettingKey"] = "RetentionDays", ["SettingValue"] = "30" })).ReadPageAsync();
         Assert.Contains("RetentionDays", list);
-        var id = Read(panel, db => db.HostingSettings.Single(x => x.SettingKey == "RetentionDays").Id);
+        var id = panel.Read(db => db.HostingSettings.Single(x => x.SettingKey == "RetentionDays").Id);
 
         var edit = $"/Settings/Edit/{id}";
-        await (await SubmitAsync(client, edit, new() { ["SettingValue"] = "45" })).ReadPageAsync();
-        Assert.Equal(("Backups", "45", 5), Read(panel, db => (db.HostingSettings.Single(x => x.Id == id).Category, db.HostingSettings.Single(x => x.Id == id).SettingValue, db.HostingSettings.Count())));
+        await (await client.SubmitAsync(await client.GetStringAsync(edit), edit, new() { ["SettingValue"] = "45" })).ReadPageAsync();
+        Assert.Equal(("Backups", "45", 5), panel.Read(db => (db.HostingSettings.Single(x => x.Id == id).Category, db.HostingSettings.Single(x => x.Id == id).SettingValue, db.HostingSettings.Count())));
 
         Assert.DoesNotContain("RetentionDays", await (await client.PostFormAsync($"/Settings/Delete/{id}", new(), "/Settings")).ReadPageAsync());
     }
@@ -56,20 +25,20 @@ public class AdminPagesTests
     {
         using var panel = new PanelFactory();
         var client = await panel.SignedInClientAsync();
-        var seeded = Read(panel, db => db.IpAddressSettings.Single().Id);
+        var seeded = panel.Read(db => db.IpAddressSettings.Single().Id);
 
-        Assert.Contains("198.51.100.20", await (await SubmitAsync(client, "/IpAddresses/Create", new() { ["IpAddress"] = "198.51.100.20", ["Purpose"] = "Staging sites", ["IsDefault"] = "true" })).ReadPageAsync());
-        var added = Read(panel, db => db.IpAddressSettings.Single(x => x.IpAddress == "198.51.100.20").Id);
-        Assert.Equal(added, Read(panel, db => db.IpAddressSettings.Single(x => x.IsDefault).Id));
+        Assert.Contains("198.51.100.20", await (await client.SubmitAsync(await client.GetStringAsync("/IpAddresses/Create"), "/IpAddresses/Create", new() { ["IpAddress"] = "198.51.100.20", ["Purpose"] = "Staging sites", ["IsDefault"] = "true" })).ReadPageAsync());
+        var added = panel.Read(db => db.IpAddressSettings.Single(x => x.IpAddress == "198.51.100.20").Id);
+        Assert.Equal(added, panel.Read(db => db.IpAddressSettings.Single(x => x.IsDefault).Id));
 
         var edit = $"/IpAddresses/Edit/{added}";
-        await (await SubmitAsync(client, edit, new() { ["ServerName"] = "web-stage-01", ["IsDefault"] = "false", ["IsActive"] = "false" })).ReadPageAsync();
-        var row = Read(panel, db => db.IpAddressSettings.AsNoTracking().Single(x => x.Id == added));
+        await (await client.SubmitAsync(await client.GetStringAsync(edit), edit, new() { ["ServerName"] = "web-stage-01", ["IsDefault"] = "false", ["IsActive"] = "false" })).ReadPageAsync();
+        var row = panel.Read(db => db.IpAddressSettings.AsNoTracking().Single(x => x.Id == added));
         Assert.Equal(("web-stage-01", "Staging sites", false, false), (row.ServerName, row.Purpose, row.IsDefault, row.IsActive));
 
         var seededEdit = $"/IpAddresses/Edit/{seeded}";
-        await (await SubmitAsync(client, seededEdit, new() { ["IsDefault"] = "true" })).ReadPageAsync();
-        Assert.Equal(seeded, Read(panel, db => db.IpAddressSettings.Single(x => x.IsDefault).Id));
+        await (await client.SubmitAsync(await client.GetStringAsync(seededEdit), seededEdit, new() { ["IsDefault"] = "true" })).ReadPageAsync();
+        Assert.Equal(seeded, panel.Read(db => db.IpAddressSettings.Single(x => x.IsDefault).Id));
 
         Assert.DoesNotContain("198.51.100.20", await (await client.PostFormAsync($"/IpAddresses/Delete/{added}", new(), "/IpAddresses")).ReadPageAsync());
     }
@@ -79,20 +48,20 @@ public class AdminPagesTests
     {
         using var panel = new PanelFactory();
         var client = await panel.SignedInClientAsync();
-        var seeded = Read(panel, db => db.NameServerSettings.Single().Id);
+        var seeded = panel.Read(db => db.NameServerSettings.Single().Id);
 
-        Assert.Contains("Local BIND", await (await SubmitAsync(client, "/NameServers/Create", new() { ["ProviderName"] = "Local BIND", ["PrimaryNameServer"] = "ns1.example.net", ["IsDefault"] = "true" })).ReadPageAsync());
-        var added = Read(panel, db => db.NameServerSettings.Single(x => x.ProviderName == "Local BIND").Id);
-        Assert.Equal(added, Read(panel, db => db.NameServerSettings.Single(x => x.IsDefault).Id));
+        Assert.Contains("Local BIND", await (await client.SubmitAsync(await client.GetStringAsync("/NameServers/Create"), "/NameServers/Create", new() { ["ProviderName"] = "Local BIND", ["PrimaryNameServer"] = "ns1.example.net", ["IsDefault"] = "true" })).ReadPageAsync());
+        var added = panel.Read(db => db.NameServerSettings.Single(x => x.ProviderName == "Local BIND").Id);
+        Assert.Equal(added, panel.Read(db => db.NameServerSettings.Single(x => x.IsDefault).Id));
 
         var edit = $"/NameServers/Edit/{added}";
-        await (await SubmitAsync(client, edit, new() { ["SecondaryNameServer"] = "ns2.example.net" })).ReadPageAsync();
-        var row = Read(panel, db => db.NameServerSettings.AsNoTracking().Single(x => x.Id == added));
+        await (await client.SubmitAsync(await client.GetStringAsync(edit), edit, new() { ["SecondaryNameServer"] = "ns2.example.net" })).ReadPageAsync();
+        var row = panel.Read(db => db.NameServerSettings.AsNoTracking().Single(x => x.Id == added));
         Assert.Equal(("ns1.example.net", "ns2.example.net", true), (row.PrimaryNameServer, row.SecondaryNameServer, row.IsDefault));
 
         var seededEdit = $"/NameServers/Edit/{seeded}";
-        await (await SubmitAsync(client, seededEdit, new() { ["IsDefault"] = "true" })).ReadPageAsync();
-        Assert.Equal(seeded, Read(panel, db => db.NameServerSettings.Single(x => x.IsDefault).Id));
+        await (await client.SubmitAsync(await client.GetStringAsync(seededEdit), seededEdit, new() { ["IsDefault"] = "true" })).ReadPageAsync();
+        Assert.Equal(seeded, panel.Read(db => db.NameServerSettings.Single(x => x.IsDefault).Id));
 
         Assert.DoesNotContain("Local BIND", await (await client.PostFormAsync($"/NameServers/Delete/{added}", new(), "/NameServers")).ReadPageAsync());
     }
@@ -118,11 +87,11 @@ public class AdminPagesTests
 
         var refused = await (await client.PostFormAsync("/ServerSetup/ApproveWorker", new(), "/ServerSetup")).ReadPageAsync();
         Assert.Contains("Select the permission checkbox to record approval.", refused);
-        Assert.False(Read(panel, db => db.HostingOperations.Any(x => x.Module == "WorkerPermission")));
+        Assert.False(panel.Read(db => db.HostingOperations.Any(x => x.Module == "WorkerPermission")));
 
         var approved = await (await client.PostFormAsync("/ServerSetup/ApproveWorker", new() { ["approveWorker"] = "true" }, "/ServerSetup")).ReadPageAsync();
         Assert.Contains("Permission recorded.", approved);
         Assert.Contains("Approved — installation pending", approved);
-        Assert.Equal("Approved — installation pending", Read(panel, db => db.HostingOperations.Single(x => x.Module == "WorkerPermission").Status));
+        Assert.Equal("Approved — installation pending", panel.Read(db => db.HostingOperations.Single(x => x.Module == "WorkerPermission").Status));
     }
 }

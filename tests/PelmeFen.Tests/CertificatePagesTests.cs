@@ -1,12 +1,8 @@
-using System.Net;
 using System.Net.Http.Headers;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
-using System.Text.RegularExpressions;
 using Microsoft.EntityFrameworkCore;
-using Microsoft.Extensions.DependencyInjection;
-using PelmeFen.Data;
 
 namespace PelmeFen.Tests;
 
@@ -23,19 +19,18 @@ public class CertificatePagesTests
         Assert.Contains("Certificate name must belong to the selected domain.", refused);
         var list = await (await client.PostFormAsync("/Certificates/Create", new() { ["DomainRecordId"] = domainId, ["CommonName"] = "shop.example.com", ["Status"] = "Active" })).ReadPageAsync();
         Assert.Contains("shop.example.com", list);
-        var id = Read(panel, db => db.Certificates.Single(c => c.CommonName == "shop.example.com").Id);
+        var id = panel.Read(db => db.Certificates.Single(c => c.CommonName == "shop.example.com").Id);
 
         // Columns the form does not show must survive the edit, since the whole row is replaced.
-        var appId = Read(panel, db => db.HostingApps.First().Id);
-        Read(panel, db => db.Certificates.Where(c => c.Id == id).ExecuteUpdate(s => s.SetProperty(c => c.CertificatePath, "/srv/cert.pem").SetProperty(c => c.HostingAppId, appId)));
-        var fields = FormFields(await (await client.GetAsync($"/Certificates/Edit/{id}")).ReadPageAsync(), "/Certificates/Edit");
-        fields["Issuer"] = "Example CA";
-        await (await client.PostFormAsync("/Certificates/Edit", fields, $"/Certificates/Edit/{id}")).ReadPageAsync();
-        var edited = Read(panel, db => db.Certificates.AsNoTracking().Single(c => c.Id == id));
+        var appId = panel.Read(db => db.HostingApps.First().Id);
+        panel.Read(db => db.Certificates.Where(c => c.Id == id).ExecuteUpdate(s => s.SetProperty(c => c.CertificatePath, "/srv/cert.pem").SetProperty(c => c.HostingAppId, appId)));
+        var form = await (await client.GetAsync($"/Certificates/Edit/{id}")).ReadPageAsync();
+        await (await client.SubmitAsync(form, $"/Certificates/Edit/{id}", new() { ["Issuer"] = "Example CA" })).ReadPageAsync();
+        var edited = panel.Read(db => db.Certificates.AsNoTracking().Single(c => c.Id == id));
         Assert.Equal(("Example CA", "/srv/cert.pem", "Active", appId), (edited.Issuer, edited.CertificatePath, edited.Status, edited.HostingAppId));
 
         await (await client.PostFormAsync($"/Certificates/Delete/{id}", new(), "/Certificates")).ReadPageAsync();
-        Assert.False(Read(panel, db => db.Certificates.Any(c => c.Id == id)));
+        Assert.False(panel.Read(db => db.Certificates.Any(c => c.Id == id)));
     }
 
     [Fact]
@@ -48,10 +43,10 @@ public class CertificatePagesTests
 
         var refused = await (await ImportPem(client, panel, certificate.ExportCertificatePem(), otherKey)).ReadPageAsync();
         Assert.Contains("Invalid PEM certificate, encrypted key, or mismatched private key.", refused);
-        Assert.False(Read(panel, db => db.Certificates.Any(c => c.CertificateType == "Imported PEM")));
+        Assert.False(panel.Read(db => db.Certificates.Any(c => c.CertificateType == "Imported PEM")));
 
         var response = await ImportPem(client, panel, certificate.ExportCertificatePem(), key);
-        var id = Read(panel, db => db.Certificates.Single(c => c.CertificateType == "Imported PEM").Id);
+        var id = panel.Read(db => db.Certificates.Single(c => c.CertificateType == "Imported PEM").Id);
         Assert.Equal($"/Ssl/Install?certificateId={id}", response.RequestMessage!.RequestUri!.PathAndQuery);
         Assert.Contains($"<option selected=\"selected\" value=\"{id}\">", await response.ReadPageAsync());
     }
@@ -68,7 +63,7 @@ public class CertificatePagesTests
         Assert.Contains("PFX import failed. Check the password", refused);
 
         var response = await ImportPfx(client, panel, pfx, "pfx password");
-        var id = Read(panel, db => db.Certificates.Single(c => c.CertificateType == "Imported PFX").Id);
+        var id = panel.Read(db => db.Certificates.Single(c => c.CertificateType == "Imported PFX").Id);
         Assert.Equal($"/Ssl/Install?certificateId={id}", response.RequestMessage!.RequestUri!.PathAndQuery);
     }
 
@@ -79,7 +74,7 @@ public class CertificatePagesTests
         var client = await panel.SignedInClientAsync();
         var (certificate, key) = SelfSigned("www.example.com", "mail.example.com");
         await ImportPem(client, panel, certificate.ExportCertificatePem(), key);
-        var id = Read(panel, db => db.Certificates.Single(c => c.CertificateType == "Imported PEM").Id);
+        var id = panel.Read(db => db.Certificates.Single(c => c.CertificateType == "Imported PEM").Id);
 
         var tools = await (await client.GetAsync($"/CertificateTools/Index/{id}")).ReadPageAsync();
         Assert.Contains("3 1 1 " + Convert.ToHexString(SHA256.HashData(certificate.PublicKey.ExportSubjectPublicKeyInfo())).ToLowerInvariant(), tools);
@@ -92,7 +87,7 @@ public class CertificatePagesTests
         var export = await client.PostFormAsync("/CertificateTools/Pfx", new() { ["CertificateId"] = id.ToString(), ["Password"] = "export password 1", ["ApprovePrivateKeyExport"] = "true" }, $"/CertificateTools/Index/{id}");
         using var exported = X509CertificateLoader.LoadPkcs12(await export.Content.ReadAsByteArrayAsync(), "export password 1");
         Assert.Equal((certificate.Thumbprint, true), (exported.Thumbprint, exported.HasPrivateKey));
-        Assert.True(Read(panel, db => db.AuditLogs.Any(a => a.Module == "CertificateExport")));
+        Assert.True(panel.Read(db => db.AuditLogs.Any(a => a.Module == "CertificateExport")));
     }
 
     [Fact]
@@ -102,13 +97,13 @@ public class CertificatePagesTests
         var client = await panel.SignedInClientAsync();
         var (certificate, key) = SelfSigned("www.example.com");
         await ImportPem(client, panel, certificate.ExportCertificatePem(), key);
-        var id = Read(panel, db => db.Certificates.Single(c => c.CertificateType == "Imported PEM").Id);
+        var id = panel.Read(db => db.Certificates.Single(c => c.CertificateType == "Imported PEM").Id);
 
         var response = await client.PostFormAsync("/CertificateTools/Pfx", new() { ["CertificateId"] = id.ToString(), ["Password"] = "too short", ["ApprovePrivateKeyExport"] = "true" }, $"/CertificateTools/Index/{id}");
         var page = await response.ReadPageAsync();
         Assert.Equal($"/CertificateTools/Index/{id}", response.RequestMessage!.RequestUri!.AbsolutePath);
         Assert.Contains("Private-key export needs explicit approval and a password of 12–128 characters.", page);
-        Assert.False(Read(panel, db => db.AuditLogs.Any(a => a.Module == "CertificateExport")));
+        Assert.False(panel.Read(db => db.AuditLogs.Any(a => a.Module == "CertificateExport")));
     }
 
     [Fact]
@@ -119,7 +114,7 @@ public class CertificatePagesTests
         var appId = App(panel);
 
         var response = await client.PostFormAsync("/Ssl/LetsEncrypt", new() { ["HostingAppId"] = appId, ["ContactEmail"] = "admin@example.com", ["ValidationMethod"] = "Http" }, $"/Ssl/LetsEncrypt?appId={appId}");
-        var id = Read(panel, db => db.Certificates.Single(c => c.CertificateType == "Let's Encrypt").Id);
+        var id = panel.Read(db => db.Certificates.Single(c => c.CertificateType == "Let's Encrypt").Id);
         Assert.Equal($"/HostingOperations/Prepare?module=SSL&resourceId={id}&operation=issue", response.RequestMessage!.RequestUri!.PathAndQuery);
         Assert.Contains("certbot --nginx", await response.ReadPageAsync());
     }
@@ -133,7 +128,7 @@ public class CertificatePagesTests
 
         var response = await client.PostFormAsync("/Ssl/LetsEncrypt", new() { ["HostingAppId"] = appId, ["ContactEmail"] = "admin@example.com", ["ValidationMethod"] = "Dns", ["IncludeWww"] = "true" }, $"/Ssl/LetsEncrypt?appId={appId}");
         var page = await response.ReadPageAsync();
-        var order = Read(panel, db => db.DnsCertificateOrders.Single());
+        var order = panel.Read(db => db.DnsCertificateOrders.Single());
         Assert.Equal(($"/DnsCertificates/Details/{order.Id}", "Draft"), (response.RequestMessage!.RequestUri!.AbsolutePath, order.Status));
         Assert.Contains("example.com, www.example.com", page);
         Assert.Contains("Start order", page);
@@ -146,7 +141,7 @@ public class CertificatePagesTests
         var client = await panel.SignedInClientAsync();
         var (certificate, key) = SelfSigned("example.com");
         await ImportPem(client, panel, certificate.ExportCertificatePem(), key, "example.com");
-        var id = Read(panel, db => db.Certificates.Single(c => c.CertificateType == "Imported PEM").Id);
+        var id = panel.Read(db => db.Certificates.Single(c => c.CertificateType == "Imported PEM").Id);
 
         var response = await client.PostFormAsync("/Ssl/Install", new() { ["CertificateId"] = id.ToString(), ["HostingAppId"] = App(panel) }, $"/Ssl/Install?certificateId={id}");
         Assert.Equal($"/HostingOperations/Prepare?module=SSL&resourceId={id}&operation=install", response.RequestMessage!.RequestUri!.PathAndQuery);
@@ -162,7 +157,7 @@ public class CertificatePagesTests
 
         var response = await client.PostFormAsync($"/SiteDiagnostics/Run/{appId}", new(), $"/SiteDiagnostics/Index/{appId}");
         var page = await response.ReadPageAsync();
-        var operation = Read(panel, db => db.HostingOperations.Single(o => o.Module == "SiteDiagnostics"));
+        var operation = panel.Read(db => db.HostingOperations.Single(o => o.Module == "SiteDiagnostics"));
         Assert.Equal(($"/SiteDiagnostics/Results/{operation.Id}", "Simulated"), (response.RequestMessage!.RequestUri!.AbsolutePath, operation.Status));
         Assert.Contains("Hosting record", page);
         Assert.Contains("simulated, for example.com", page);
@@ -179,15 +174,9 @@ public class CertificatePagesTests
         return panel;
     }
 
-    private static T Read<T>(PanelFactory panel, Func<AppDbContext, T> read)
-    {
-        using var scope = panel.Services.CreateScope();
-        return read(scope.ServiceProvider.GetRequiredService<AppDbContext>());
-    }
+    private static string App(PanelFactory panel) => panel.Read(db => db.HostingApps.Single(a => a.ApplicationName == "Demo Website").Id.ToString());
 
-    private static string App(PanelFactory panel) => Read(panel, db => db.HostingApps.Single(a => a.ApplicationName == "Demo Website").Id.ToString());
-
-    private static string Domain(PanelFactory panel) => Read(panel, db => db.Domains.Single(d => d.DomainName == "example.com").Id.ToString());
+    private static string Domain(PanelFactory panel) => panel.Read(db => db.Domains.Single(d => d.DomainName == "example.com").Id.ToString());
 
     private static (X509Certificate2 Certificate, string KeyPem) SelfSigned(params string[] names)
     {
@@ -208,7 +197,7 @@ public class CertificatePagesTests
 
     private static async Task<HttpResponseMessage> PostMultipartAsync(HttpClient client, string url, Dictionary<string, string> fields, params (string Name, string FileName, byte[] Data)[] files)
     {
-        fields["__RequestVerificationToken"] = FormFields(await client.GetStringAsync(url), url)["__RequestVerificationToken"];
+        fields["__RequestVerificationToken"] = FormPosting.FormFields(await client.GetStringAsync(url), url).First(x => x.Key == "__RequestVerificationToken").Value;
         var content = new MultipartFormDataContent();
         foreach (var field in fields) content.Add(new StringContent(field.Value), field.Key);
         foreach (var file in files)
@@ -219,29 +208,4 @@ public class CertificatePagesTests
         }
         return await client.PostAsync(url, content);
     }
-
-    /// <summary>
-    /// The fields a browser would post from the form whose action is formAction: inputs (checked
-    /// boxes only) and each select's selected option.
-    /// </summary>
-    private static Dictionary<string, string> FormFields(string page, string formAction)
-    {
-        var form = Regex.Match(page, $"<form[^>]*action=\"{Regex.Escape(formAction)}[^\"]*\"[^>]*>(.*?)</form>", RegexOptions.Singleline).Groups[1].Value;
-        var fields = new Dictionary<string, string>();
-        foreach (Match input in Regex.Matches(form, "<input[^>]*>"))
-        {
-            var attributes = Attributes(input.Value);
-            if (!attributes.TryGetValue("name", out var name) || attributes.GetValueOrDefault("type") is "checkbox" or "radio" && !attributes.ContainsKey("checked")) continue;
-            fields.TryAdd(name, attributes.GetValueOrDefault("value", ""));
-        }
-        foreach (Match select in Regex.Matches(form, "<select([^>]*)>(.*?)</select>", RegexOptions.Singleline))
-        {
-            var selected = Regex.Match(select.Groups[2].Value, "<option[^>]*selected[^>]*>");
-            fields[Attributes(select.Groups[1].Value)["name"]] = selected.Success ? Attributes(selected.Value).GetValueOrDefault("value", "") : "";
-        }
-        return fields;
-    }
-
-    private static Dictionary<string, string> Attributes(string tag) =>
-        Regex.Matches(tag, "([\\w-]+)=\"([^\"]*)\"").GroupBy(m => m.Groups[1].Value).ToDictionary(g => g.Key, g => WebUtility.HtmlDecode(g.First().Groups[2].Value));
 }

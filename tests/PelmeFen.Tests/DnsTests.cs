@@ -7,7 +7,6 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
-using PelmeFen.Data;
 using PelmeFen.Services;
 using PelmeFen.Stubs;
 
@@ -137,19 +136,13 @@ public class DnsTests
         Assert.Equal(expected, PublicSiteNetworkDiagnostics.IsPublicAddress(IPAddress.Parse(address)));
     }
 
-    static int Read(PanelFactory panel, Func<AppDbContext, int> read)
-    {
-        using var scope = panel.Services.CreateScope();
-        return read(scope.ServiceProvider.GetRequiredService<AppDbContext>());
-    }
-
     [Fact]
     public async Task LiveDiagnosticsRunFromTheFormTakeTheDnsFindingFromThePublicResolver()
     {
         using var panel = new LiveLinux();
         File.WriteAllText(panel.Records, "example.com A 300 127.0.0.1\nexample.com NS 300 ns1.example.com.\n");
         var client = await panel.SignedInClientAsync();
-        var appId = Read(panel, db => db.HostingApps.Single(a => a.BindingHost == "example.com").Id);
+        var appId = panel.Read(db => db.HostingApps.Single(a => a.BindingHost == "example.com").Id);
         async Task<string> Run() => await (await client.PostFormAsync($"/SiteDiagnostics/Run/{appId}", new(), $"/SiteDiagnostics/Index/{appId}")).ReadPageAsync();
 
         var known = await Run();
@@ -176,8 +169,8 @@ public class DnsTests
         using var key = ECDsa.Create();
         var pem = Path.Combine(panel.DataFolder, "example.pem");
         File.WriteAllText(pem, new CertificateRequest("CN=example.com", key, HashAlgorithmName.SHA256).CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1)).ExportCertificatePem());
-        var id = Read(panel, db => db.Certificates.Single(c => c.CommonName == "example.com").Id);
-        Read(panel, db => db.Certificates.Where(c => c.Id == id).ExecuteUpdate(s => s.SetProperty(c => c.CertificatePath, pem)));
+        var id = panel.Read(db => db.Certificates.Single(c => c.CommonName == "example.com").Id);
+        panel.Read(db => db.Certificates.Where(c => c.Id == id).ExecuteUpdate(s => s.SetProperty(c => c.CertificatePath, pem)));
         async Task<string> Check() => await (await client.PostFormAsync($"/CertificateTools/CheckDnssec/{id}", new(), $"/CertificateTools/Index/{id}")).ReadPageAsync();
 
         Assert.Contains("DNSSEC: The validating resolver authenticated this zone's DNSSEC response.", await Check());

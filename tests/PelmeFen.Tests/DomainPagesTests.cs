@@ -1,4 +1,3 @@
-using System.Net;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using Microsoft.EntityFrameworkCore;
@@ -27,12 +26,12 @@ public class DomainPagesTests
         using var panel = new PanelFactory();
         var client = await panel.SignedInClientAsync();
         var form = await (await client.GetAsync("/Domains/Create")).ReadPageAsync();
-        var refused = await (await client.Submit(form, "/Domains/Create", new() { ["DomainName"] = "https://not a domain/" })).ReadPageAsync();
+        var refused = await (await client.SubmitAsync(form, "/Domains/Create", new() { ["DomainName"] = "https://not a domain/" })).ReadPageAsync();
         Assert.Contains("Enter a valid domain without a URL scheme or path.", refused);
 
-        var list = await (await client.Submit(form, "/Domains/Create", new() { ["DomainName"] = "New-Shop.Example.NET.", ["OwnerName"] = "Shop Owner" })).ReadPageAsync();
+        var list = await (await client.SubmitAsync(form, "/Domains/Create", new() { ["DomainName"] = "New-Shop.Example.NET.", ["OwnerName"] = "Shop Owner" })).ReadPageAsync();
         Assert.Contains("new-shop.example.net", list);
-        var twice = await (await client.Submit(form, "/Domains/Create", new() { ["DomainName"] = "new-shop.example.net" })).ReadPageAsync();
+        var twice = await (await client.SubmitAsync(form, "/Domains/Create", new() { ["DomainName"] = "new-shop.example.net" })).ReadPageAsync();
         Assert.Contains("This domain already exists.", twice);
     }
 
@@ -49,7 +48,7 @@ public class DomainPagesTests
             await db.SaveChangesAsync();
         }
         var form = await (await client.GetAsync($"/Domains/Edit/{id}")).ReadPageAsync();
-        await (await client.Submit(form, $"/Domains/Edit/{id}", new() { ["Registrar"] = "Other Registrar" })).ReadPageAsync();
+        await (await client.SubmitAsync(form, $"/Domains/Edit/{id}", new() { ["Registrar"] = "Other Registrar" })).ReadPageAsync();
         var saved = Domain(panel, id);
         Assert.Equal("Other Registrar", saved.Registrar);
         Assert.Equal("Renewal handled by the customer.", saved.Notes);
@@ -67,7 +66,7 @@ public class DomainPagesTests
         Assert.True(DomainId(panel, "example.com") > 0);
 
         var form = await (await client.GetAsync("/Domains/Create")).ReadPageAsync();
-        await client.Submit(form, "/Domains/Create", new() { ["DomainName"] = "free.example.org" });
+        await client.SubmitAsync(form, "/Domains/Create", new() { ["DomainName"] = "free.example.org" });
         await (await client.PostFormAsync($"/Domains/Delete/{DomainId(panel, "free.example.org")}", new(), "/Domains")).ReadPageAsync();
         Assert.Equal(0, DomainId(panel, "free.example.org"));
     }
@@ -89,10 +88,10 @@ public class DomainPagesTests
         var client = await panel.SignedInClientAsync();
         var domainId = DomainId(panel, "example.com");
         var form = await (await client.GetAsync($"/SubDomains/Create?domainId={domainId}")).ReadPageAsync();
-        var refused = await (await client.Submit(form, "/SubDomains/Create", new() { ["HostName"] = "shop", ["RecordType"] = "A", ["TargetValue"] = "shop.example.net" })).ReadPageAsync();
+        var refused = await (await client.SubmitAsync(form, "/SubDomains/Create", new() { ["HostName"] = "shop", ["RecordType"] = "A", ["TargetValue"] = "shop.example.net" })).ReadPageAsync();
         Assert.Contains("A records require an IPv4 address.", refused);
 
-        await (await client.Submit(form, "/SubDomains/Create", new() { ["HostName"] = "shop", ["RecordType"] = "CNAME", ["TargetValue"] = "shops.example.net" })).ReadPageAsync();
+        await (await client.SubmitAsync(form, "/SubDomains/Create", new() { ["HostName"] = "shop", ["RecordType"] = "CNAME", ["TargetValue"] = "shops.example.net" })).ReadPageAsync();
         Assert.Contains("shops.example.net", await (await client.GetAsync($"/SubDomains?domainId={domainId}")).ReadPageAsync());
     }
 
@@ -103,9 +102,8 @@ public class DomainPagesTests
         var client = await panel.SignedInClientAsync();
         var id = RecordId(panel, "www");
         var form = await (await client.GetAsync($"/SubDomains/Edit/{id}")).ReadPageAsync();
-        await (await client.Submit(form, $"/SubDomains/Edit/{id}", new() { ["TargetValue"] = "192.0.2.44", ["Ttl"] = "600" })).ReadPageAsync();
-        using var scope = panel.Services.CreateScope();
-        var record = await scope.ServiceProvider.GetRequiredService<AppDbContext>().SubDomains.SingleAsync(x => x.Id == id);
+        await (await client.SubmitAsync(form, $"/SubDomains/Edit/{id}", new() { ["TargetValue"] = "192.0.2.44", ["Ttl"] = "600" })).ReadPageAsync();
+        var record = panel.Read(db => db.SubDomains.Single(x => x.Id == id));
         Assert.Equal(("192.0.2.44", 600, "www", DomainId(panel, "example.com")), (record.TargetValue, record.Ttl, record.HostName, record.DomainRecordId));
     }
 
@@ -126,10 +124,10 @@ public class DomainPagesTests
         var client = await panel.SignedInClientAsync();
         var form = await (await client.GetAsync("/DomainSetup/Create")).ReadPageAsync();
         var fields = new Dictionary<string, string> { ["DomainName"] = "quiet.example.org", ["WebsiteAddress"] = "192.0.2.20", ["NameServers"] = "ns1.example.net", ["ApproveSetup"] = "true" };
-        var refused = await (await client.Submit(form, "/DomainSetup/Create", fields)).ReadPageAsync();
+        var refused = await (await client.SubmitAsync(form, "/DomainSetup/Create", fields)).ReadPageAsync();
         Assert.Contains("Live execution is disabled. Enable the configured hosting provider before starting complete setup.", refused);
 
-        var progress = await (await client.Submit(form, "/DomainSetup/Create", fields, "CreateHosting", "CreateDns", "CreateCertificate")).ReadPageAsync();
+        var progress = await (await client.SubmitAsync(form, "/DomainSetup/Create", fields, "CreateHosting", "CreateDns", "CreateCertificate")).ReadPageAsync();
         Assert.Contains("Setting up quiet.example.org", progress);
         var state = SetupState(panel, Setup(panel, "quiet.example.org").Id);
         Assert.False(state.Settings.CreateHosting || state.Settings.CreateDns || state.Settings.CreateCertificate);
@@ -148,7 +146,7 @@ public class DomainPagesTests
         for (var round = 0; round < 4; round++)
         {
             var expected = Regex.Match(page, "name=\"expectedStep\" type=\"hidden\" value=\"(-?\\d+)\"").Groups[1].Value;
-            page = await (await client.Submit(page, $"/DomainSetup/Next/{id}", new() { ["expectedStep"] = expected })).ReadPageAsync();
+            page = await (await client.SubmitAsync(page, $"/DomainSetup/Next/{id}", new() { ["expectedStep"] = expected })).ReadPageAsync();
         }
         var status = JsonDocument.Parse(await client.GetStringAsync($"/DomainSetup/Status/{id}")).RootElement;
         Assert.Equal("Succeeded", status.GetProperty("status").GetString());
@@ -165,15 +163,15 @@ public class DomainPagesTests
         var client = await panel.SignedInClientAsync();
         var id = await StartLiveSetupAsync(panel, client, "approve.example.org", "start", "CreateDns", "CreateCertificate");
         var page = await (await client.GetAsync($"/DomainSetup/Details/{id}")).ReadPageAsync();
-        var waiting = await (await client.Submit(page, $"/DomainSetup/Next/{id}", new())).ReadPageAsync();
+        var waiting = await (await client.SubmitAsync(page, $"/DomainSetup/Next/{id}", new())).ReadPageAsync();
         Assert.Contains("Approve this domain's selected services in the portal before continuing.", waiting);
 
-        var otherRequest = await (await client.Submit(page, $"/DomainSetup/ApproveDomain/{id}", new() { ["approveDomain"] = "true", ["requestId"] = Guid.NewGuid().ToString("N") })).ReadPageAsync();
+        var otherRequest = await (await client.SubmitAsync(page, $"/DomainSetup/ApproveDomain/{id}", new() { ["approveDomain"] = "true", ["requestId"] = Guid.NewGuid().ToString("N") })).ReadPageAsync();
         Assert.Contains("Setup changed or is running; review its saved selections first.", otherRequest);
-        var approved = await (await client.Submit(page, $"/DomainSetup/ApproveDomain/{id}", new() { ["approveDomain"] = "true" })).ReadPageAsync();
+        var approved = await (await client.SubmitAsync(page, $"/DomainSetup/ApproveDomain/{id}", new() { ["approveDomain"] = "true" })).ReadPageAsync();
         Assert.Contains("Domain setup approved by admin", approved);
         Assert.Contains("data-auto-run=\"true\"", approved);
-        await (await client.Submit(approved, $"/DomainSetup/Next/{id}", new())).ReadPageAsync();
+        await (await client.SubmitAsync(approved, $"/DomainSetup/Next/{id}", new())).ReadPageAsync();
         Assert.Equal("Succeeded", Step(panel, id, "hosting"));
     }
 
@@ -184,7 +182,7 @@ public class DomainPagesTests
         var client = await panel.SignedInClientAsync();
         var id = await StartLiveSetupAsync(panel, client, "step.example.org", "start");
         var page = await (await client.GetAsync($"/DomainSetup/Details/{id}")).ReadPageAsync();
-        await (await client.Submit(page, $"/DomainSetup/ContinueStep/{id}", new() { ["stepKey"] = "zone" }, form: 1)).ReadPageAsync();
+        await (await client.SubmitAsync(page, $"/DomainSetup/ContinueStep/{id}", new() { ["stepKey"] = "zone" }, form: 1)).ReadPageAsync();
         Assert.Equal(("Succeeded", "Pending"), (Step(panel, id, "zone"), Step(panel, id, "hosting")));
     }
 
@@ -196,14 +194,14 @@ public class DomainPagesTests
         var id = await StartLiveSetupAsync(panel, client, "retry.example.org", "start", "CreateDns", "CreateCertificate");
         panel.Fail("nginx", "nginx: [emerg] unknown directive");
         var page = await (await client.GetAsync($"/DomainSetup/Details/{id}")).ReadPageAsync();
-        page = await (await client.Submit(page, $"/DomainSetup/Next/{id}", new())).ReadPageAsync();
+        page = await (await client.SubmitAsync(page, $"/DomainSetup/Next/{id}", new())).ReadPageAsync();
         Assert.Equal("Failed", Step(panel, id, "hosting"));
         Assert.Contains("Retry this item", page);
 
         panel.Mend("nginx");
-        var refused = await (await client.Submit(page, $"/DomainSetup/ContinueStep/{id}", new() { ["stepKey"] = "hosting" }, form: 0)).ReadPageAsync();
+        var refused = await (await client.SubmitAsync(page, $"/DomainSetup/ContinueStep/{id}", new() { ["stepKey"] = "hosting" }, form: 0)).ReadPageAsync();
         Assert.Contains("Approve retrying this failed selected item first.", refused);
-        await (await client.Submit(page, $"/DomainSetup/ContinueStep/{id}", new() { ["stepKey"] = "hosting", ["approveRetry"] = "true" }, form: 0)).ReadPageAsync();
+        await (await client.SubmitAsync(page, $"/DomainSetup/ContinueStep/{id}", new() { ["stepKey"] = "hosting", ["approveRetry"] = "true" }, form: 0)).ReadPageAsync();
         Assert.Equal("Succeeded", Step(panel, id, "hosting"));
     }
 
@@ -219,9 +217,9 @@ public class DomainPagesTests
         Assert.Contains($"id=\"domain-{id}\"", await (await client.GetAsync("/DomainStatus?filter=attention&q=EXAMPLE")).ReadPageAsync());
         Assert.DoesNotContain($"id=\"domain-{id}\"", await (await client.GetAsync("/DomainStatus?filter=verification")).ReadPageAsync());
 
-        var saved = await (await client.Submit(board, $"/DomainStatus/Comment/{id}", new() { ["comment"] = "  Customer asked for HTTPS.  " })).ReadPageAsync();
+        var saved = await (await client.SubmitAsync(board, $"/DomainStatus/Comment/{id}", new() { ["comment"] = "  Customer asked for HTTPS.  " })).ReadPageAsync();
         Assert.Contains("Domain comments saved.", saved);
-        var tooLong = await (await client.Submit(board, $"/DomainStatus/Comment/{id}", new() { ["comment"] = new string('x', 4001) })).ReadPageAsync();
+        var tooLong = await (await client.SubmitAsync(board, $"/DomainStatus/Comment/{id}", new() { ["comment"] = new string('x', 4001) })).ReadPageAsync();
         Assert.Contains("Comments must be at most 4000 characters.", tooLong);
         Assert.Equal("Customer asked for HTTPS.", Domain(panel, id).Notes);
     }
@@ -250,87 +248,24 @@ public class DomainPagesTests
             await db.SaveChangesAsync();
         }
         var form = await (await client.GetAsync("/DomainSetup/Create")).ReadPageAsync();
-        var page = await (await client.Submit(form, "/DomainSetup/Create", new() { ["DomainName"] = domain, ["NameServers"] = "ns1.example.net, ns2.example.net", ["AcceptAcmeTerms"] = "true", ["ApproveSetup"] = "true", ["submitAction"] = submitAction }, uncheck)).ReadPageAsync();
+        var page = await (await client.SubmitAsync(form, "/DomainSetup/Create", new() { ["DomainName"] = domain, ["NameServers"] = "ns1.example.net, ns2.example.net", ["AcceptAcmeTerms"] = "true", ["ApproveSetup"] = "true", ["submitAction"] = submitAction }, uncheck)).ReadPageAsync();
         Assert.Contains("Setting up " + domain, page);
         return Setup(panel, domain).Id;
     }
 
-    static int DomainId(PanelFactory panel, string name)
-    {
-        using var scope = panel.Services.CreateScope();
-        return scope.ServiceProvider.GetRequiredService<AppDbContext>().Domains.Where(x => x.DomainName == name).Select(x => x.Id).SingleOrDefault();
-    }
+    static int DomainId(PanelFactory panel, string name) => panel.Read(db => db.Domains.Where(x => x.DomainName == name).Select(x => x.Id).SingleOrDefault());
 
-    static PelmeFen.Models.DomainRecord Domain(PanelFactory panel, int id)
-    {
-        using var scope = panel.Services.CreateScope();
-        return scope.ServiceProvider.GetRequiredService<AppDbContext>().Domains.AsNoTracking().Single(x => x.Id == id);
-    }
+    static PelmeFen.Models.DomainRecord Domain(PanelFactory panel, int id) => panel.Read(db => db.Domains.AsNoTracking().Single(x => x.Id == id));
 
-    static int RecordId(PanelFactory panel, string host)
-    {
-        using var scope = panel.Services.CreateScope();
-        return scope.ServiceProvider.GetRequiredService<AppDbContext>().SubDomains.Where(x => x.HostName == host).Select(x => x.Id).SingleOrDefault();
-    }
+    static int RecordId(PanelFactory panel, string host) => panel.Read(db => db.SubDomains.Where(x => x.HostName == host).Select(x => x.Id).SingleOrDefault());
 
-    static PelmeFen.Models.HostingOperation Setup(PanelFactory panel, string domain)
+    static PelmeFen.Models.HostingOperation Setup(PanelFactory panel, string domain) => panel.Read(db =>
     {
-        using var scope = panel.Services.CreateScope();
-        var db = scope.ServiceProvider.GetRequiredService<AppDbContext>();
         var domainId = db.Domains.Single(x => x.DomainName == domain).Id;
         return db.HostingOperations.AsNoTracking().Single(x => x.Module == "DomainSetup" && x.ResourceId == domainId);
-    }
+    });
 
-    static PelmeFen.Models.DomainSetupState SetupState(PanelFactory panel, int id)
-    {
-        using var scope = panel.Services.CreateScope();
-        return DomainSetupService.Read(scope.ServiceProvider.GetRequiredService<AppDbContext>().HostingOperations.AsNoTracking().Single(x => x.Id == id));
-    }
+    static PelmeFen.Models.DomainSetupState SetupState(PanelFactory panel, int id) => panel.Read(db => DomainSetupService.Read(db.HostingOperations.AsNoTracking().Single(x => x.Id == id)));
 
     static string Step(PanelFactory panel, int id, string key) => SetupState(panel, id).Steps.Single(x => x.Key == key).Status;
-}
-
-static class FormSubmitting
-{
-    /// <summary>
-    /// Posts the form (the n-th one with that action) as a browser would: its fields as rendered,
-    /// with the changes applied and the named checkboxes left unchecked, so those post only what
-    /// the form itself carries for them.
-    /// </summary>
-    public static Task<HttpResponseMessage> Submit(this HttpClient client, string page, string action, Dictionary<string, string> changes, params string[] uncheck) => client.Submit(page, action, changes, 0, uncheck);
-
-    public static Task<HttpResponseMessage> Submit(this HttpClient client, string page, string action, Dictionary<string, string> changes, int form, params string[] uncheck)
-    {
-        var forms = Regex.Matches(page, "<form[^>]*action=\"" + Regex.Escape(action) + "\"[^>]*>(.*?)</form>", RegexOptions.Singleline);
-        Assert.True(forms.Count > form, "No form posts to " + action);
-        var html = forms[form].Groups[1].Value;
-        var fields = new List<KeyValuePair<string, string>>();
-        foreach (Match input in Regex.Matches(html, "<input[^>]*>"))
-        {
-            var (name, type) = (Attribute(input.Value, "name"), Attribute(input.Value, "type"));
-            if (name == null || type == "submit") continue;
-            if (type is "checkbox" && (!Regex.IsMatch(input.Value, "\\schecked") || uncheck.Contains(name))) continue;
-            fields.Add(new(name, Attribute(input.Value, "value") ?? ""));
-        }
-        foreach (Match select in Regex.Matches(html, "<select[^>]*name=\"([^\"]+)\"[^>]*>(.*?)</select>", RegexOptions.Singleline))
-        {
-            var options = Regex.Matches(select.Groups[2].Value, "(<option[^>]*>)([^<]*)");
-            var chosen = options.FirstOrDefault(x => x.Groups[1].Value.Contains("selected")) ?? options.FirstOrDefault();
-            if (chosen != null) fields.Add(new(select.Groups[1].Value, Attribute(chosen.Groups[1].Value, "value") ?? chosen.Groups[2].Value));
-        }
-        foreach (Match area in Regex.Matches(html, "<textarea[^>]*name=\"([^\"]+)\"[^>]*>(.*?)</textarea>", RegexOptions.Singleline))
-            fields.Add(new(area.Groups[1].Value, area.Groups[2].Value.TrimStart('\n')));
-        foreach (var change in changes)
-        {
-            fields.RemoveAll(x => x.Key == change.Key);
-            fields.Add(new(change.Key, change.Value));
-        }
-        return client.PostAsync(action, new FormUrlEncodedContent(fields));
-    }
-
-    static string? Attribute(string tag, string name)
-    {
-        var match = Regex.Match(tag, "\\s" + name + "=\"([^\"]*)\"");
-        return match.Success ? WebUtility.HtmlDecode(match.Groups[1].Value) : null;
-    }
 }

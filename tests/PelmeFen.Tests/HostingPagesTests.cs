@@ -1,5 +1,4 @@
 using System.IO.Compression;
-using System.Net;
 using System.Text.RegularExpressions;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
@@ -15,16 +14,13 @@ public class HostingPagesTests
     {
         using var panel = new PanelFactory();
         var client = await panel.SignedInClientAsync();
-        var fields = Fields(await client.GetStringAsync("/Hosting/Create?domainId=1"), "/Hosting/Create");
-        fields["Hostname"] = "shop.example.com";
-        fields["submitAction"] = "preview";
-        var preview = await (await client.PostFormAsync("/Hosting/Create", new(fields))).ReadPageAsync();
+        var form = await client.GetStringAsync("/Hosting/Create?domainId=1");
+        var preview = await (await client.SubmitAsync(form, "/Hosting/Create", new() { ["Hostname"] = "shop.example.com", ["submitAction"] = "preview" })).ReadPageAsync();
         Assert.Contains("Hostname: shop.example.com", preview);
         Assert.Contains("PREVIEW ONLY", preview);
 
-        fields["submitAction"] = "create";
-        Assert.Contains("Live Linux execution is disabled.", await (await client.PostFormAsync("/Hosting/Create", new(fields))).ReadPageAsync());
-        Assert.False(Db(panel).HostingApps.Any(x => x.BindingHost == "shop.example.com"));
+        Assert.Contains("Live Linux execution is disabled.", await (await client.SubmitAsync(form, "/Hosting/Create", new() { ["Hostname"] = "shop.example.com", ["submitAction"] = "create" })).ReadPageAsync());
+        Assert.False(panel.Read(db => db.HostingApps.Any(x => x.BindingHost == "shop.example.com")));
     }
 
     [Fact]
@@ -32,10 +28,8 @@ public class HostingPagesTests
     {
         using var panel = new PanelFactory();
         var client = await panel.SignedInClientAsync();
-        var fields = Fields(await client.GetStringAsync("/Hosting/Create?domainId=1"), "/Hosting/Create");
-        fields["Hostname"] = "shop.example.org";
-        fields["submitAction"] = "preview";
-        var page = await (await client.PostFormAsync("/Hosting/Create", fields)).ReadPageAsync();
+        var form = await client.GetStringAsync("/Hosting/Create?domainId=1");
+        var page = await (await client.SubmitAsync(form, "/Hosting/Create", new() { ["Hostname"] = "shop.example.org", ["submitAction"] = "preview" })).ReadPageAsync();
         Assert.Contains("Enter the selected domain name or a subdomain belonging to it.", page);
         Assert.DoesNotContain("PREVIEW ONLY", page);
     }
@@ -46,14 +40,12 @@ public class HostingPagesTests
         using var panel = new LiveLinux();
         var client = await panel.SignedInClientAsync();
         var profileId = await AddProfileAsync(client, panel, "Test sites", Path.Combine(panel.Root, "www"));
-        var fields = Fields(await client.GetStringAsync($"/Hosting/Create?domainId=1&profileId={profileId}"), "/Hosting/Create");
-        fields["Hostname"] = "shop.example.com";
-        fields["submitAction"] = "create";
-        var details = await (await client.PostFormAsync("/Hosting/Create", fields, "/Hosting/Create")).ReadPageAsync();
+        var form = await client.GetStringAsync($"/Hosting/Create?domainId=1&profileId={profileId}");
+        var details = await (await client.SubmitAsync(form, "/Hosting/Create", new() { ["Hostname"] = "shop.example.com", ["submitAction"] = "create" })).ReadPageAsync();
         Assert.Contains("Succeeded", details);
         Assert.Contains("Nginx hosting created", details);
 
-        var app = Db(panel).HostingApps.Single(x => x.BindingHost == "shop.example.com");
+        var app = panel.Read(db => db.HostingApps.Single(x => x.BindingHost == "shop.example.com"));
         Assert.Equal("Configured", app.DeploymentStatus);
         Assert.True(File.Exists(Path.Combine(panel.Root, "nginx", $"pelmefen-{app.Id}.conf")));
         Assert.True(File.Exists(Path.Combine(panel.Root, "www", "shop.example.com", "index.html")));
@@ -67,21 +59,18 @@ public class HostingPagesTests
         Assert.Contains("Demo Website", await (await client.GetAsync("/HostingApps?q=DEMO")).ReadPageAsync());
         Assert.Contains("No applications found.", await (await client.GetAsync("/HostingApps?q=nothing-like-it")).ReadPageAsync());
 
-        var fields = Fields(await client.GetStringAsync("/HostingApps/Create?domainId=1"), "/HostingApps/Create");
-        fields["ApplicationName"] = "Shop";
-        fields["BindingHost"] = "shop.example.com";
-        Assert.Contains("Shop", await (await client.PostFormAsync("/HostingApps/Create", fields)).ReadPageAsync());
-        var shop = Db(panel).HostingApps.Single(x => x.ApplicationName == "Shop");
+        var form = await client.GetStringAsync("/HostingApps/Create?domainId=1");
+        Assert.Contains("Shop", await (await client.SubmitAsync(form, "/HostingApps/Create", new() { ["ApplicationName"] = "Shop", ["BindingHost"] = "shop.example.com" })).ReadPageAsync());
+        var shop = panel.Read(db => db.HostingApps.Single(x => x.ApplicationName == "Shop"));
 
-        var demo = Db(panel).HostingApps.Single(x => x.ApplicationName == "Demo Website");
-        fields = Fields(await client.GetStringAsync($"/HostingApps/Edit/{demo.Id}"), $"/HostingApps/Edit/{demo.Id}");
-        fields["ApplicationName"] = "Demo renamed";
-        await (await client.PostFormAsync($"/HostingApps/Edit/{demo.Id}", fields)).ReadPageAsync();
-        var renamed = Db(panel).HostingApps.Single(x => x.Id == demo.Id);
+        var demo = panel.Read(db => db.HostingApps.Single(x => x.ApplicationName == "Demo Website"));
+        form = await client.GetStringAsync($"/HostingApps/Edit/{demo.Id}");
+        await (await client.SubmitAsync(form, $"/HostingApps/Edit/{demo.Id}", new() { ["ApplicationName"] = "Demo renamed" })).ReadPageAsync();
+        var renamed = panel.Read(db => db.HostingApps.Single(x => x.Id == demo.Id));
         Assert.Equal(("Demo renamed", "Running", demo.CreatedOn, demo.PhysicalPath), (renamed.ApplicationName, renamed.DeploymentStatus, renamed.CreatedOn, renamed.PhysicalPath));
 
         await client.PostFormAsync($"/HostingApps/Delete/{shop.Id}", new(), "/HostingApps");
-        Assert.False(Db(panel).HostingApps.Any(x => x.Id == shop.Id));
+        Assert.False(panel.Read(db => db.HostingApps.Any(x => x.Id == shop.Id)));
     }
 
     [Fact]
@@ -89,10 +78,10 @@ public class HostingPagesTests
     {
         using var panel = new PanelFactory();
         var client = await panel.SignedInClientAsync();
-        var demo = Db(panel).HostingApps.Single(x => x.ApplicationName == "Demo Website");
+        var demo = panel.Read(db => db.HostingApps.Single(x => x.ApplicationName == "Demo Website"));
         var page = await (await client.PostFormAsync($"/HostingApps/Delete/{demo.Id}", new(), "/HostingApps")).ReadPageAsync();
         Assert.Contains("Remove the related services or applied server configuration before deleting this record.", page);
-        Assert.True(Db(panel).HostingApps.Any(x => x.Id == demo.Id));
+        Assert.True(panel.Read(db => db.HostingApps.Any(x => x.Id == demo.Id)));
     }
 
     [Fact]
@@ -103,13 +92,12 @@ public class HostingPagesTests
         var id = await AddProfileAsync(client, panel, "Second Linux", "/srv/sites");
         Assert.Contains("Second Linux", await (await client.GetAsync("/HostingFolders")).ReadPageAsync());
 
-        var fields = Fields(await client.GetStringAsync($"/HostingFolders/Edit/{id}"), $"/HostingFolders/Edit/{id}");
-        fields["ProfileName"] = "Second Linux renamed";
-        await (await client.PostFormAsync($"/HostingFolders/Edit/{id}", fields)).ReadPageAsync();
-        Assert.Equal("Second Linux renamed", Db(panel).HostingFolderSettings.Single(x => x.Id == id).ProfileName);
+        var form = await client.GetStringAsync($"/HostingFolders/Edit/{id}");
+        await (await client.SubmitAsync(form, $"/HostingFolders/Edit/{id}", new() { ["ProfileName"] = "Second Linux renamed" })).ReadPageAsync();
+        Assert.Equal("Second Linux renamed", panel.Read(db => db.HostingFolderSettings.Single(x => x.Id == id).ProfileName));
 
         await client.PostFormAsync($"/HostingFolders/Delete/{id}", new(), "/HostingFolders");
-        Assert.False(Db(panel).HostingFolderSettings.Any(x => x.Id == id));
+        Assert.False(panel.Read(db => db.HostingFolderSettings.Any(x => x.Id == id)));
     }
 
     [Fact]
@@ -117,14 +105,13 @@ public class HostingPagesTests
     {
         using var panel = new PanelFactory();
         var client = await panel.SignedInClientAsync();
-        var seeded = Db(panel).HostingFolderSettings.Single(x => x.ProfileName == "Linux Default");
+        var seeded = panel.Read(db => db.HostingFolderSettings.Single(x => x.ProfileName == "Linux Default"));
         var id = await AddProfileAsync(client, panel, "Second Linux", "/srv/sites");
-        Assert.False(Db(panel).HostingFolderSettings.Single(x => x.Id == seeded.Id).IsDefault);
+        Assert.False(panel.Read(db => db.HostingFolderSettings.Single(x => x.Id == seeded.Id).IsDefault));
 
-        var fields = Fields(await client.GetStringAsync($"/HostingFolders/Edit/{seeded.Id}"), $"/HostingFolders/Edit/{seeded.Id}");
-        fields["IsDefault"] = "true";
-        await (await client.PostFormAsync($"/HostingFolders/Edit/{seeded.Id}", fields)).ReadPageAsync();
-        var defaults = Db(panel).HostingFolderSettings.Where(x => x.OperatingSystem == "Linux Nginx" && x.IsDefault).Select(x => x.Id).ToList();
+        var form = await client.GetStringAsync($"/HostingFolders/Edit/{seeded.Id}");
+        await (await client.SubmitAsync(form, $"/HostingFolders/Edit/{seeded.Id}", new() { ["IsDefault"] = "true" })).ReadPageAsync();
+        var defaults = panel.Read(db => db.HostingFolderSettings.Where(x => x.OperatingSystem == "Linux Nginx" && x.IsDefault).Select(x => x.Id).ToList());
         Assert.Equal([seeded.Id], defaults);
     }
 
@@ -133,11 +120,10 @@ public class HostingPagesTests
     {
         using var panel = new PanelFactory();
         var client = await panel.SignedInClientAsync();
-        var fields = Fields(await client.GetStringAsync("/HostingFolders/Create"), "/HostingFolders/Create");
-        (fields["ProfileName"], fields["OperatingSystem"], fields["HostingRootFolder"]) = ("Relative", "Linux Nginx", "var/www");
-        var page = await (await client.PostFormAsync("/HostingFolders/Create", fields)).ReadPageAsync();
+        var form = await client.GetStringAsync("/HostingFolders/Create");
+        var page = await (await client.SubmitAsync(form, "/HostingFolders/Create", new() { ["ProfileName"] = "Relative", ["OperatingSystem"] = "Linux Nginx", ["HostingRootFolder"] = "var/www" })).ReadPageAsync();
         Assert.Contains("Enter an absolute Linux folder path without traversal or special characters.", page);
-        Assert.False(Db(panel).HostingFolderSettings.Any(x => x.ProfileName == "Relative"));
+        Assert.False(panel.Read(db => db.HostingFolderSettings.Any(x => x.ProfileName == "Relative")));
     }
 
     [Fact]
@@ -154,7 +140,7 @@ public class HostingPagesTests
         }
         var page = await (await client.PostFormAsync($"/HostingFolders/Delete/{id}", new(), "/HostingFolders")).ReadPageAsync();
         Assert.Contains("Remove the related services or applied server configuration before deleting this record.", page);
-        Assert.True(Db(panel).HostingFolderSettings.Any(x => x.Id == id));
+        Assert.True(panel.Read(db => db.HostingFolderSettings.Any(x => x.Id == id)));
     }
 
     [Fact]
@@ -163,19 +149,17 @@ public class HostingPagesTests
         using var panel = new PanelFactory();
         var client = await panel.SignedInClientAsync();
         Assert.Contains("admin@example.com", await (await client.GetAsync("/Emails?domainId=1")).ReadPageAsync());
-        var fields = Fields(await client.GetStringAsync("/Emails/Create?domainId=1"), "/Emails/Create");
-        fields["EmailAddress"] = "Sales@Example.com";
-        Assert.Contains("sales@example.com", await (await client.PostFormAsync("/Emails/Create", fields)).ReadPageAsync());
-        var account = Db(panel).EmailAccounts.Single(x => x.EmailAddress == "sales@example.com");
+        var form = await client.GetStringAsync("/Emails/Create?domainId=1");
+        Assert.Contains("sales@example.com", await (await client.SubmitAsync(form, "/Emails/Create", new() { ["EmailAddress"] = "Sales@Example.com" })).ReadPageAsync());
+        var account = panel.Read(db => db.EmailAccounts.Single(x => x.EmailAddress == "sales@example.com"));
 
-        fields = Fields(await client.GetStringAsync($"/Emails/Edit/{account.Id}"), $"/Emails/Edit/{account.Id}");
-        fields["DisplayName"] = "Sales team";
-        await (await client.PostFormAsync($"/Emails/Edit/{account.Id}", fields)).ReadPageAsync();
-        var edited = Db(panel).EmailAccounts.Single(x => x.Id == account.Id);
+        form = await client.GetStringAsync($"/Emails/Edit/{account.Id}");
+        await (await client.SubmitAsync(form, $"/Emails/Edit/{account.Id}", new() { ["DisplayName"] = "Sales team" })).ReadPageAsync();
+        var edited = panel.Read(db => db.EmailAccounts.Single(x => x.Id == account.Id));
         Assert.Equal(("Sales team", account.CreatedOn, account.ForcePasswordChange), (edited.DisplayName, edited.CreatedOn, edited.ForcePasswordChange));
 
         await client.PostFormAsync($"/Emails/Delete/{account.Id}", new(), "/Emails");
-        Assert.False(Db(panel).EmailAccounts.Any(x => x.Id == account.Id));
+        Assert.False(panel.Read(db => db.EmailAccounts.Any(x => x.Id == account.Id)));
     }
 
     [Fact]
@@ -183,11 +167,10 @@ public class HostingPagesTests
     {
         using var panel = new PanelFactory();
         var client = await panel.SignedInClientAsync();
-        var fields = Fields(await client.GetStringAsync("/Emails/Create?domainId=1"), "/Emails/Create");
-        fields["EmailAddress"] = "sales@example.org";
-        var page = await (await client.PostFormAsync("/Emails/Create", fields)).ReadPageAsync();
+        var form = await client.GetStringAsync("/Emails/Create?domainId=1");
+        var page = await (await client.SubmitAsync(form, "/Emails/Create", new() { ["EmailAddress"] = "sales@example.org" })).ReadPageAsync();
         Assert.Contains("The email address must belong to the selected domain.", page);
-        Assert.False(Db(panel).EmailAccounts.Any(x => x.EmailAddress == "sales@example.org"));
+        Assert.False(panel.Read(db => db.EmailAccounts.Any(x => x.EmailAddress == "sales@example.org")));
     }
 
     [Fact]
@@ -196,13 +179,12 @@ public class HostingPagesTests
         using var panel = new PanelFactory();
         var client = await panel.SignedInClientAsync();
         var id = await AddRuleAsync(client, panel, "Web");
-        var fields = Fields(await client.GetStringAsync($"/Firewall/Edit/{id}"), "/Firewall/Save");
-        fields["Port"] = "8443";
-        Assert.Contains("8443", await (await client.PostFormAsync("/Firewall/Save", fields, $"/Firewall/Edit/{id}")).ReadPageAsync());
-        Assert.Equal(8443, Db(panel).FirewallRules.Single(x => x.Id == id).Port);
+        var form = await client.GetStringAsync($"/Firewall/Edit/{id}");
+        Assert.Contains("8443", await (await client.SubmitAsync(form, "/Firewall/Save", new() { ["Port"] = "8443" })).ReadPageAsync());
+        Assert.Equal(8443, panel.Read(db => db.FirewallRules.Single(x => x.Id == id).Port));
 
         await client.PostFormAsync($"/Firewall/Delete/{id}", new(), "/Firewall");
-        Assert.False(Db(panel).FirewallRules.Any(x => x.Id == id));
+        Assert.False(panel.Read(db => db.FirewallRules.Any(x => x.Id == id)));
     }
 
     [Fact]
@@ -211,17 +193,16 @@ public class HostingPagesTests
         using var panel = new PanelFactory();
         var client = await panel.SignedInClientAsync();
         var id = await AddRuleAsync(client, panel, "Web");
-        var fields = Fields(await client.GetStringAsync($"/Firewall/Edit/{id}"), "/Firewall/Save");
+        var form = await client.GetStringAsync($"/Firewall/Edit/{id}");
         using (var scope = panel.Services.CreateScope())
         {
             var db = scope.ServiceProvider.GetRequiredService<AppDbContext>();
             db.FirewallRules.Single(x => x.Id == id).AppliedStatus = "Applied";
             db.SaveChanges();
         }
-        fields["Port"] = "8443";
-        Assert.Contains("Remove the applied server rule before changing its definition.", await (await client.PostFormAsync("/Firewall/Save", fields, $"/Firewall/Edit/{id}")).ReadPageAsync());
+        Assert.Contains("Remove the applied server rule before changing its definition.", await (await client.SubmitAsync(form, "/Firewall/Save", new() { ["Port"] = "8443" })).ReadPageAsync());
         Assert.Contains("Remove the server rule before deleting its saved definition.", await (await client.PostFormAsync($"/Firewall/Delete/{id}", new(), "/Firewall")).ReadPageAsync());
-        Assert.Equal(443, Db(panel).FirewallRules.Single(x => x.Id == id).Port);
+        Assert.Equal(443, panel.Read(db => db.FirewallRules.Single(x => x.Id == id).Port));
     }
 
     [Fact]
@@ -235,11 +216,11 @@ public class HostingPagesTests
         var review = await (await client.GetAsync(link)).ReadPageAsync();
         Assert.Contains("proto tcp", review);
 
-        var details = await (await client.PostFormAsync("/HostingOperations/Execute", Fields(review, "/HostingOperations/Execute"), link)).ReadPageAsync();
+        var details = await (await client.SubmitAsync(review, "/HostingOperations/Execute", new())).ReadPageAsync();
         Assert.Contains("Simulated", details);
         Assert.Contains("SIMULATION ONLY", details);
-        Assert.Equal("Not applied", Db(panel).FirewallRules.Single(x => x.Id == id).AppliedStatus);
-        var operation = Db(panel).HostingOperations.Single(x => x.Module == "Firewall");
+        Assert.Equal("Not applied", panel.Read(db => db.FirewallRules.Single(x => x.Id == id).AppliedStatus));
+        var operation = panel.Read(db => db.HostingOperations.Single(x => x.Module == "Firewall"));
         Assert.Contains($"/HostingOperations/Details/{operation.Id}", await (await client.GetAsync("/HostingOperations")).ReadPageAsync());
     }
 
@@ -249,11 +230,12 @@ public class HostingPagesTests
         using var panel = new PanelFactory();
         var client = await panel.SignedInClientAsync();
         var link = "/HostingOperations/Prepare?module=Firewall&resourceId=0&operation=status";
-        var fields = Fields(await client.GetStringAsync(link), "/HostingOperations/Execute");
-        var first = await client.PostFormAsync("/HostingOperations/Execute", new(fields), link);
-        var second = await client.PostFormAsync("/HostingOperations/Execute", new(fields), link);
+        var review = await client.GetStringAsync(link);
+        var requestId = FormPosting.FormFields(review, "/HostingOperations/Execute").First(x => x.Key == "RequestId").Value;
+        var first = await client.SubmitAsync(review, "/HostingOperations/Execute", new());
+        var second = await client.SubmitAsync(review, "/HostingOperations/Execute", new());
         Assert.Equal(first.RequestMessage!.RequestUri, second.RequestMessage!.RequestUri);
-        Assert.Single(Db(panel).HostingOperations.Where(x => x.RequestId == fields["RequestId"]));
+        Assert.Single(panel.Read(db => db.HostingOperations.Where(x => x.RequestId == requestId).ToList()));
     }
 
     [Fact]
@@ -261,7 +243,7 @@ public class HostingPagesTests
     {
         using var panel = new LiveLinux();
         var client = await panel.SignedInClientAsync();
-        var demo = Db(panel).HostingApps.Single(x => x.ApplicationName == "Demo Website");
+        var demo = panel.Read(db => db.HostingApps.Single(x => x.ApplicationName == "Demo Website"));
         var list = await (await client.GetAsync("/HostingApps")).ReadPageAsync();
         var link = Regex.Match(list, $"href=\"(/HostingOperations/Prepare\\?module=Websites&resourceId={demo.Id}&operation=restart)\"").Groups[1].Value;
         Assert.Contains("Succeeded", await LiveLinux.ExecuteAsync(client, await client.GetAsync(link)));
@@ -274,23 +256,22 @@ public class HostingPagesTests
         using var panel = new PanelFactory();
         panel.Settings["HostingAgent:Provider"] = "Windows";
         var client = await panel.SignedInClientAsync();
-        var db = Db(panel);
-        var plans = new[]
+        var plans = panel.Read(db => new[]
         {
             ("Websites", db.HostingApps.Single(x => x.ApplicationName == "Demo Website").Id, "configure", "Windows IIS: configure"),
             ("DNS", db.SubDomains.Single(x => x.HostName == "www").Id, "publish", "Windows DNS record operation"),
             ("Email", db.EmailAccounts.Single(x => x.EmailAddress == "admin@example.com").Id, "provision", "SmarterMail REST API: provision")
-        };
+        });
         foreach (var (module, id, action, preview) in plans)
         {
             var link = $"/HostingOperations/Prepare?module={module}&resourceId={id}&operation={action}";
             var review = await (await client.GetAsync(link)).ReadPageAsync();
             Assert.Contains(preview, review);
-            var details = await (await client.PostFormAsync("/HostingOperations/Execute", Fields(review, "/HostingOperations/Execute"), link)).ReadPageAsync();
+            var details = await (await client.SubmitAsync(review, "/HostingOperations/Execute", new())).ReadPageAsync();
             Assert.Contains("SIMULATION ONLY", details);
         }
-        Assert.All(Db(panel).HostingOperations.ToList(), x => Assert.Equal("Simulated", x.Status));
-        Assert.False(Db(panel).ProvisionedWebsites.Any() || Db(panel).PublishedDnsRecords.Any() || Db(panel).ProvisionedMailboxes.Any());
+        Assert.All(panel.Read(db => db.HostingOperations.ToList()), x => Assert.Equal("Simulated", x.Status));
+        Assert.False(panel.Read(db => db.ProvisionedWebsites.Any() || db.PublishedDnsRecords.Any() || db.ProvisionedMailboxes.Any()));
     }
 
     [Fact]
@@ -331,23 +312,18 @@ public class HostingPagesTests
         Assert.False(File.Exists(Path.Combine(site, "css", "site.css")));
     }
 
-    private static AppDbContext Db(PanelFactory panel) =>
-        panel.Services.CreateScope().ServiceProvider.GetRequiredService<AppDbContext>();
-
     private static async Task<int> AddProfileAsync(HttpClient client, PanelFactory panel, string name, string root)
     {
-        var fields = Fields(await client.GetStringAsync("/HostingFolders/Create"), "/HostingFolders/Create");
-        (fields["ProfileName"], fields["OperatingSystem"], fields["HostingRootFolder"], fields["IsDefault"]) = (name, "Linux Nginx", root, "true");
-        await (await client.PostFormAsync("/HostingFolders/Create", fields)).ReadPageAsync();
-        return Db(panel).HostingFolderSettings.Single(x => x.ProfileName == name).Id;
+        var form = await client.GetStringAsync("/HostingFolders/Create");
+        await (await client.SubmitAsync(form, "/HostingFolders/Create", new() { ["ProfileName"] = name, ["OperatingSystem"] = "Linux Nginx", ["HostingRootFolder"] = root, ["IsDefault"] = "true" })).ReadPageAsync();
+        return panel.Read(db => db.HostingFolderSettings.Single(x => x.ProfileName == name).Id);
     }
 
     private static async Task<int> AddRuleAsync(HttpClient client, PanelFactory panel, string name)
     {
-        var fields = Fields(await client.GetStringAsync("/Firewall/Create"), "/Firewall/Save");
-        fields["Name"] = name;
-        await (await client.PostFormAsync("/Firewall/Save", fields, "/Firewall/Create")).ReadPageAsync();
-        return Db(panel).FirewallRules.Single(x => x.Name == name).Id;
+        var form = await client.GetStringAsync("/Firewall/Create");
+        await (await client.SubmitAsync(form, "/Firewall/Save", new() { ["Name"] = name })).ReadPageAsync();
+        return panel.Read(db => db.FirewallRules.Single(x => x.Name == name).Id);
     }
 
     private static async Task<HttpResponseMessage> UploadAsync(HttpClient client, int id, string relative, string fileName, byte[] content)
@@ -355,38 +331,12 @@ public class HostingPagesTests
         var page = await client.GetStringAsync($"/WebFiles/Index/{id}");
         var form = new MultipartFormDataContent
         {
-            { new StringContent(Fields(page, "/WebFiles/Upload")["__RequestVerificationToken"]), "__RequestVerificationToken" },
+            { new StringContent(FormPosting.FormFields(page, "/WebFiles/Upload").First(x => x.Key == "__RequestVerificationToken").Value), "__RequestVerificationToken" },
             { new StringContent(id.ToString()), "id" },
             { new StringContent(relative), "relative" },
             { new StringContent("true"), "applyChanges" },
             { new ByteArrayContent(content), "upload", fileName }
         };
         return await client.PostAsync("/WebFiles/Upload", form);
-    }
-
-    /// <summary>
-    /// The values a browser would post from the form whose action is the given path: inputs
-    /// (checked boxes only, a box's hidden false only when unchecked) and each select's chosen
-    /// option.
-    /// </summary>
-    private static Dictionary<string, string> Fields(string page, string action)
-    {
-        var form = Regex.Match(page, $"<form[^>]*action=\"{Regex.Escape(action)}\"[^>]*>(.*?)</form>", RegexOptions.Singleline).Groups[1].Value;
-        string? Attribute(string tag, string name) { var m = Regex.Match(tag, $"\\s{name}=\"([^\"]*)\""); return m.Success ? WebUtility.HtmlDecode(m.Groups[1].Value) : null; }
-        var fields = new Dictionary<string, string>();
-        foreach (Match input in Regex.Matches(form, "<input[^>]*>"))
-        {
-            var name = Attribute(input.Value, "name");
-            if (name is null || fields.ContainsKey(name) || Attribute(input.Value, "type") == "file") continue;
-            if (Attribute(input.Value, "type") == "checkbox" && !input.Value.Contains("checked")) continue;
-            fields[name] = Attribute(input.Value, "value") ?? "";
-        }
-        foreach (Match select in Regex.Matches(form, "<select([^>]*)>(.*?)</select>", RegexOptions.Singleline))
-        {
-            var options = Regex.Matches(select.Groups[2].Value, "<option([^>]*)>([^<]*)</option>");
-            var chosen = options.FirstOrDefault(x => x.Groups[1].Value.Contains("selected")) ?? options.First();
-            fields[Attribute(select.Groups[1].Value, "name")!] = Attribute(chosen.Groups[1].Value, "value") ?? WebUtility.HtmlDecode(chosen.Groups[2].Value);
-        }
-        return fields;
     }
 }

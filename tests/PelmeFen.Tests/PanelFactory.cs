@@ -2,6 +2,8 @@ using System.Net;
 using System.Text.RegularExpressions;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.DependencyInjection;
+using PelmeFen.Data;
 
 // Live tests put their stand-in programs first on the process-wide PATH, so classes run one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -40,6 +42,15 @@ public class PanelFactory : WebApplicationFactory<Program>
         return client;
     }
 
+    /// <summary>
+    /// Reads from the panel's database in a scope of its own.
+    /// </summary>
+    public T Read<T>(Func<AppDbContext, T> read)
+    {
+        using var scope = Services.CreateScope();
+        return read(scope.ServiceProvider.GetRequiredService<AppDbContext>());
+    }
+
     protected override void Dispose(bool disposing)
     {
         base.Dispose(disposing);
@@ -66,5 +77,58 @@ public static class FormPosting
         var text = await response.Content.ReadAsStringAsync();
         Assert.True(response.StatusCode == HttpStatusCode.OK, $"{(int)response.StatusCode} {response.RequestMessage?.RequestUri}: {text[..Math.Min(text.Length, 2000)]}");
         return WebUtility.HtmlDecode(text);
+    }
+
+    /// <summary>
+    /// Posts the form on the page (the n-th one with that action) as a browser would: its fields as
+    /// rendered, with the changes applied and the named checkboxes left unchecked, so those post only
+    /// what the form itself carries for them.
+    /// </summary>
+    public static Task<HttpResponseMessage> SubmitAsync(this HttpClient client, string page, string action, Dictionary<string, string> changes, params string[] uncheck) => client.SubmitAsync(page, action, changes, 0, uncheck);
+
+    public static Task<HttpResponseMessage> SubmitAsync(this HttpClient client, string page, string action, Dictionary<string, string> changes, int form, params string[] uncheck)
+    {
+        var fields = FormFields(page, action, form, uncheck);
+        foreach (var change in changes)
+        {
+            fields.RemoveAll(x => x.Key == change.Key);
+            fields.Add(new(change.Key, change.Value));
+        }
+        return client.PostAsync(action, new FormUrlEncodedContent(fields));
+    }
+
+    /// <summary>
+    /// The fields a browser would post from the n-th form on the page whose action is the given path:
+    /// inputs (checked boxes only, each followed by the hidden false the form carries for it), each
+    /// select's chosen option and the textareas.
+    /// </summary>
+    public static List<KeyValuePair<string, string>> FormFields(string page, string action, int form = 0, params string[] uncheck)
+    {
+        var forms = Regex.Matches(page, "<form[^>]*action=\"" + Regex.Escape(action) + "\"[^>]*>(.*?)</form>", RegexOptions.Singleline);
+        Assert.True(forms.Count > form, "No form posts to " + action);
+        var html = forms[form].Groups[1].Value;
+        var fields = new List<KeyValuePair<string, string>>();
+        foreach (Match input in Regex.Matches(html, "<input[^>]*>"))
+        {
+            var (name, type) = (Attribute(input.Value, "name"), Attribute(input.Value, "type"));
+            if (name == null || type == "submit") continue;
+            if (type is "checkbox" && (!Regex.IsMatch(input.Value, "\\schecked") || uncheck.Contains(name))) continue;
+            fields.Add(new(name, Attribute(input.Value, "value") ?? ""));
+        }
+        foreach (Match select in Regex.Matches(html, "<select[^>]*name=\"([^\"]+)\"[^>]*>(.*?)</select>", RegexOptions.Singleline))
+        {
+            var options = Regex.Matches(select.Groups[2].Value, "(<option[^>]*>)([^<]*)");
+            var chosen = options.FirstOrDefault(x => x.Groups[1].Value.Contains("selected")) ?? options.FirstOrDefault();
+            if (chosen != null) fields.Add(new(select.Groups[1].Value, Attribute(chosen.Groups[1].Value, "value") ?? WebUtility.HtmlDecode(chosen.Groups[2].Value)));
+        }
+        foreach (Match area in Regex.Matches(html, "<textarea[^>]*name=\"([^\"]+)\"[^>]*>(.*?)</textarea>", RegexOptions.Singleline))
+            fields.Add(new(area.Groups[1].Value, WebUtility.HtmlDecode(area.Groups[2].Value.TrimStart('\n'))));
+        return fields;
+    }
+
+    static string? Attribute(string tag, string name)
+    {
+        var match = Regex.Match(tag, "\\s" + name + "=\"([^\"]*)\"");
+        return match.Success ? WebUtility.HtmlDecode(match.Groups[1].Value) : null;
     }
 }
