@@ -20,6 +20,12 @@ public static partial class HostingInput
     /// </summary>
     public static bool IsService(string value) => !string.IsNullOrEmpty(value) && ServiceRegex().IsMatch(value);
 
+    /// <summary>
+    /// The Linux path rule HostingPaths applies to a hosting root: absolute, letters, digits, '_',
+    /// '.', '/' and '-' only, and no ".." segment.
+    /// </summary>
+    public static bool IsLinuxPath(string? value) => value is not null && Regex.IsMatch(value, "^/[a-zA-Z0-9_./-]+$") && !value.Split('/').Contains("..");
+
     public static string DnsError(SubDomainRecord record)
     {
         if (!IsDnsHost(record.HostName)) return "Enter @ for the zone root, or a DNS hostname such as www or _dmarc.";

@@ -108,8 +108,8 @@ public class LinuxHostingService(ServerCommandRunner runner)
     /// </summary>
     static string SafePath(string path)
     {
-        Require(Regex.IsMatch(path ?? "", "^/[a-zA-Z0-9_./-]+$") && !path!.Split('/').Contains(".."), "Use an absolute Linux path without traversal or special characters.");
-        return path!;
+        Require(HostingInput.IsLinuxPath(path), "Use an absolute Linux path without traversal or special characters.");
+        return path;
     }
 
     static void Require(bool condition, string message)

@@ -1,4 +1,3 @@
-using System.Text.RegularExpressions;
 using PelmeFen.Models;
 
 namespace PelmeFen.Services;
@@ -16,9 +15,9 @@ public static class LinuxWebsiteConfiguration
         var proxied = app.Platform is "ASP.NET Core" or "Node.js" or "Python";
         Require(!proxied || app.Port is > 0 and <= 65535 && app.Port != app.HttpPort, "Use a backend port between 1 and 65535, different from the public HTTP port.");
         Require(HostingInput.IsDomain(app.BindingHost), "Use a valid binding hostname.");
-        Require(Safe(location.Path) && (app.Platform != "PHP" || Safe(phpFpmSocket)), "Use an absolute Linux path without traversal or special characters.");
+        Require(HostingInput.IsLinuxPath(location.Path) && (app.Platform != "PHP" || HostingInput.IsLinuxPath(phpFpmSocket)), "Use an absolute Linux path without traversal or special characters.");
         var https = certificate != null && !string.IsNullOrWhiteSpace(certificate.CertificatePath) && !string.IsNullOrWhiteSpace(certificate.PrivateKeyPath);
-        Require(!https || Safe(certificate!.CertificatePath) && Safe(certificate.PrivateKeyPath), "Use certificate files with absolute Linux paths.");
+        Require(!https || HostingInput.IsLinuxPath(certificate!.CertificatePath) && HostingInput.IsLinuxPath(certificate.PrivateKeyPath), "Use certificate files with absolute Linux paths.");
         var text = "# Managed by PelmeFen\n";
         if (location.Engine == "Apache")
         {
@@ -52,10 +51,6 @@ public static class LinuxWebsiteConfiguration
         return $"<VirtualHost *:{port}>\n    ServerName {app.BindingHost}\n    DocumentRoot {location.Path}\n    <Directory {location.Path}>\n        Require all granted\n    </Directory>\n{tls}{body}</VirtualHost>\n";
     }
 
-    /// <summary>
-    /// The same rule HostingPaths applies to a Linux hosting root.
-    /// </summary>
-    static bool Safe(string path) => Regex.IsMatch(path, "^/[a-zA-Z0-9_./-]+$") && !path.Split('/').Contains("..");
 
     static void Require(bool condition, string message)
     {
