@@ -18,6 +18,22 @@ public class DomainPagesTests
         Assert.Contains("Demo Website", page);
         Assert.Contains("192.0.2.10", page);
         Assert.Contains("module=DNSZone", page);
+        Assert.DoesNotContain("module=MailDomain", page);
+    }
+
+    [Fact]
+    public async Task TheTopBarSearchListsOnlyTheMatchingDomains()
+    {
+        using var panel = new PanelFactory();
+        var client = await panel.SignedInClientAsync();
+        var form = await (await client.GetAsync("/Domains/Create")).ReadPageAsync();
+        await client.SubmitAsync(form, "/Domains/Create", new() { ["DomainName"] = "shop.example.org", ["OwnerName"] = "Shop Owner" });
+        var home = await (await client.GetAsync("/")).ReadPageAsync();
+        var search = FormPosting.FormFields(home, "/Domains").Select(x => x.Key == "q" ? new(x.Key, "shop OWN") : x);
+        var page = await (await client.GetAsync("/Domains?" + await new FormUrlEncodedContent(search).ReadAsStringAsync())).ReadPageAsync();
+        Assert.Contains("Results for <strong>shop OWN</strong>", page);
+        Assert.Contains("<strong>shop.example.org</strong>", page);
+        Assert.DoesNotContain("<strong>example.com</strong>", page);
     }
 
     [Fact]
