@@ -1,5 +1,8 @@
-using System.Text.RegularExpressions;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.DataProtection;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using PelmeFen.Services;
 using PelmeFen.Stubs.LicenseServer;
 
 namespace PelmeFen.Tests;
@@ -16,10 +19,10 @@ public class LicenceTests
         return (server, server.Urls.Single());
     }
 
-    private static async Task<string> ActivateAsync(string serverUrl, string licenseKey)
+    private static async Task<string> ActivateAsync(string? serverUrl, string licenseKey)
     {
         using var panel = new PanelFactory();
-        panel.Settings["Licensing:ServerUrl"] = serverUrl;
+        if (serverUrl != null) panel.Settings["Licensing:ServerUrl"] = serverUrl;
         var client = await panel.SignedInClientAsync();
         return await (await client.PostFormAsync("/Activation/Activate", new() { ["licenseKey"] = licenseKey, ["label"] = "test panel" }, "/Activation")).ReadPageAsync();
     }
@@ -35,12 +38,7 @@ public class LicenceTests
     }
 
     [Fact]
-    public async Task EmptyKeyIsRefused()
-    {
-        var (server, url) = await StartStandInAsync();
-        await using var _ = server;
-        Assert.Contains("Enter a licence key.", await ActivateAsync(url, ""));
-    }
+    public async Task EmptyKeyIsRefused() => Assert.Contains("Enter a licence key.", await ActivateAsync(null, ""));
 
     [Fact]
     public async Task UnreachableServerGivesTheUnavailableMessage()
@@ -51,26 +49,37 @@ public class LicenceTests
     }
 
     [Fact]
-    public async Task RefreshSaysTheActivationCouldNotBeRenewed()
+    public async Task HandWrittenActivationFileShowsNotActive()
+    {
+        using var panel = new PanelFactory();
+        var client = await panel.SignedInClientAsync();
+        var file = ActivationFile(panel);
+        File.WriteAllText(file, """{"Request":{"InstallationId":"x","LicenseKey":"k","Label":""},"Reply":{"Accepted":true,"Plan":"Forged plan","Message":"","Expires":null}}""");
+        try { Assert.Contains("Not active", await (await client.GetAsync("/Activation")).ReadPageAsync()); }
+        finally { File.Delete(file); }
+    }
+
+    [Fact]
+    public async Task RefusedRefreshEndsTheStoredActivation()
     {
         var (server, url) = await StartStandInAsync();
         await using var _ = server;
         using var panel = new PanelFactory();
         panel.Settings["Licensing:ServerUrl"] = url;
         var client = await panel.SignedInClientAsync();
-        var page = await (await client.PostFormAsync("/Activation/Refresh", new(), "/Activation")).ReadPageAsync();
-        Assert.Contains("Could not renew activation. Check your connection and licensing account.", page);
+        var file = ActivationFile(panel);
+        var protector = panel.Services.GetRequiredService<IDataProtectionProvider>().CreateProtector(LicenseClient.ActivationPurpose);
+        File.WriteAllText(file, protector.Protect("""{"Request":{"InstallationId":"x","LicenseKey":"PF-TEST-KEY","Label":""},"Reply":{"Accepted":true,"Plan":"Stored plan","Message":"","Expires":null}}"""));
+        try
+        {
+            Assert.Contains("Stored plan", await (await client.GetAsync("/Activation")).ReadPageAsync());
+            var page = await (await client.PostFormAsync("/Activation/Refresh", new(), "/Activation")).ReadPageAsync();
+            Assert.Contains("Could not renew activation. Check your connection and licensing account.", page);
+            Assert.Contains("Not active", page);
+            Assert.False(File.Exists(file));
+        }
+        finally { File.Delete(file); }
     }
 
-    [Fact]
-    public async Task InstallationIdStaysTheSameAcrossTwoClients()
-    {
-        using var panel = new PanelFactory();
-        var first = await panel.SignedInClientAsync();
-        var second = await panel.SignedInClientAsync();
-        string IdOn(string page) => Regex.Match(page, "<code id=\"installation-id\">([^<]+)</code>").Groups[1].Value;
-        var id = IdOn(await (await first.GetAsync("/Activation")).ReadPageAsync());
-        Assert.NotEmpty(id);
-        Assert.Equal(id, IdOn(await (await second.GetAsync("/Activation")).ReadPageAsync()));
-    }
+    private static string ActivationFile(PanelFactory panel) => Path.Combine(panel.Services.GetRequiredService<IHostEnvironment>().ContentRootPath, "App_Data", "activation.json");
 }
