@@ -1,9 +1,10 @@
 #!/usr/bin/env bash
 # Starts the panel live on this machine, with stand-ins for what a Linux hosting server has:
 # the programs in stubs/bin (first on PATH), the DNS-over-HTTPS stand-in (stubs/DnsServer) and
-# the licence-server stand-in (stubs/LicenseServer). Everything the panel writes (site, BIND,
-# certificate and mail files, the SQLite database) goes under .live/ in the checkout; the
-# stand-ins' call log is .live/log/calls.log.
+# the licence-server stand-in (stubs/LicenseServer). The folders its settings name (site, BIND,
+# certificate and mail files, the SQLite database) are under .live/ in the checkout (App_Data and
+# the seeded profiles' folders are not; see the README); the stand-ins' call log is
+# .live/log/calls.log. named-checkzone and named-checkconf need Debian's bind9-utils.
 #   stubs/start-live.sh            panel on http://127.0.0.1:5080 (PELMEFEN_PORT to change)
 # The setup token for the first administrator is printed at start (Authentication__SetupToken
 # to choose it). Ctrl-C stops the panel and both stand-in servers.

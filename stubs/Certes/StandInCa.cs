@@ -1,11 +1,13 @@
 // Stand-in certificate authority for the Certes stand-in: the real ACME CA can't be reached from
 // here. It lives in memory for the life of the process, one per directory URL, and answers what
-// AcmeHttpClient hands it. A validate request is accepted as is: the panel checks the TXT values
-// on public DNS itself before it asks for validation.
+// AcmeHttpClient hands it. On a validate request it looks the DNS-01 value up itself, in the
+// records file the DNS stand-in answers from (PELMEFEN_DNS_RECORDS, "<name> <TYPE> <ttl> <data>" a
+// line), and marks the authorization and its order invalid, with a reason, when it is not there.
 using System.Buffers.Text;
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using System.Text;
 using Certes.Acme.Resource;
 
 namespace Certes.Acme;
@@ -20,6 +22,8 @@ internal sealed class StandInCa(Uri directory)
         public string Name { get; } = name;
         public string Token { get; } = Base64Url.EncodeToString(RandomNumberGenerator.GetBytes(32));
         public bool Valid { get; set; }
+        /// <summary>Why the CA found the authorization invalid; null while it is not.</summary>
+        public string? Error { get; set; }
     }
 
     private sealed record CaOrder(string Account, string[] Names, DateTimeOffset Expires, Authz[] Authorizations)
@@ -72,7 +76,8 @@ internal sealed class StandInCa(Uri directory)
             var order = Get(key, location);
             return new Order
             {
-                Status = order.Certificate is not null ? OrderStatus.Valid : order.Authorizations.All(a => a.Valid) ? OrderStatus.Ready : OrderStatus.Pending,
+                Status = order.Certificate is not null ? OrderStatus.Valid : order.Authorizations.Any(a => a.Error is not null) ? OrderStatus.Invalid
+                    : order.Authorizations.All(a => a.Valid) ? OrderStatus.Ready : OrderStatus.Pending,
                 Expires = order.Expires,
                 Identifiers = order.Names.Select(n => new Identifier { Value = n }).ToList()
             };
@@ -88,7 +93,7 @@ internal sealed class StandInCa(Uri directory)
         lock (_gate)
         {
             var a = Get(key, location).Authorizations[index];
-            return new Authorization { Status = a.Valid ? AuthorizationStatus.Valid : AuthorizationStatus.Pending, Identifier = new Identifier { Value = a.Name } };
+            return new Authorization { Status = a.Valid ? AuthorizationStatus.Valid : a.Error is not null ? AuthorizationStatus.Invalid : AuthorizationStatus.Pending, Identifier = new Identifier { Value = a.Name } };
         }
     }
 
@@ -96,10 +101,26 @@ internal sealed class StandInCa(Uri directory)
     {
         lock (_gate)
         {
-            var a = Get(key, location).Authorizations[index];
-            if (validate) a.Valid = true;
-            return new Challenge { Status = a.Valid ? ChallengeStatus.Valid : ChallengeStatus.Pending };
+            var order = Get(key, location);
+            var a = order.Authorizations[index];
+            if (validate && !a.Valid && a.Error is null)
+            {
+                var expected = Base64Url.EncodeToString(SHA256.HashData(Encoding.UTF8.GetBytes(a.Token + "." + order.Account)));
+                if (TxtValues("_acme-challenge." + a.Name).Contains(expected)) a.Valid = true;
+                else a.Error = $"No TXT record \"{expected}\" found at _acme-challenge.{a.Name}.";
+            }
+            return new Challenge { Status = a.Valid ? ChallengeStatus.Valid : a.Error is not null ? ChallengeStatus.Invalid : ChallengeStatus.Pending };
         }
+    }
+
+    /// <summary>The TXT values the records file holds for the name, without their quotes.</summary>
+    private static IEnumerable<string> TxtValues(string name)
+    {
+        var records = Environment.GetEnvironmentVariable("PELMEFEN_DNS_RECORDS");
+        if (records is null || !File.Exists(records)) return [];
+        return File.ReadLines(records).Select(l => l.Trim().Split(' ', 4, StringSplitOptions.RemoveEmptyEntries))
+            .Where(f => f.Length == 4 && f[0].Equals(name, StringComparison.OrdinalIgnoreCase) && f[1] == "TXT")
+            .Select(f => f[3].Trim().Trim('"'));
     }
 
     /// <summary>Checks the CSR's names against the order and signs it with the stand-in root.</summary>
@@ -108,7 +129,8 @@ internal sealed class StandInCa(Uri directory)
         lock (_gate)
         {
             var order = Get(key, location);
-            if (order.Certificate is not null || !order.Authorizations.All(a => a.Valid)) throw new AcmeException("The order is not ready for finalization.");
+            if (order.Certificate is not null || !order.Authorizations.All(a => a.Valid))
+                throw new AcmeException(order.Authorizations.FirstOrDefault(a => a.Error is not null)?.Error ?? "The order is not ready for finalization.");
             CertificateRequest request;
             try { request = CertificateRequest.LoadSigningRequest(csr, HashAlgorithmName.SHA256, CertificateRequestLoadOptions.UnsafeLoadCertificateExtensions); }
             catch (CryptographicException) { throw new AcmeException("The CSR could not be read."); }

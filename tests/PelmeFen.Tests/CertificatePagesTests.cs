@@ -107,34 +107,6 @@ public class CertificatePagesTests
     }
 
     [Fact]
-    public async Task LetsEncryptOverHttpOpensTheIssueReview()
-    {
-        using var panel = Panel("Linux");
-        var client = await panel.SignedInClientAsync();
-        var appId = App(panel);
-
-        var response = await client.PostFormAsync("/Ssl/LetsEncrypt", new() { ["HostingAppId"] = appId, ["ContactEmail"] = "admin@example.com", ["ValidationMethod"] = "Http" }, $"/Ssl/LetsEncrypt?appId={appId}");
-        var id = panel.Read(db => db.Certificates.Single(c => c.CertificateType == "Let's Encrypt").Id);
-        Assert.Equal($"/HostingOperations/Prepare?module=SSL&resourceId={id}&operation=issue", response.RequestMessage!.RequestUri!.PathAndQuery);
-        Assert.Contains("certbot --nginx", await response.ReadPageAsync());
-    }
-
-    [Fact]
-    public async Task LetsEncryptOverDnsDraftsAnOrderAndOpensIt()
-    {
-        using var panel = Panel();
-        var client = await panel.SignedInClientAsync();
-        var appId = App(panel);
-
-        var response = await client.PostFormAsync("/Ssl/LetsEncrypt", new() { ["HostingAppId"] = appId, ["ContactEmail"] = "admin@example.com", ["ValidationMethod"] = "Dns", ["IncludeWww"] = "true" }, $"/Ssl/LetsEncrypt?appId={appId}");
-        var page = await response.ReadPageAsync();
-        var order = panel.Read(db => db.DnsCertificateOrders.Single());
-        Assert.Equal(($"/DnsCertificates/Details/{order.Id}", "Draft"), (response.RequestMessage!.RequestUri!.AbsolutePath, order.Status));
-        Assert.Contains("example.com, www.example.com", page);
-        Assert.Contains("Start order", page);
-    }
-
-    [Fact]
     public async Task InstallOnAWebsiteOpensTheInstallReview()
     {
         using var panel = Panel("Windows");

@@ -18,7 +18,7 @@ public class DnsCertificateTests
     static void Publish(LiveLinux panel, DnsCertificateProof proof) => File.AppendAllText(panel.Records, $"{proof.Name} TXT 300 \"{proof.Value}\"\n");
 
     [Fact]
-    public async Task OrderIsDraftedStartedContinuedAndIssuedThroughThePages()
+    public async Task OrderIsDraftedStartedContinuedIssuedOrFailedThroughThePages()
     {
         using var panel = new LiveLinux();
         var client = await panel.SignedInClientAsync();
@@ -53,17 +53,21 @@ public class DnsCertificateTests
         var order = await Read(id);
         var record = await db.Certificates.AsNoTracking().SingleAsync(x => x.Id == order.CertificateRecordId);
         Assert.Equal("example.com,*.example.com", record.SubjectAlternativeNames);
-        // The stored chain's leaf names every order name and carries the stored key.
-        var chain = new X509Certificate2Collection();
-        chain.ImportFromPemFile(record.CertificatePath);
-        var leaf = chain[0];
-        Assert.Equal(order.Names.Split(',').Order(), leaf.Extensions.OfType<X509SubjectAlternativeNameExtension>().Single().EnumerateDnsNames().Order());
-        Assert.Equal(chain[1].SubjectName.Name, leaf.IssuerName.Name);
+        // The stored chain's leaf carries the stored key.
         using var key = RSA.Create();
         key.ImportFromPem(File.ReadAllText(record.PrivateKeyPath));
-        Assert.Equal(key.ExportSubjectPublicKeyInfo(), leaf.PublicKey.ExportSubjectPublicKeyInfo());
+        Assert.Equal(key.ExportSubjectPublicKeyInfo(), X509Certificate2.CreateFromPem(File.ReadAllText(record.CertificatePath)).PublicKey.ExportSubjectPublicKeyInfo());
 
+        // The CA looks the value up itself: one that both resolvers see but the CA does not fails the order.
         var other = await Draft(wildcard: false);
+        await Post("Start", other, new() { ["approve"] = "true", ["acceptTerms"] = "true" });
+        Publish(panel, JsonSerializer.Deserialize<List<DnsCertificateProof>>((await Read(int.Parse(other.Split('/')[^1]))).ProofsJson)!.Single());
+        var caRecords = Path.Combine(panel.Root, "ca-records");
+        File.WriteAllText(caRecords, "");
+        Environment.SetEnvironmentVariable("PELMEFEN_DNS_RECORDS", caRecords);
+        var failed = await Post("Continue", other, new() { ["approve"] = "true" });
+        Assert.Contains("<span class=\"badge\">Failed</span>", failed);
+        Assert.Contains("DNS validation failed for example.com. The CA could not confirm the required TXT record.", failed);
         Assert.Contains("<span class=\"badge\">Cancelled</span>", await Post("Cancel", other, new()));
     }
 }

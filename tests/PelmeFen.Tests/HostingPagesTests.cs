@@ -49,6 +49,7 @@ public class HostingPagesTests
         Assert.Equal("Configured", app.DeploymentStatus);
         Assert.True(File.Exists(Path.Combine(panel.Root, "nginx", $"pelmefen-{app.Id}.conf")));
         Assert.True(File.Exists(Path.Combine(panel.Root, "www", "shop.example.com", "index.html")));
+        Assert.Contains("nginx -t\nsystemctl reload nginx\n", panel.Calls);
     }
 
     [Fact]

@@ -54,7 +54,7 @@ public class LicenceTests
         using var panel = new PanelFactory();
         var client = await panel.SignedInClientAsync();
         var file = ActivationFile(panel);
-        File.WriteAllText(file, """{"Request":{"InstallationId":"x","LicenseKey":"k","Label":""},"Reply":{"Accepted":true,"Plan":"Forged plan","Message":"","Expires":null}}""");
+        File.WriteAllText(file, """{"Reply":{"Accepted":true,"Plan":"Forged plan"}}""");
         try { Assert.Contains("Not active", await (await client.GetAsync("/Activation")).ReadPageAsync()); }
         finally { File.Delete(file); }
     }
@@ -69,7 +69,7 @@ public class LicenceTests
         var client = await panel.SignedInClientAsync();
         var file = ActivationFile(panel);
         var protector = panel.Services.GetRequiredService<IDataProtectionProvider>().CreateProtector(LicenseClient.ActivationPurpose);
-        File.WriteAllText(file, protector.Protect("""{"Request":{"InstallationId":"x","LicenseKey":"PF-TEST-KEY","Label":""},"Reply":{"Accepted":true,"Plan":"Stored plan","Message":"","Expires":null}}"""));
+        File.WriteAllText(file, protector.Protect("""{"Request":{"LicenseKey":"PF-TEST-KEY"},"Reply":{"Accepted":true,"Plan":"Stored plan"}}"""));
         try
         {
             Assert.Contains("Stored plan", await (await client.GetAsync("/Activation")).ReadPageAsync());

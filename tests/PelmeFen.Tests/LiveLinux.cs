@@ -15,7 +15,7 @@ namespace PelmeFen.Tests;
 public sealed class LiveLinux : PanelFactory
 {
     static readonly string Stubs = FindStubs();
-    static readonly string[] Variables = ["PATH", "PELMEFEN_STUB_LOG", "PELMEFEN_DNS_RECORDS", "HostingAgent__LetsEncryptRoot", "HostingAgent__NginxConfigRoot", "HostingAgent__ApacheConfigRoot"];
+    static readonly string[] Variables = ["PATH", "PELMEFEN_STUB_LOG", "PELMEFEN_DNS_RECORDS", "HostingAgent__LetsEncryptRoot", "HostingAgent__NginxConfigRoot", "HostingAgent__ApacheConfigRoot", "HostingAgent__DnsZoneInclude"];
     readonly Dictionary<string, string?> saved = Variables.ToDictionary(x => x, Environment.GetEnvironmentVariable);
     readonly WebApplication dns;
 
@@ -51,7 +51,7 @@ public sealed class LiveLinux : PanelFactory
         Environment.SetEnvironmentVariable("PATH", Stubs + ":" + saved["PATH"]);
         Environment.SetEnvironmentVariable("PELMEFEN_STUB_LOG", Log);
         Environment.SetEnvironmentVariable("PELMEFEN_DNS_RECORDS", Records);
-        foreach (var root in new[] { "LetsEncryptRoot", "NginxConfigRoot", "ApacheConfigRoot" }) Environment.SetEnvironmentVariable("HostingAgent__" + root, Settings["HostingAgent:" + root]);
+        foreach (var root in new[] { "LetsEncryptRoot", "NginxConfigRoot", "ApacheConfigRoot", "DnsZoneInclude" }) Environment.SetEnvironmentVariable("HostingAgent__" + root, Settings["HostingAgent:" + root]);
     }
 
     protected override void Dispose(bool disposing)

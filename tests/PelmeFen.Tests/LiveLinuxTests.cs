@@ -45,17 +45,6 @@ public class LiveLinuxTests : IDisposable
     }
 
     [Fact]
-    public async Task WebsiteConfigureWritesTheSiteFileAndReloadsNginx()
-    {
-        var app = await Website();
-        await Run("Websites", app.Id, "configure");
-        Assert.Contains("server_name www.example.org;", File.ReadAllText(Path.Combine(Root, "nginx", $"pelmefen-{app.Id}.conf")));
-        Assert.True(File.Exists(Path.Combine(Root, "www", "www.example.org", "index.html")));
-        Assert.Contains("nginx -t\nsystemctl reload nginx\n", panel.Calls);
-        Assert.Equal("Configured", app.DeploymentStatus);
-    }
-
-    [Fact]
     public async Task ZoneCreateWritesTheZoneAndReconfiguresBind()
     {
         await Run("DNSZone", domain.Id, "create");

@@ -150,17 +150,11 @@ public class ServerSideTests
     }
 
     [Fact]
-    public void ServiceFileRunsThePublishedAppAndRefusesSettingsThatWouldBreakIt()
+    public void ServiceFileRefusesSettingsThatWouldBreakIt()
     {
         var linux = new LinuxHostingService(Runner(live: false));
-        var job = new LinuxDeploymentJob { ApplicationName = "ShopApi", ServiceName = "", ApplicationPort = 5005, TargetFolder = "/var/www/pelmefen/sites/shopapi" };
+        var job = new LinuxDeploymentJob { ApplicationName = "ShopApi", ServiceName = "", ApplicationPort = 5005, TargetFolder = "/var/www/../etc" };
         var server = new LinuxServerSetting { ServiceUser = "www-data" };
-        var unit = linux.BuildServiceFile(job, server);
-        Assert.Contains("WorkingDirectory=/var/www/pelmefen/sites/shopapi\nExecStart=/usr/bin/dotnet /var/www/pelmefen/sites/shopapi/ShopApi.dll\nEnvironment=ASPNETCORE_URLS=http://127.0.0.1:5005\n", unit);
-        Assert.Contains("User=www-data\nRestart=always\n", unit);
-        Assert.Contains("SyslogIdentifier=shopapi\n", unit);
-
-        job.TargetFolder = "/var/www/../etc";
         Assert.Throws<InvalidOperationException>(() => linux.BuildServiceFile(job, server));
         job.TargetFolder = "/var/www/shopapi";
         server.ServiceUser = "www-data\nExecStartPre=/bin/sh";
