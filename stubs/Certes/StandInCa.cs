@@ -7,7 +7,6 @@ using System.Buffers.Text;
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
-using System.Text;
 using Certes.Acme.Resource;
 
 namespace Certes.Acme;
@@ -101,11 +100,10 @@ internal sealed class StandInCa(Uri directory)
     {
         lock (_gate)
         {
-            var order = Get(key, location);
-            var a = order.Authorizations[index];
+            var a = Get(key, location).Authorizations[index];
             if (validate && !a.Valid && a.Error is null)
             {
-                var expected = Base64Url.EncodeToString(SHA256.HashData(Encoding.UTF8.GetBytes(a.Token + "." + order.Account)));
+                var expected = key.DnsTxt(a.Token);
                 if (TxtValues("_acme-challenge." + a.Name).Contains(expected)) a.Valid = true;
                 else a.Error = $"No TXT record \"{expected}\" found at _acme-challenge.{a.Name}.";
             }
