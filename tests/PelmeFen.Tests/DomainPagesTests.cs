@@ -222,6 +222,26 @@ public class DomainPagesTests
     }
 
     [Fact]
+    public async Task WithARequiredWorkerAFailedStepIsNotQueuedForRetryHere()
+    {
+        using var panel = LivePanel(("HostingAgent:RequireAgentForSetup", "true"));
+        var client = await panel.SignedInClientAsync();
+        var id = await StartLiveSetupAsync(panel, client, "worker.example.org", "start", "CreateDns", "CreateCertificate");
+        using (var scope = panel.Services.CreateScope())
+        {
+            var db = scope.ServiceProvider.GetRequiredService<AppDbContext>();
+            var operation = db.HostingOperations.Single(x => x.Id == id);
+            var state = DomainSetupService.Read(operation);
+            state.Steps.Single(x => x.Key == "hosting").Status = "Failed";
+            operation.Output = JsonSerializer.Serialize(state);
+            await db.SaveChangesAsync();
+        }
+        var page = await (await client.PostFormAsync($"/DomainSetup/Retry/{id}", new() { ["approveRetry"] = "true" }, $"/DomainSetup/Details/{id}")).ReadPageAsync();
+        Assert.Contains("Execution worker is not enabled. Your pending items are saved.", page);
+        Assert.Equal("Failed", Step(panel, id, "hosting"));
+    }
+
+    [Fact]
     public async Task DomainStatusBoardSearchesFiltersAndSavesComments()
     {
         using var panel = new PanelFactory();

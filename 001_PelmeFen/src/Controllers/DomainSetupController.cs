@@ -210,6 +210,8 @@ public class DomainSetupController : Controller
     {
         try
         {
+            if (config.GetValue<bool>("HostingAgent:RequireAgentForSetup") && !paid.Enabled)
+                throw new InvalidOperationException("Execution worker is not enabled. Your pending items are saved.");
             // Retry does not target one step, so -1 fills the step field. This action always
             // redirects, even for JSON callers.
             if (paid.Enabled)
