@@ -33,7 +33,16 @@ public class LinuxDeploymentPagesTests
     {
         using var panel = new PanelFactory();
         var client = await panel.SignedInClientAsync();
-        var serverId = panel.Services.CreateScope().ServiceProvider.GetRequiredService<AppDbContext>().LinuxServerSettings.Single().Id;
+        int serverId;
+        using (var scope = panel.Services.CreateScope())
+        {
+            // The only server is no longer the default (the Linux servers page allows that).
+            var db = scope.ServiceProvider.GetRequiredService<AppDbContext>();
+            var server = db.LinuxServerSettings.Single();
+            server.IsDefault = false;
+            db.SaveChanges();
+            serverId = server.Id;
+        }
         var saved = await (await client.PostFormAsync("/LinuxDeployments/SaveConnection", new() { ["serverId"] = serverId.ToString(), ["serverHost"] = "localhost", ["sshPort"] = "2222", ["sshUserName"] = "deploy", ["sshPassword"] = "", ["realIpAddress"] = "192.0.2.20", ["hostingRootFolder"] = "/srv/apps", ["publishSourceFolder"] = "/srv/publish", ["systemdFolder"] = "/srv/units", ["serviceUser"] = "deploy" }, "/LinuxDeployments/NewApplication")).ReadPageAsync();
         Assert.Contains("Connection/settings saved. Server: localhost:2222", saved);
         Assert.Contains("value=\"/srv/apps\"", saved);
@@ -43,7 +52,7 @@ public class LinuxDeploymentPagesTests
         Assert.Contains("ExecStart=/usr/bin/dotnet /srv/apps/blog/Blog.dll", details);
         Assert.Contains("User=deploy", details);
         Assert.Contains("/srv/units/blog.service", details);
-        Assert.Single(panel.Services.CreateScope().ServiceProvider.GetRequiredService<AppDbContext>().LinuxServerSettings);
+        Assert.True(Assert.Single(panel.Services.CreateScope().ServiceProvider.GetRequiredService<AppDbContext>().LinuxServerSettings).IsDefault);
     }
 
     [Fact]

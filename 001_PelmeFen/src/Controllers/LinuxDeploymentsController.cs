@@ -204,6 +204,7 @@ public class LinuxDeploymentsController : Controller
 
         foreach (var other in _db.LinuxServerSettings.Where(x => x.Id != server.Id))
             other.IsDefault = false;
+        server.IsDefault = true;
 
         server.ServerHost = string.IsNullOrWhiteSpace(serverHost) ? "localhost" : serverHost.Trim();
         server.SshPort = sshPort <= 0 ? 22 : sshPort;
