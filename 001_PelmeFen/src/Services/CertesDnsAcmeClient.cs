@@ -50,9 +50,9 @@ public class CertesDnsAcmeClient(HttpClient http):IDnsAcmeClient{
     /// </summary>
     public async Task<DnsAcmeStart> StartAsync(string email,string[] names,bool staging,string accountKey){var acme=Context(staging,accountKey);await acme.NewAccount(email,true);var order=await acme.NewOrder(names);var r=await order.Resource();var proofs=await Proofs(acme,order,false);return new(acme.AccountKey.ToPem(),KeyFactory.NewKey(KeyAlgorithm.RS256).ToPem(),order.Location.AbsoluteUri,r.Expires?.UtcDateTime,proofs);}    public async Task<DnsAcmeUpdate> AdvanceAsync(string accountKey,string certificateKey,string orderUrl,bool staging,bool submit){var acme=Context(staging,accountKey);var order=acme.Order(OrderUri(orderUrl,staging));List<DnsCertificateProof> proofs;try{proofs=await Proofs(acme,order,submit);}catch(InvalidOperationException e){return new("Failed",Array.Empty<DnsCertificateProof>(),"",e.Message);}
         var r=await order.Resource();if(r.Status==OrderStatus.Invalid)return new("Failed",proofs,"","The certificate authority marked this order invalid. Correct DNS and start a new order.");
-        // The common name is the first non-wildcard identifier. First throws if every name is a
-        // wildcard.
-        if(submit&&r.Status==OrderStatus.Ready){await order.Finalize(new CsrInfo{CommonName=r.Identifiers.First(x=>!x.Value.StartsWith("*.")).Value},KeyFactory.FromPem(certificateKey));r=await order.Resource();}
+        // The common name is the first non-wildcard identifier, or the first name when every name
+        // is a wildcard.
+        if(submit&&r.Status==OrderStatus.Ready){await order.Finalize(new CsrInfo{CommonName=(r.Identifiers.FirstOrDefault(x=>!x.Value.StartsWith("*."))??r.Identifiers.First()).Value},KeyFactory.FromPem(certificateKey));r=await order.Resource();}
         // Production asks for the chain ending at "ISRG Root X1", while staging takes the default
         // chain.
         if(r.Status==OrderStatus.Valid){var chain=staging?await order.Download():await order.Download("ISRG Root X1");return new("Issued",proofs,chain.ToPem());}
