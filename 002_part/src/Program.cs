@@ -9,7 +9,6 @@ using System.Security.Claims;
 using System.Security.Cryptography;
 using System.Security.Principal;
 using System.Text.Json;
-using AgentPaths = PelmeFen.Services.HostingPaths;
 
 internal class Program
 {
@@ -63,7 +62,7 @@ internal class Program
                 {
                     HttpContext = new DefaultHttpContext
                     {
-                        User = new(new ClaimsIdentity([new(System.Security.Claims.ClaimTypes.Name, request.Actor)], "PanelWorker"))
+                        User = new(new ClaimsIdentity([new(ClaimTypes.Name, request.Actor)], "PanelWorker"))
                     }
                 };
                 await using var db = new AppDbContext(new DbContextOptionsBuilder<AppDbContext>().UseSqlite(configuration.GetConnectionString("DefaultConnection")).Options, accessor);
@@ -73,10 +72,10 @@ internal class Program
                 if (request.Action == "hosting")
                 {
                     if (request.MailboxPassword is not null || request.AdminPassword is not null) throw new InvalidOperationException("Mail credentials are not part of a hosting-only request.");
-                    var agentPaths = new AgentPaths(db, configuration);
+                    var agentPaths = new HostingPaths(db, configuration);
                     using var agentHttp = new HttpClient();
-                    var agentOutput = new WindowsCommandRunner(configuration);
-                    var agentHosting = new WindowsHostingService(db, configuration, agentOutput, new SmarterMailClient(agentHttp, configuration), agentPaths);
+                    var agentWindowsRunner = new WindowsCommandRunner(configuration);
+                    var agentHosting = new WindowsHostingService(db, configuration, agentWindowsRunner, new SmarterMailClient(agentHttp, configuration), agentPaths);
                     var agentControl = new HostingControlService(db, configuration, new ServerCommandRunner(configuration), agentHosting, agentPaths);
                     var agentProvisioner = new AutomaticHostingService(db, configuration, agentPaths, agentControl);
                     await new HostingWorkerService(db, agentProvisioner, configuration).ExecuteAsync(request.Id);
@@ -102,7 +101,7 @@ internal class Program
                     // Trimming and then appending a backslash means the path must lie strictly
                     // below a root. For example, with root C:\Sites, both C:\Sites and C:\Sites2\a
                     // are rejected, while C:\Sites\a is accepted.
-                    if (!allowedRoots.Any(root => path.StartsWith(Path.GetFullPath(root).TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase)) || protectedRoots.Any(root => AgentPaths.Overlaps(path, root, true))) throw new InvalidOperationException("The selected path is outside worker scope or overlaps a protected panel directory.");
+                    if (!allowedRoots.Any(root => path.StartsWith(Path.GetFullPath(root).TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase)) || protectedRoots.Any(root => HostingPaths.Overlaps(path, root, true))) throw new InvalidOperationException("The selected path is outside worker scope or overlaps a protected panel directory.");
                     if (state.HostingAppId is not null)
                     {
                         var expectedApp = await db.HostingApps.AsNoTracking().SingleOrDefaultAsync(x => x.Id == state.HostingAppId.Value);
@@ -126,10 +125,10 @@ internal class Program
                         if ((expectedSite.IisSiteId.HasValue && root.GetProperty("id").GetInt64() != expectedSite.IisSiteId.Value) || !root.GetProperty("path").GetString()!.Equals(state.HostingPath, StringComparison.OrdinalIgnoreCase) || root.GetProperty("pool").GetString() != state.Settings.DomainName || !root.GetProperty("hosts").EnumerateArray().Any(x => x.GetString()!.Equals(state.Settings.DomainName, StringComparison.OrdinalIgnoreCase))) throw new InvalidOperationException("IIS identity differs from the selected setup. Inspect it before changing services.");
                     }
                 }
-                var paths = new AgentPaths(db, configuration);
+                var paths = new HostingPaths(db, configuration);
                 using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
-                var output = new WindowsCommandRunner(configuration);
-                var hosting = new WindowsHostingService(db, configuration, output, new SmarterMailClient(http, configuration), paths);
+                var windowsRunner = new WindowsCommandRunner(configuration);
+                var hosting = new WindowsHostingService(db, configuration, windowsRunner, new SmarterMailClient(http, configuration), paths);
                 var control = new HostingControlService(db, configuration, new ServerCommandRunner(configuration), hosting, paths);
                 var automatic = new AutomaticHostingService(db, configuration, paths, control);
                 var workflow = new DomainSetupService(db, control, automatic, configuration);
