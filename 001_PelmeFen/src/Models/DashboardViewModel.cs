@@ -5,10 +5,10 @@ namespace PelmeFen.Models;
 /// </summary>
 public class DashboardViewModel
 {
-    public int Domains { get; set; }
-    public int Applications { get; set; }
-    public int Mailboxes { get; set; }
-    public int Certificates { get; set; }
+    public int DomainCount { get; set; }
+    public int ApplicationCount { get; set; }
+    public int MailboxCount { get; set; }
+    public int CertificateCount { get; set; }
     /// <summary>
     /// Kept apart from the two renewal lists below.
     /// </summary>
