@@ -55,8 +55,8 @@ public class AccountController : Controller
         var hasher = new PasswordHasher<PanelAdmin>();
         // An unknown user name still gets a full hash check against a throwaway hash, so the
         // response time does not reveal whether the name exists.
-        var hashAtLookup = admin ?? new PanelAdmin { PasswordHash = hasher.HashPassword(new PanelAdmin(), Guid.NewGuid().ToString()) };
-        var result = hasher.VerifyHashedPassword(hashAtLookup, hashAtLookup.PasswordHash, item.Password);
+        var adminToVerify = admin ?? new PanelAdmin { PasswordHash = hasher.HashPassword(new PanelAdmin(), Guid.NewGuid().ToString()) };
+        var result = hasher.VerifyHashedPassword(adminToVerify, adminToVerify.PasswordHash, item.Password);
         // Both failure cases give the same message for the same reason.
         if (admin is null || result == PasswordVerificationResult.Failed)
         {

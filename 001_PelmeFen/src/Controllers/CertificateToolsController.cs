@@ -103,7 +103,7 @@ public class CertificateToolsController(AppDbContext db, IHttpClientFactory http
             var root = json.RootElement;
             // Status 0 means the lookup succeeded. The AD flag must also be present and true. A
             // missing flag counts as not verified.
-            page.DnssecVerified = root.GetProperty("Status").GetInt32() == 0 && root.TryGetProperty("AD", out var ad) && ad.GetBoolean();
+            page.DnssecVerified = root.GetProperty("Status").GetInt32() == SiteDnsStatus.Resolved && root.TryGetProperty("AD", out var ad) && ad.GetBoolean();
             page.DnssecMessage = page.DnssecVerified
                 ? "The validating resolver authenticated this zone's DNSSEC response. Confirm the mail server presents this certificate before publishing any TLSA record."
                 : "DNSSEC authentication was not established. Do not publish DANE TLSA records as a security fix until the zone and parent DS delegation are correctly signed.";
@@ -112,7 +112,7 @@ public class CertificateToolsController(AppDbContext db, IHttpClientFactory http
             page.MailCovered = leaf.MatchesHostname(page.MailHostname) && leaf.NotBefore.ToUniversalTime() <= DateTime.UtcNow && leaf.NotAfter.ToUniversalTime() > DateTime.UtcNow && !cert.IsStaging;
             page.TlsaValue = CertificateExport.Tlsa(leaf);
         }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or System.Text.Json.JsonException or System.Security.Cryptography.CryptographicException or IOException or InvalidOperationException)
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or JsonException or System.Security.Cryptography.CryptographicException or IOException or InvalidOperationException)
         {
             // A failure in the DNS step or the certificate step replaces the message. Nothing is
             // written anywhere.

@@ -16,7 +16,7 @@ public class DomainSetupController : Controller
     /// When Enabled, the actions below send work to this client instead of running it through
     /// DomainSetupService in this process.
     /// </summary>
-    private readonly DomainSetupAgentClient paid;
+    private readonly DomainSetupAgentClient agent;
 
     public DomainSetupController(
         AppDbContext db,
@@ -29,7 +29,7 @@ public class DomainSetupController : Controller
         this.setup = setup;
         this.config = config;
         this.paths = paths;
-        this.paid = agent;
+        this.agent = agent;
     }
 
     public async Task<IActionResult> Create(int? domainId)
@@ -42,19 +42,18 @@ public class DomainSetupController : Controller
         // Default profiles sort first, so after the compatibility filter the preselected profile
         // is the default one if it is compatible, otherwise the first compatible one, or 0 when
         // none remain.
-        var allPlans = await db.HostingFolderSettings.AsNoTracking()
+        var activeProfiles = await db.HostingFolderSettings.AsNoTracking()
             .Where(x => x.IsActive)
             .OrderByDescending(x => x.IsDefault)
             .ToListAsync();
-        var plans = allPlans
+        var profiles = activeProfiles
             .Where(x => paths.Compatible(HostingPaths.Engine(x.OperatingSystem)))
             .ToList();
-        item.FolderProfileId = plans.FirstOrDefault()?.Id ?? 0;
+        item.FolderProfileId = profiles.FirstOrDefault()?.Id ?? 0;
         item.WebsiteAddress = config["HostingAgent:PublicIpAddress"] ?? "";
         if (domainId != null)
         {
-            var record = await db.Domains.AsNoTracking().SingleOrDefaultAsync(x => x.Id == domainId);
-            var domain = record;
+            var domain = await db.Domains.AsNoTracking().SingleOrDefaultAsync(x => x.Id == domainId);
             if (domain == null) return NotFound();
             var domains = await WebspaceDashboard.LoadAsync(db, domain.DomainName);
             // If this setup still needs continuation, open it rather than start a second setup for
@@ -116,7 +115,7 @@ public class DomainSetupController : Controller
         ViewBag.AutoRun = run == "all";
         ViewBag.ApprovalRequired = config.GetValue<bool>("HostingAgent:RequireDomainApproval")
             && (row == null || !DomainSetupService.Approved(DomainSetupService.Read(row)));
-        ViewBag.WorkerPending = config.GetValue<bool>("HostingAgent:RequireAgentForSetup") && !paid.Enabled;
+        ViewBag.WorkerPending = config.GetValue<bool>("HostingAgent:RequireAgentForSetup") && !agent.Enabled;
         return row == null
             ? NotFound()
             : View(new DomainSetupPage(row, DomainSetupService.Read(row)));
@@ -133,7 +132,7 @@ public class DomainSetupController : Controller
         var approved = !config.GetValue<bool>("HostingAgent:RequireDomainApproval") || DomainSetupService.Approved(state);
         // Steps can be run only when approval is satisfied and, if the agent is required, the
         // agent is enabled.
-        var available = (!config.GetValue<bool>("HostingAgent:RequireAgentForSetup") || paid.Enabled) && approved;
+        var available = (!config.GetValue<bool>("HostingAgent:RequireAgentForSetup") || agent.Enabled) && approved;
         return Json(new
         {
             status = row.Status,
@@ -171,14 +170,14 @@ public class DomainSetupController : Controller
         {
             // This check runs before any dispatch, so a refused request changes nothing on the
             // server.
-            if (config.GetValue<bool>("HostingAgent:RequireAgentForSetup") && !paid.Enabled)
+            if (config.GetValue<bool>("HostingAgent:RequireAgentForSetup") && !agent.Enabled)
                 throw new InvalidOperationException(
                     "Automatic setup is waiting for approval of the local hosting worker. Your" +
                     " selected services are saved; no server changes were run.");
             // expectedStep goes to both the agent and the local path. Next passes false for the
             // two flags that ContinueStep sets to true and approveRetry.
-            if (paid.Enabled)
-                await paid.SendAsync(new SetupAgentRequest(
+            if (agent.Enabled)
+                await agent.SendAsync(new SetupAgentRequest(
                     "advance",
                     id,
                     expectedStep,
@@ -210,12 +209,12 @@ public class DomainSetupController : Controller
     {
         try
         {
-            if (config.GetValue<bool>("HostingAgent:RequireAgentForSetup") && !paid.Enabled)
+            if (config.GetValue<bool>("HostingAgent:RequireAgentForSetup") && !agent.Enabled)
                 throw new InvalidOperationException("Execution worker is not enabled. Your pending items are saved.");
             // Retry does not target one step, so -1 fills the step field. This action always
             // redirects, even for JSON callers.
-            if (paid.Enabled)
-                await paid.SendAsync(new SetupAgentRequest(
+            if (agent.Enabled)
+                await agent.SendAsync(new SetupAgentRequest(
                     "retry",
                     id,
                     -1,
@@ -250,10 +249,10 @@ public class DomainSetupController : Controller
             // step. Unknown keys are rejected before the worker check.
             var stepIndex = state.Steps.FindIndex(x => x.Key == stepKey);
             if (stepIndex < 0) throw new InvalidOperationException("Unknown setup item.");
-            if (config.GetValue<bool>("HostingAgent:RequireAgentForSetup") && !paid.Enabled)
+            if (config.GetValue<bool>("HostingAgent:RequireAgentForSetup") && !agent.Enabled)
                 throw new InvalidOperationException("Execution worker is not enabled. Your pending items are saved.");
-            if (paid.Enabled)
-                await paid.SendAsync(new SetupAgentRequest(
+            if (agent.Enabled)
+                await agent.SendAsync(new SetupAgentRequest(
                     "step",
                     id,
                     stepIndex,
@@ -309,14 +308,14 @@ public class DomainSetupController : Controller
     {
         // Unlike Create, this list is not ordered by IsDefault; it only applies the same
         // compatibility filter.
-        var plans = await db.HostingFolderSettings.AsNoTracking().Where(x => x.IsActive).ToListAsync();
-        ViewBag.Profiles = plans
+        var profiles = await db.HostingFolderSettings.AsNoTracking().Where(x => x.IsActive).ToListAsync();
+        ViewBag.Profiles = profiles
             .Where(x => paths.Compatible(HostingPaths.Engine(x.OperatingSystem)))
             .Select(x => new Microsoft.AspNetCore.Mvc.Rendering.SelectListItem(
                 $"{x.ProfileName} — {x.HostingRootFolder} / {x.MainFolderPattern}",
                 x.Id.ToString()))
             .ToList();
         ViewBag.LiveEnabled = setup.Enabled;
-        ViewBag.WorkerPending = config.GetValue<bool>("HostingAgent:RequireAgentForSetup") && !paid.Enabled;
+        ViewBag.WorkerPending = config.GetValue<bool>("HostingAgent:RequireAgentForSetup") && !agent.Enabled;
     }
 }

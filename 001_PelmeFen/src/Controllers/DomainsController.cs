@@ -15,11 +15,11 @@ public class DomainsController : Controller
     public async Task<IActionResult> Index(string? q) { ViewBag.Search=q; return View(await WebspaceDashboard.LoadAsync(_db,q)); }
     public async Task<IActionResult> Details(int id)
     {
-        var d=await _db.Domains.AsNoTracking().SingleOrDefaultAsync(x=>x.Id==id); if(d==null)return NotFound();
+        var domain=await _db.Domains.AsNoTracking().SingleOrDefaultAsync(x=>x.Id==id); if(domain==null)return NotFound();
         // The queries are awaited one after another. A DbContext does not allow concurrent
         // operations.
-        var o=new DomainOverview { Domain=d, Applications=await _db.HostingApps.AsNoTracking().Where(x=>x.DomainRecordId==id).ToListAsync(), DnsRecords=await _db.SubDomains.AsNoTracking().Where(x=>x.DomainRecordId==id).ToListAsync(), Mailboxes=await _db.EmailAccounts.AsNoTracking().Where(x=>x.DomainRecordId==id).ToListAsync(), Certificates=await _db.Certificates.AsNoTracking().Where(x=>x.DomainRecordId==id).ToListAsync() };
-        return View(o);
+        var overview=new DomainOverview { Domain=domain, Applications=await _db.HostingApps.AsNoTracking().Where(x=>x.DomainRecordId==id).ToListAsync(), DnsRecords=await _db.SubDomains.AsNoTracking().Where(x=>x.DomainRecordId==id).ToListAsync(), Mailboxes=await _db.EmailAccounts.AsNoTracking().Where(x=>x.DomainRecordId==id).ToListAsync(), Certificates=await _db.Certificates.AsNoTracking().Where(x=>x.DomainRecordId==id).ToListAsync() };
+        return View(overview);
     }
     /// <summary>
     /// The form starts with today's UTC date, with the time part removed.

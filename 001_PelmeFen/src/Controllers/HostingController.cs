@@ -18,11 +18,11 @@ public class HostingController(AppDbContext db, AutomaticHostingService hosting,
 {
     public async Task<IActionResult> Create(int? profileId, int? domainId)
     {
-        var profile = await Profiles();
+        var profiles = await Profiles();
         // The requested profile wins if it is active. Otherwise the first compatible profile is
         // chosen, defaults first and then by name. If none fits, FolderProfileId stays 0.
-        var selected = profile.FirstOrDefault(x => x.Id == profileId)
-            ?? profile.FirstOrDefault(Compatible);
+        var selected = profiles.FirstOrDefault(x => x.Id == profileId)
+            ?? profiles.FirstOrDefault(Compatible);
         await LoadChoices();
         // A missing or unknown domainId leaves DomainRecordId at 0 and the hostname empty.
         var domain = domainId is null ? null : await db.Domains.FindAsync(domainId.Value);

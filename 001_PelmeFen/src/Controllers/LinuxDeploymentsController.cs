@@ -271,10 +271,10 @@ public class LinuxDeploymentsController : Controller
         log.Add("Service file created: " + item.ServiceFilePath);
 
         var service = _linux.NormalizeServiceName(item.ServiceName, item.ApplicationName);
-        foreach (var systemctl in new[] { "daemon-reload", "enable " + service, "start " + service, "status " + service + " --no-pager" })
+        foreach (var args in new[] { "daemon-reload", "enable " + service, "start " + service, "status " + service + " --no-pager" })
         {
-            log.Add("STEP: sudo systemctl " + systemctl);
-            log.Add(await _linux.RunCommandAsync("systemctl", systemctl));
+            log.Add("STEP: sudo systemctl " + args);
+            log.Add(await _linux.RunCommandAsync("systemctl", args));
         }
 
         item.LastCommandOutput = string.Join("\n\n", log);
