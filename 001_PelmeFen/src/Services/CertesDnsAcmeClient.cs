@@ -5,13 +5,13 @@ public class CertesDnsAcmeClient(HttpClient http):IDnsAcmeClient{
     /// Without a stored key, a new ES256 account key is generated. StartAsync returns it as PEM so
     /// later calls reuse the same account.
     /// </summary>
-    private AcmeContext Context(bool staging,string? key=null){var uri=staging?WellKnownServers.LetsEncryptStagingV2:WellKnownServers.LetsEncryptV2;return new(uri,key is null?KeyFactory.NewKey(KeyAlgorithm.ES256):KeyFactory.FromPem(key),new AcmeHttpClient(uri,http));}
-    private static Uri OrderUri(string value, bool staging)
+    private AcmeContext Context(bool staging,string? accountKey=null){var uri=staging?WellKnownServers.LetsEncryptStagingV2:WellKnownServers.LetsEncryptV2;return new(uri,accountKey is null?KeyFactory.NewKey(KeyAlgorithm.ES256):KeyFactory.FromPem(accountKey),new AcmeHttpClient(uri,http));}
+    private static Uri OrderUri(string orderUrl, bool staging)
     {
         var root = staging ? WellKnownServers.LetsEncryptStagingV2 : WellKnownServers.LetsEncryptV2;
         // The order URL is read back from stored data. Only HTTPS URLs on the selected CA's host,
         // with no user info, are accepted.
-        if (!Uri.TryCreate(value, UriKind.Absolute, out var uri) || uri.Scheme != Uri.UriSchemeHttps ||
+        if (!Uri.TryCreate(orderUrl, UriKind.Absolute, out var uri) || uri.Scheme != Uri.UriSchemeHttps ||
             uri.Authority != root.Authority || !string.IsNullOrEmpty(uri.UserInfo))
             throw new InvalidOperationException("Invalid ACME order endpoint.");
         return uri;

@@ -91,9 +91,9 @@ public class DnsCertificateService(
         if (order.Status is "Issued" or "Cancelled") return;
         if (order.Status == "Draft" || string.IsNullOrEmpty(order.OrderUrl)) throw new InvalidOperationException("Start the reviewed order first.");
         if (order.ExpiresOn <= DateTime.UtcNow) { order.Status = "Expired"; order.Message = "This ACME order expired. Start a new request; do not reuse its TXT values."; await db.SaveChangesAsync(); return; }
-        var account = Protector.Unprotect(order.ProtectedAccountKey); var key = Protector.Unprotect(order.ProtectedCertificateKey);
+        var accountKey = Protector.Unprotect(order.ProtectedAccountKey); var certificateKey = Protector.Unprotect(order.ProtectedCertificateKey);
         // The first call only reads the order state. Nothing is submitted for validation yet.
-        var current = await acme.AdvanceAsync(account, key, order.OrderUrl, order.Staging, submit: false);
+        var current = await acme.AdvanceAsync(accountKey, certificateKey, order.OrderUrl, order.Staging, submit: false);
         if (current.Status == "Failed") { order.Status = "Failed"; order.Message = current.Error; await Log(order, "DNS authorization failed", order.Message); return; }
         if (current.Status != "Issued")
         {
@@ -114,7 +114,7 @@ public class DnsCertificateService(
                 // every value is visible.
                 await db.SaveChangesAsync(); return;
             }
-            current = await acme.AdvanceAsync(account, key, order.OrderUrl, order.Staging, submit: true);
+            current = await acme.AdvanceAsync(accountKey, certificateKey, order.OrderUrl, order.Staging, submit: true);
         }
         // A CA "Issued" becomes "Finalizing" here. The order turns "Issued" only after a
         // certificate record exists.
@@ -127,7 +127,7 @@ public class DnsCertificateService(
             await using var transaction = await db.Database.BeginTransactionAsync();
             // Pairs the issued PEM with the order's own key, and checks validity and coverage
             // before anything is written.
-            using var certificate = X509Certificate2.CreateFromPem(current.CertificatePem, key);
+            using var certificate = X509Certificate2.CreateFromPem(current.CertificatePem, certificateKey);
             if (certificate.NotBefore.ToUniversalTime() > DateTime.UtcNow || certificate.NotAfter.ToUniversalTime() <= DateTime.UtcNow) throw new InvalidOperationException("The issued certificate is not currently valid; check the server clock and CA response.");
             foreach (var name in order.Names.Split(','))
                 if (!CertificateNames.Covers(certificate, name)) throw new InvalidOperationException("Issued certificate does not cover every reviewed hostname.");
@@ -146,7 +146,7 @@ public class DnsCertificateService(
             PrivateCertificateStorage.Prepare(directory);
             var publicPath = Path.Combine(directory, "fullchain.pem"); var keyPath = Path.Combine(directory, "privkey.pem");
             await ManagedFiles.WriteAsync(publicPath, current.CertificatePem);
-            await ManagedFiles.WriteAsync(keyPath, key, secret: true);
+            await ManagedFiles.WriteAsync(keyPath, certificateKey, secret: true);
             var liveApp = await db.HostingApps.SingleAsync(x => x.Id == order.HostingAppId);
             var record = new CertificateRecord { HostingAppId = liveApp.Id, DomainRecordId = liveApp.DomainRecordId, CommonName = liveApp.BindingHost, SubjectAlternativeNames = order.Names, CertificateType = "Let's Encrypt DNS", ValidationMethod = "Dns01", IsStaging = order.Staging, AcmeContactEmail = order.ContactEmail, ValidFrom = certificate.NotBefore.ToUniversalTime(), ValidTo = certificate.NotAfter.ToUniversalTime(), Issuer = certificate.Issuer, Status = order.Staging ? "Staging" : "Active", CertificatePath = publicPath, PrivateKeyPath = keyPath };
             // Saving first assigns record.Id, which the order then points to.

@@ -191,7 +191,7 @@ public class DomainSetupService(AppDbContext db,HostingControlService control,Au
   var index=individual?expectedStep:DomainSetupPolicy.Next(state);
   // A negative index means nothing is runnable. Requested Failed or Pending steps leave the setup
   // Needs attention, and an earlier CompletedOn is kept.
-  if(index<0){operation.Status=state.Steps.Any(x=>IsRequested(state.Settings,x.Key)&&x.Status is "Failed" or "Pending")?"Needs attention":"Succeeded";if(operation.Status=="Succeeded"){var current=operation.CompletedOn??DateTime.UtcNow;operation.CompletedOn=current;}await db.SaveChangesAsync();return;}
+  if(index<0){operation.Status=state.Steps.Any(x=>IsRequested(state.Settings,x.Key)&&x.Status is "Failed" or "Pending")?"Needs attention":"Succeeded";if(operation.Status=="Succeeded"){operation.CompletedOn=operation.CompletedOn??DateTime.UtcNow;}await db.SaveChangesAsync();return;}
   if(index>=state.Steps.Count)throw new InvalidOperationException("Choose a known setup step.");
   // In sequential mode, a stale or repeated submit whose expected step is no longer next returns
   // without changes.
@@ -243,15 +243,15 @@ public class DomainSetupService(AppDbContext db,HostingControlService control,Au
   switch(step.Key)
   {
    case "hosting":
-    HostingApp host;HostingLocation location;
+    HostingApp app;HostingLocation location;
     var existing=state.HostingAppId is int existingAppId?await db.HostingApps.FindAsync(existingAppId):null;
     // Reused hosting must still match the domain, host, platform and port 80.
-    if(existing is not null){if(existing.DomainRecordId!=domainId||existing.BindingHost!=r.DomainName||existing.Platform!=r.Platform||existing.HttpPort!=80)throw new InvalidOperationException("Hosting settings changed; inspect them before retrying.");host=existing;var paths=new HostingPaths(db,config);location=await paths.ResolveAsync(host);await paths.EnsureExclusiveAsync(host,location);}
-    else{var job=await automatic.PrepareAsync(new CreateHostingRequest{DomainRecordId=domainId,FolderProfileId=r.FolderProfileId,Hostname=r.DomainName,Platform=r.Platform});host=job.Item1;location=job.Item2;}
+    if(existing is not null){if(existing.DomainRecordId!=domainId||existing.BindingHost!=r.DomainName||existing.Platform!=r.Platform||existing.HttpPort!=80)throw new InvalidOperationException("Hosting settings changed; inspect them before retrying.");app=existing;var paths=new HostingPaths(db,config);location=await paths.ResolveAsync(app);await paths.EnsureExclusiveAsync(app,location);}
+    else{var prepared=await automatic.PrepareAsync(new CreateHostingRequest{DomainRecordId=domainId,FolderProfileId=r.FolderProfileId,Hostname=r.DomainName,Platform=r.Platform});app=prepared.Item1;location=prepared.Item2;}
     if(location.Path!=state.HostingPath)throw new InvalidOperationException("The hosting profile changed after approval. Review the individual hosting settings before creating this website.");
     // Id 0 means a newly prepared app. Saving it and storing the id makes a retry reuse it.
-    if(host.Id==0){db.HostingApps.Add(host);await db.SaveChangesAsync();state.HostingAppId=host.Id;}
-    await Apply("Websites",host.Id,"configure");step.Link=$"/HostingApps/Edit/{host.Id}";step.Message="Hosting started at "+location.Path+". Publish your application files separately.";break;
+    if(app.Id==0){db.HostingApps.Add(app);await db.SaveChangesAsync();state.HostingAppId=app.Id;}
+    await Apply("Websites",app.Id,"configure");step.Link=$"/HostingApps/Edit/{app.Id}";step.Message="Hosting started at "+location.Path+". Publish your application files separately.";break;
    case "zone":
     // An existing managed zone is only checked, never recreated.
     await Apply("DNSZone",domainId,await db.ManagedDnsZones.AnyAsync(x=>x.DomainRecordId==domainId)?"check":"create");step.Message="Selected DNS zone is ready on the configured DNS server. Registrar delegation is unchanged.";break;

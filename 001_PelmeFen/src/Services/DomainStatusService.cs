@@ -47,13 +47,13 @@ public class DomainStatusService(AppDbContext db)
             .Select(x => new { x.Id, x.HostingAppId, x.Status, x.Message })
             .ToListAsync();
 
-        var list = new List<DomainStatusRow>();
+        var rows = new List<DomainStatusRow>();
         // Every domain gets a row, even one with nothing configured. It is added first and filled
         // in below.
         foreach (var domain in domains)
         {
             var row = new DomainStatusRow { Domain = domain };
-            list.Add(row);
+            rows.Add(row);
             var domainApps = apps.Where(x => x.DomainRecordId == domain.Id).ToList();
             // Primary app: the one whose BindingHost equals the domain name (case-insensitive),
             // with ties going to the lowest Id. It is null when the domain has no apps.
@@ -216,8 +216,8 @@ public class DomainStatusService(AppDbContext db)
             }
             else if (domainApps.Any(a => a.DeploymentStatus != "Running"))
             {
-                var noisy = domainApps.First(a => a.DeploymentStatus != "Running");
-                Set("Needs attention", $"Check the saved hosting state for {noisy.BindingHost}.", $"/SiteDiagnostics/Index/{noisy.Id}");
+                var notRunning = domainApps.First(a => a.DeploymentStatus != "Running");
+                Set("Needs attention", $"Check the saved hosting state for {notRunning.BindingHost}.", $"/SiteDiagnostics/Index/{notRunning.Id}");
             }
             else if ((state?.Settings.CreateDns ?? true) && (domainSubs.Count == 0 || domainSubs.Count(x => published.Any(p => p.SubDomainRecordId == x.Id)) < domainSubs.Count))
                 Set("Setup needed", domainSubs.Count == 0 ? "Add DNS records and verify public nameserver delegation." : "Publish or correct the remaining DNS records.", domainSubs.Count == 0 ? $"/SubDomains/Create?domainId={domain.Id}" : $"/SubDomains?domainId={domain.Id}");
@@ -238,7 +238,7 @@ public class DomainStatusService(AppDbContext db)
                 Set("Last checks passed", "Review diagnostics or recheck the site when needed.", $"/SiteDiagnostics/Index/{app.Id}", "Check site", 4);
         }
         // Rows are ordered by urgency, then alphabetically within the same priority.
-        return list.OrderBy(x => x.Priority).ThenBy(x => x.Domain.DomainName).ToList();
+        return rows.OrderBy(x => x.Priority).ThenBy(x => x.Domain.DomainName).ToList();
     }
 
     /// <summary>

@@ -205,9 +205,9 @@ public class HostingControlService {
         // DNS-01 certificates can only be installed here, never issued or renewed.
         Require(certificate.ValidationMethod!="Dns01" || action=="install","Use the DNS certificate workflow to renew this certificate with fresh TXT validation.");
         if(action=="install"){
-            var install=await db.HostingApps.FirstOrDefaultAsync(x=>x.DomainRecordId==certificate.DomainRecordId && (certificate.HostingAppId!=null? x.Id==certificate.HostingAppId : x.BindingHost==certificate.CommonName))??throw new InvalidOperationException("Register a website with this certificate hostname first.");
+            var website=await db.HostingApps.FirstOrDefaultAsync(x=>x.DomainRecordId==certificate.DomainRecordId && (certificate.HostingAppId!=null? x.Id==certificate.HostingAppId : x.BindingHost==certificate.CommonName))??throw new InvalidOperationException("Register a website with this certificate hostname first.");
             Require(certificate.Status=="Active" && certificate.ValidTo!=null && certificate.ValidTo>DateTime.UtcNow,"Import or issue a valid certificate first.");
-            var certificateWebsitePlan=await WebsitePlan(install.Id,"configure",certificate.Id);
+            var certificateWebsitePlan=await WebsitePlan(website.Id,"configure",certificate.Id);
             return new ServerPlan{Preview="Install the selected active certificate using the website configuration below.\n"+certificateWebsitePlan.Preview,Apply=certificateWebsitePlan.Apply};
         }
         var contact=string.IsNullOrWhiteSpace(certificate.AcmeContactEmail)?Setting("AcmeEmail",""):certificate.AcmeContactEmail; Require(new EmailAddressAttribute().IsValid(contact) && !contact.Any(char.IsControl),"Set HostingAgent:AcmeEmail to your certificate contact address.");

@@ -10,7 +10,7 @@ public static partial class HostingInput
     /// At most 253 characters in all. Each label is 1–63 letters, digits or hyphens, with no hyphen
     /// at either end. An empty label, as in "a..b", fails.
     /// </summary>
-    public static bool IsDomain(string value) => !string.IsNullOrWhiteSpace(value) && value.Length <= 253 && value.TrimEnd('.').Split('.').All(label => MyRegex().IsMatch(label));
+    public static bool IsDomain(string value) => !string.IsNullOrWhiteSpace(value) && value.Length <= 253 && value.TrimEnd('.').Split('.').All(label => DomainLabelRegex().IsMatch(label));
     /// <summary>
     /// Also accepts "@", "*" labels and underscores, such as "_dmarc".
     /// </summary>
@@ -42,15 +42,15 @@ public static partial class HostingInput
             "A" => System.Net.IPAddress.TryParse(value, out var ipv4) && ipv4.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork ? "" : "A records require an IPv4 address.",
             "AAAA" => System.Net.IPAddress.TryParse(value, out var ipv6) && ipv6.AddressFamily == System.Net.Sockets.AddressFamily.InterNetworkV6 ? "" : "AAAA records require an IPv6 address.",
             "CNAME" or "NS" => IsDomain(value) ? "" : "Enter a hostname, such as mail.example.com.",
-            "MX" => parts.Length == 2 && Ushort(parts[0]) && IsDomain(parts[1]) ? "" : "MX format: priority hostname (for example 10 mail.example.com).",
-            "SRV" => parts.Length == 4 && parts.Take(3).All(Ushort) && (parts[3] == "." || IsDomain(parts[3])) ? "" : "SRV format: priority weight port hostname.",
+            "MX" => parts.Length == 2 && IsUInt16(parts[0]) && IsDomain(parts[1]) ? "" : "MX format: priority hostname (for example 10 mail.example.com).",
+            "SRV" => parts.Length == 4 && parts.Take(3).All(IsUInt16) && (parts[3] == "." || IsDomain(parts[3])) ? "" : "SRV format: priority weight port hostname.",
             "TXT" => System.Text.Encoding.UTF8.GetByteCount(value) <= 255 ? "" : "TXT values must fit one 255-byte character string; split longer values into separate records.",
             _ => "Choose a supported DNS record type."
         };
     }
-    internal static bool Ushort(string s) => ushort.TryParse(s, out _);
+    internal static bool IsUInt16(string s) => ushort.TryParse(s, out _);
 
-    [GeneratedRegex(@"^[a-zA-Z0-9](?:[a-zA-Z0-9-]{0,61}[a-zA-Z0-9])?$")] private static partial Regex MyRegex();
+    [GeneratedRegex(@"^[a-zA-Z0-9](?:[a-zA-Z0-9-]{0,61}[a-zA-Z0-9])?$")] private static partial Regex DomainLabelRegex();
     [GeneratedRegex(@"^[a-zA-Z0-9_](?:[a-zA-Z0-9_-]{0,61}[a-zA-Z0-9_])?$")] private static partial Regex DnsRegex();
     [GeneratedRegex(@"^[a-zA-Z0-9][a-zA-Z0-9_-]{0,79}$")] private static partial Regex ServiceRegex();
 }

@@ -39,8 +39,8 @@ public class HostingValidationFilter : IAsyncActionFilter
             };
             if (referenced) { controller.TempData["Message"] = "Remove the related services or applied server configuration before deleting this record."; context.Result = controller.RedirectToAction("Index"); return; }
         }
-        context.ActionArguments.TryGetValue("item", out var value);
-        if (!HttpMethods.IsPost(context.HttpContext.Request.Method) || context.Controller is not Controller c || value is null)
+        context.ActionArguments.TryGetValue("item", out var model);
+        if (!HttpMethods.IsPost(context.HttpContext.Request.Method) || context.Controller is not Controller c || model is null)
         {
             await next();
             return;
@@ -50,19 +50,19 @@ public class HostingValidationFilter : IAsyncActionFilter
 
         // Null strings on the bound model become empty so the Trim, ToLower and Length calls below
         // cannot throw.
-        foreach (var property in value.GetType().GetProperties().Where(p => p.PropertyType == typeof(string) && p.CanWrite))
+        foreach (var property in model.GetType().GetProperties().Where(p => p.PropertyType == typeof(string) && p.CanWrite))
         {
-            if (property.GetValue(value) is null) property.SetValue(value, string.Empty);
+            if (property.GetValue(model) is null) property.SetValue(model, string.Empty);
         }
 
         // DomainRecordId is read by reflection, so any model with that property is checked against
         // an existing domain.
-        var domainIdValue = value.GetType().GetProperty("DomainRecordId")?.GetValue(value);
+        var domainIdValue = model.GetType().GetProperty("DomainRecordId")?.GetValue(model);
         var domainId = domainIdValue as int?;
         var domain = domainId is null ? null : await db.Domains.FindAsync(domainId.Value);
         if (domainId is not null && domain is null) AddError("DomainRecordId", "Select an existing domain first.");
 
-        if (value is DomainRecord d)
+        if (model is DomainRecord d)
         {
             // Normalising before the uniqueness check makes "Example.COM." and "example.com" count
             // as the same domain.
@@ -73,7 +73,7 @@ public class HostingValidationFilter : IAsyncActionFilter
                 AddError("DomainName", "Remove the managed DNS zone before renaming this domain.");
             if (d.ExpiryDate < d.RegisteredOn) AddError("ExpiryDate", "Expiry must follow registration.");
         }
-        else if (value is SubDomainRecord s)
+        else if (model is SubDomainRecord s)
         {
             s.RecordType = s.RecordType.ToUpperInvariant();
             s.HostName = s.HostName.Trim().ToLowerInvariant();
@@ -93,7 +93,7 @@ public class HostingValidationFilter : IAsyncActionFilter
             if (s.HostName == "@" && s.RecordType == "CNAME") AddError("RecordType", "Use A or AAAA at the zone root; a root CNAME conflicts with SOA and NS records.");
             if (await domainRecords.AnyAsync(x => x.RecordType == s.RecordType && x.TargetValue == s.TargetValue)) AddError("TargetValue", "This DNS record already exists.");
         }
-        else if (value is EmailAccount a)
+        else if (model is EmailAccount a)
         {
             a.EmailAddress = a.EmailAddress.Trim().ToLowerInvariant();
             if (!new EmailAddressAttribute().IsValid(a.EmailAddress) || a.EmailAddress.Any(char.IsControl)) AddError("EmailAddress", "Enter a valid email address.");
@@ -109,7 +109,7 @@ public class HostingValidationFilter : IAsyncActionFilter
             // "500mb" passes and "0 GB" fails.
             if (!Regex.IsMatch(a.MailboxSize, @"^[1-9][0-9]{0,5}\s*(MB|GB)$", RegexOptions.IgnoreCase)) AddError("MailboxSize", "Enter a quota such as 500 MB or 5 GB.");
         }
-        else if (value is CertificateRecord cert)
+        else if (model is CertificateRecord cert)
         {
             if (cert.CommonName.Length == 0 && domain != null) cert.CommonName = domain.DomainName;
             // The "*." prefix is dropped only for the hostname check, so "*.example.com" is
@@ -121,7 +121,7 @@ public class HostingValidationFilter : IAsyncActionFilter
             // An unset (default) date skips the ordering check.
             if (cert.ValidTo != default && cert.ValidFrom != default && cert.ValidTo < cert.ValidFrom) AddError("ValidTo", "Certificate expiry must follow its start date.");
         }
-        else if (value is HostingApp app)
+        else if (model is HostingApp app)
         {
             if (!string.IsNullOrWhiteSpace(app.PhysicalPath))
                 try { await paths.EnsureExclusiveAsync(app, new(app.PhysicalPath.Length > 1 && app.PhysicalPath[1] == ':' ? "IIS" : "Nginx", app.HostingRootFolder, app.PhysicalPath, "Saved hosting settings")); }
@@ -132,7 +132,7 @@ public class HostingValidationFilter : IAsyncActionFilter
             if (app.Port is < 1 or > 65535) AddError("Port", "Port must be between 1 and 65535.");
             if (domain != null && app.BindingHost != domain.DomainName && !app.BindingHost.EndsWith("." + domain.DomainName, StringComparison.OrdinalIgnoreCase)) AddError("BindingHost", "Host must belong to the selected domain.");
         }
-        else if (value is HostingFolderSetting folder)
+        else if (model is HostingFolderSetting folder)
         {
             try
             {
@@ -148,11 +148,11 @@ public class HostingValidationFilter : IAsyncActionFilter
 
         // Only these model types are shown again here. Any other invalid model still reaches the
         // action.
-        if (!c.ModelState.IsValid && value is DomainRecord or SubDomainRecord or EmailAccount or CertificateRecord or HostingApp or HostingFolderSetting)
+        if (!c.ModelState.IsValid && model is DomainRecord or SubDomainRecord or EmailAccount or CertificateRecord or HostingApp or HostingFolderSetting)
         {
             // The form's domain dropdown has to be filled again before the view is returned.
             c.ViewBag.Domains = new SelectList(await db.Domains.OrderBy(x => x.DomainName).ToListAsync(), "Id", "DomainName");
-            context.Result = c.View(context.ActionDescriptor.RouteValues["action"], value);
+            context.Result = c.View(context.ActionDescriptor.RouteValues["action"], model);
         }
         else await next();
     }

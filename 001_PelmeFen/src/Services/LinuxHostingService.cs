@@ -44,9 +44,9 @@ public class LinuxHostingService(ServerCommandRunner runner)
 
     public async Task<string> WriteServiceFileAsync(LinuxDeploymentJob job, LinuxServerSetting server)
     {
-        var text = BuildServiceFile(job, server);
+        var unitFile = BuildServiceFile(job, server);
         var path = ManagedFiles.Child(SafePath(server.SystemdFolder), NormalizeServiceName(job.ServiceName, job.ApplicationName) + ".service");
-        await ManagedFiles.WriteAsync(path, text);
+        await ManagedFiles.WriteAsync(path, unitFile);
         return path;
     }
 
@@ -87,7 +87,7 @@ public class LinuxHostingService(ServerCommandRunner runner)
 
     static List<string> Split(string arguments)
     {
-        var list = new List<string>();
+        var tokens = new List<string>();
         var current = new StringBuilder();
         bool quoted = false, started = false;
         for (var i = 0; i < arguments.Length; i++)
@@ -95,12 +95,12 @@ public class LinuxHostingService(ServerCommandRunner runner)
             var c = arguments[i];
             if (c == '\\' && i + 1 < arguments.Length) { current.Append(arguments[++i]); started = true; }
             else if (c == '"') { quoted = !quoted; started = true; }
-            else if (char.IsWhiteSpace(c) && !quoted) { if (started) list.Add(current.ToString()); current.Clear(); started = false; }
+            else if (char.IsWhiteSpace(c) && !quoted) { if (started) tokens.Add(current.ToString()); current.Clear(); started = false; }
             else { current.Append(c); started = true; }
         }
         Require(!quoted, "The command arguments have an unclosed quote.");
-        if (started) list.Add(current.ToString());
-        return list;
+        if (started) tokens.Add(current.ToString());
+        return tokens;
     }
 
     /// <summary>

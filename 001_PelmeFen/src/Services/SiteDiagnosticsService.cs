@@ -247,8 +247,8 @@ public class SiteDiagnosticsService(AppDbContext db, IConfiguration config, Site
 
                 // Finds max-age at the start or after a semicolon, so "max-age=31536000;
                 // includeSubDomains" yields 31536000.
-                const string Hsts = "(?:^|;)\\s*max-age\\s*=\\s*(\\d+)";
-                var maxAge = Regex.Match(https.Hsts, Hsts, RegexOptions.IgnoreCase);
+                const string MaxAgePattern = "(?:^|;)\\s*max-age\\s*=\\s*(\\d+)";
+                var maxAge = Regex.Match(https.Hsts, MaxAgePattern, RegexOptions.IgnoreCase);
                 // max-age=0 disables HSTS and counts as missing. A value too large for long fails
                 // TryParse and also warns.
                 var hstsOk = maxAge.Success && long.TryParse(maxAge.Groups[1].Value, out var age) && age > 0;
@@ -282,12 +282,12 @@ public class SiteDiagnosticsService(AppDbContext db, IConfiguration config, Site
             // Readonly is established only when either probe returned 5xx and IIS reported the
             // SqliteReadonly startup error. A probe without a status compares false, and no probes
             // at all gives false.
-            var readonly_ = results?.Any(p => p.Status >= 500) == true && iis.StartupError == "SqliteReadonly";
+            var readonlyFailure = results?.Any(p => p.Status >= 500) == true && iis.StartupError == "SqliteReadonly";
             // The permission repair is offered only when readonly failure is proven, a database is
             // configured and no Modify grant was found.
-            var actionable = readonly_ && iis.DataDatabaseConfigured && !iis.DataModifyGranted;
-            report.Findings.Add(new("database", "SQLite data directory", readonly_ ? "Fail" : iis.DataModifyGranted ? "Pass" : "Warning",
-                $"App_Data databases: {string.Join(", ", iis.DataFiles)}. Explicit pool Modify grant: {(iis.DataModifyGranted ? "present" : "not found")}{(readonly_ ? ". Recent startup event reports a readonly database." : ". No current readonly startup failure was established.")}",
+            var actionable = readonlyFailure && iis.DataDatabaseConfigured && !iis.DataModifyGranted;
+            report.Findings.Add(new("database", "SQLite data directory", readonlyFailure ? "Fail" : iis.DataModifyGranted ? "Pass" : "Warning",
+                $"App_Data databases: {string.Join(", ", iis.DataFiles)}. Explicit pool Modify grant: {(iis.DataModifyGranted ? "present" : "not found")}{(readonlyFailure ? ". Recent startup event reports a readonly database." : ". No current readonly startup failure was established.")}",
                 actionable ? "Review granting this site's pool Modify only inside App_Data so SQLite can write its database and journal files. The existing ACL is backed up."
                     : "Inspect the effective connection string and permissions if the app fails. Group permissions, explicit denies or environment overrides may affect effective access; no test files are created.",
                 actionable ? RepairUrl(app.Id, "data-permissions") : null, actionable ? "Review data-folder permissions" : null));

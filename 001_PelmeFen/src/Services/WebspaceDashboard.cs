@@ -12,7 +12,7 @@ public static class WebspaceDashboard
     /// </summary>
     public static async Task<List<DomainOverview>> LoadAsync(AppDbContext db, string? search = null)
     {
-        IQueryable<DomainRecord> queryable = db.Domains.AsNoTracking().AsQueryable();
+        IQueryable<DomainRecord> queryable = db.Domains.AsNoTracking();
         if (!string.IsNullOrWhiteSpace(search))
         {
             // Both sides are lower-cased for a case-insensitive match. A blank or whitespace

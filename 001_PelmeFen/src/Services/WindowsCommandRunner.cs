@@ -22,12 +22,12 @@ public class WindowsCommandRunner : IWindowsCommandRunner
     {
         // The script stops on the first error and writes UTF-8 without a BOM. It reads its payload
         // as base64 JSON from stdin into $p, and reports any error on stderr with exit code 1.
-        string value = "$ErrorActionPreference = 'Stop'\n$ProgressPreference = 'SilentlyContinue'\n[Console]::OutputEncoding = New-Object System.Text.UTF8Encoding($false)\ntry {\n    $p = [Text.Encoding]::UTF8.GetString([Convert]::FromBase64String([Console]::In.ReadToEnd().Trim())) | ConvertFrom-Json\n" + script + "\n} catch { [Console]::Error.WriteLine($_.Exception.Message); exit 1 }";
-        string text = configuration["HostingAgent:PowerShellExecutable"] ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "WindowsPowerShell", "v1.0", "powershell.exe");
+        string wrappedScript = "$ErrorActionPreference = 'Stop'\n$ProgressPreference = 'SilentlyContinue'\n[Console]::OutputEncoding = New-Object System.Text.UTF8Encoding($false)\ntry {\n    $p = [Text.Encoding]::UTF8.GetString([Convert]::FromBase64String([Console]::In.ReadToEnd().Trim())) | ConvertFrom-Json\n" + script + "\n} catch { [Console]::Error.WriteLine($_.Exception.Message); exit 1 }";
+        string powerShellExecutable = configuration["HostingAgent:PowerShellExecutable"] ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "WindowsPowerShell", "v1.0", "powershell.exe");
         // EncodedCommand expects base64 of UTF-16LE text. The payload goes through stdin rather
         // than the argument list, which keeps it out of the process command line. The run is
         // limited to 120 seconds.
-        return Run(text, new string[] { "-NoProfile", "-NonInteractive", "-EncodedCommand", Convert.ToBase64String(Encoding.Unicode.GetBytes(value)) }, Convert.ToBase64String(JsonSerializer.SerializeToUtf8Bytes(payload)), sensitive, 120, "PowerShell", "HostingAgent:PowerShellExecutable");
+        return Run(powerShellExecutable, new string[] { "-NoProfile", "-NonInteractive", "-EncodedCommand", Convert.ToBase64String(Encoding.Unicode.GetBytes(wrappedScript)) }, Convert.ToBase64String(JsonSerializer.SerializeToUtf8Bytes(payload)), sensitive, 120, "PowerShell", "HostingAgent:PowerShellExecutable");
     }
 
     public Task<string> RunWinAcmeAsync(IEnumerable<string> args)

@@ -65,10 +65,9 @@ public class WindowsHostingService(AppDbContext db, IConfiguration config, IWind
         if (action == "configure") await hostingPaths.EnsureExclusiveAsync(app, location);
         var port = app.HttpPort;
         Require(port is > 0 and <= 65535, "Choose a valid public HTTP port.");
-        // This local holds the web.config text and hides the configuration parameter in this
-        // method. Setting still reads the application configuration.
-        var config = action == "configure" ? WebConfig(app) : null;
-        var payload = new { action, siteName, previousSiteName = existing?.SiteName, poolName, expectedSiteId = existing?.IisSiteId, isManaged = existing != null, hostname = app.BindingHost, app.HttpPort, path, platform = app.Platform, previousHost = existing?.Hostname, previousPort = existing?.HttpPort, webConfig = config, welcomePage = app.Platform == "Static Site" ? HostingPaths.WelcomePage(app.BindingHost) : null, phpExecutable = Setting("PhpCgiExecutable", @"C:\PHP\php-cgi.exe") };
+        // This local holds the web.config text.
+        var webConfig = action == "configure" ? WebConfig(app) : null;
+        var payload = new { action, siteName, previousSiteName = existing?.SiteName, poolName, expectedSiteId = existing?.IisSiteId, isManaged = existing != null, hostname = app.BindingHost, app.HttpPort, path, platform = app.Platform, previousHost = existing?.Hostname, previousPort = existing?.HttpPort, webConfig, welcomePage = app.Platform == "Static Site" ? HostingPaths.WelcomePage(app.BindingHost) : null, phpExecutable = Setting("PhpCgiExecutable", @"C:\PHP\php-cgi.exe") };
         var preview = "Windows IIS: " + action + "\n" + JsonSerializer.Serialize(payload, new JsonSerializerOptions { WriteIndented = true }) + "\n\nAn isolated application pool uses ApplicationPoolIdentity with read/execute access. Existing application web.config files are preserved. ASP.NET Core needs the Hosting Bundle; PHP needs FastCGI; Node.js/Python reverse proxying needs ARR, URL Rewrite, and a running backend. Configure renames the tracked site to the hostname, enables automatic startup, and starts its application pool and website. Success requires IIS to report Started. Removing an IIS site retains website content.";
         return new ServerPlan {
             Preview = preview,
@@ -112,26 +111,26 @@ public class WindowsHostingService(AppDbContext db, IConfiguration config, IWind
         };
     }
     string WebConfig(HostingApp app) {
-        var module = new XElement("system.webServer");
+        var webServer = new XElement("system.webServer");
         // Static sites get no web.config, and the script then leaves any existing file alone.
         if (app.Platform == "Static Site") return null!;
         if (app.Platform == "ASP.NET Core") {
             // The name is placed in the arguments attribute as ".\Name.dll". It is 1 to 101
             // characters and starts with a letter or digit.
             Require(Regex.IsMatch(app.ApplicationName, @"^[a-zA-Z0-9][a-zA-Z0-9_. -]{0,100}$"), "Use a valid assembly base name for this ASP.NET Core application.");
-            module.Add(new XElement("handlers", new XElement("add", new XAttribute("name", "aspNetCore"), new XAttribute("path", "*"), new XAttribute("verb", "*"), new XAttribute("modules", "AspNetCoreModuleV2"), new XAttribute("resourceType", "Unspecified"))));
-            module.Add(new XElement("aspNetCore", new XAttribute("processPath", "dotnet"), new XAttribute("arguments", $"\".\\{app.ApplicationName}.dll\""), new XAttribute("stdoutLogEnabled", "false"), new XAttribute("hostingModel", "inprocess")));
+            webServer.Add(new XElement("handlers", new XElement("add", new XAttribute("name", "aspNetCore"), new XAttribute("path", "*"), new XAttribute("verb", "*"), new XAttribute("modules", "AspNetCoreModuleV2"), new XAttribute("resourceType", "Unspecified"))));
+            webServer.Add(new XElement("aspNetCore", new XAttribute("processPath", "dotnet"), new XAttribute("arguments", $"\".\\{app.ApplicationName}.dll\""), new XAttribute("stdoutLogEnabled", "false"), new XAttribute("hostingModel", "inprocess")));
         } else if (app.Platform == "PHP") {
-            module.Add(new XElement("handlers", new XElement("add", new XAttribute("name", "PHP-FastCGI"), new XAttribute("path", "*.php"), new XAttribute("verb", "GET,HEAD,POST"), new XAttribute("modules", "FastCgiModule"), new XAttribute("scriptProcessor", Setting("PhpCgiExecutable", @"C:\PHP\php-cgi.exe")), new XAttribute("resourceType", "Either"))));
+            webServer.Add(new XElement("handlers", new XElement("add", new XAttribute("name", "PHP-FastCGI"), new XAttribute("path", "*.php"), new XAttribute("verb", "GET,HEAD,POST"), new XAttribute("modules", "FastCgiModule"), new XAttribute("scriptProcessor", Setting("PhpCgiExecutable", @"C:\PHP\php-cgi.exe")), new XAttribute("resourceType", "Either"))));
         } else {
             Require(app.Platform is "Node.js" or "Python" && app.Port is > 0 and <= 65535 && app.Port != app.HttpPort, "Use a supported platform and a backend port different from the public HTTP port.");
-            module.Add(new XElement("rewrite",
+            webServer.Add(new XElement("rewrite",
                 new XElement("rules", new XElement("rule", new XAttribute("name", "PelmeFen reverse proxy"), new XAttribute("stopProcessing", "true"), new XElement("match", new XAttribute("url", "(.*)")), new XElement("action", new XAttribute("type", "Rewrite"), new XAttribute("url", "http://127.0.0.1:" + app.Port + "/{R:1}"))))));
         }
         // IisScript overwrites an existing web.config only when the file starts with exactly this
         // marker text. Any other file is left untouched, so changing this text stops updates to
         // files written earlier.
-        return "<!-- Managed by PelmeFen -->\n" + new XElement("configuration", module);
+        return "<!-- Managed by PelmeFen -->\n" + new XElement("configuration", webServer);
     }
 
     async Task<ServerPlan> Zone(int id, string action) {
@@ -414,12 +413,12 @@ Get-NetFirewallRule -Name $name | Select-Object Name,DisplayName,Enabled,Directi
         // leading zero.
         var quota = Regex.Match(account.MailboxSize, @"^([1-9][0-9]{0,5})\s*(MB|GB)$", RegexOptions.IgnoreCase);
         Require(quota.Success, "Enter a quota such as 500 MB or 5 GB.");
-        long value = long.Parse(quota.Groups[1].Value) * (quota.Groups[2].Value.Equals("GB", StringComparison.OrdinalIgnoreCase) ? 1024 : 1);
+        long quotaMib = long.Parse(quota.Groups[1].Value) * (quota.Groups[2].Value.Equals("GB", StringComparison.OrdinalIgnoreCase) ? 1024 : 1);
         var quotaUnit = config["SmarterMail:QuotaUnit"] ?? "MiB";
         Require(quotaUnit is "MiB" or "Bytes", "Set SmarterMail:QuotaUnit to MiB or Bytes according to the installed API documentation.");
         // In Bytes mode, 5120 MiB becomes 5368709120. The largest input, 999999 GB, is about
         // 1.07e15 bytes and fits in a long.
-        long apiQuota = quotaUnit == "Bytes" ? value * 1048576 : value;
+        long apiQuota = quotaUnit == "Bytes" ? quotaMib * 1048576 : quotaMib;
         var existing = await db.ProvisionedMailboxes.SingleOrDefaultAsync(x => x.EmailAccountId == id);
         Require(action is "provision" or "check" || existing != null, "Provision this mailbox through the panel first.");
         Require(action != "provision" || existing == null, "This mailbox is already provisioned. Use password or sync instead.");
