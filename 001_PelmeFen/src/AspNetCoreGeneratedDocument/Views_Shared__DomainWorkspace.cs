@@ -57,7 +57,7 @@ namespace AspNetCoreGeneratedDocument
         #pragma warning disable 1998
         public async override global::System.Threading.Tasks.Task ExecuteAsync()
         {
-#line 2 "D:\Webs\H-Panel\PelmeFen\Views\Shared\_DomainWorkspace.cshtml"
+#line 2 "/Views/Shared/_DomainWorkspace.cshtml"
   
     var domain = Model.Domain;
     var app = Model.Applications.FirstOrDefault();
@@ -71,7 +71,7 @@ namespace AspNetCoreGeneratedDocument
 #line hidden
             WriteLiteral("<details class=\"webspace\" open>\n    <summary class=\"webspace-heading\"><span class=\"domain-mark\">");
 #nullable restore
-#line 15 "D:\Webs\H-Panel\PelmeFen\Views\Shared\_DomainWorkspace.cshtml"
+#line 15 "/Views/Shared/_DomainWorkspace.cshtml"
                                                             Write(domain.DomainName.Substring(0, 1).ToUpperInvariant());
 
 #line default
@@ -79,7 +79,7 @@ namespace AspNetCoreGeneratedDocument
 #nullable disable
             WriteLiteral("</span><strong>");
 #nullable restore
-#line 15 "D:\Webs\H-Panel\PelmeFen\Views\Shared\_DomainWorkspace.cshtml"
+#line 15 "/Views/Shared/_DomainWorkspace.cshtml"
                                                                                                                  Write(domain.DomainName);
 
 #line default
@@ -89,7 +89,7 @@ namespace AspNetCoreGeneratedDocument
             BeginWriteAttribute("class", " class=\"", 847, "\"", 913, 2);
             WriteAttributeValue("", 855, "status-dot", 855, 10, true);
 #nullable restore
-#line 15 "D:\Webs\H-Panel\PelmeFen\Views\Shared\_DomainWorkspace.cshtml"
+#line 15 "/Views/Shared/_DomainWorkspace.cshtml"
 WriteAttributeValue(" ", 865, domain.Status == "Active" ? "is-active" : "", 866, 47, false);
 
 #line default
@@ -98,7 +98,7 @@ WriteAttributeValue(" ", 865, domain.Status == "Active" ? "is-active" : "", 866,
             EndWriteAttribute();
             WriteLiteral("></i>");
 #nullable restore
-#line 15 "D:\Webs\H-Panel\PelmeFen\Views\Shared\_DomainWorkspace.cshtml"
+#line 15 "/Views/Shared/_DomainWorkspace.cshtml"
                                            Write(domain.Status);
 
 #line default
@@ -106,7 +106,7 @@ WriteAttributeValue(" ", 865, domain.Status == "Active" ? "is-active" : "", 866,
 #nullable disable
             WriteLiteral("</span><span class=\"webspace-meta\">");
 #nullable restore
-#line 15 "D:\Webs\H-Panel\PelmeFen\Views\Shared\_DomainWorkspace.cshtml"
+#line 15 "/Views/Shared/_DomainWorkspace.cshtml"
                                                                                                       Write(Model.Applications.Count);
 
 #line default
@@ -114,7 +114,7 @@ WriteAttributeValue(" ", 865, domain.Status == "Active" ? "is-active" : "", 866,
 #nullable disable
             WriteLiteral(" application(s)</span><span class=\"webspace-meta\">");
 #nullable restore
-#line 15 "D:\Webs\H-Panel\PelmeFen\Views\Shared\_DomainWorkspace.cshtml"
+#line 15 "/Views/Shared/_DomainWorkspace.cshtml"
                                                                                                                                   Write(Model.Mailboxes.Count);
 
 #line default
@@ -122,7 +122,7 @@ WriteAttributeValue(" ", 865, domain.Status == "Active" ? "is-active" : "", 866,
 #nullable disable
             WriteLiteral(" mailbox(es)</span><span class=\"webspace-header-icon\"><svg aria-hidden=\"true\"><use href=\"#icon-globe\"></use></svg></span></summary>\n    <div class=\"webspace-content\">\n        <aside class=\"webspace-aside\">\n            <div class=\"website-preview\" aria-label=\"Website preview placeholder\"><div class=\"preview-browser\"><span></span><span></span><span></span><svg aria-hidden=\"true\"><use href=\"#icon-globe\"></use></svg><strong>");
 #nullable restore
-#line 19 "D:\Webs\H-Panel\PelmeFen\Views\Shared\_DomainWorkspace.cshtml"
+#line 19 "/Views/Shared/_DomainWorkspace.cshtml"
                                                                                                                                                                                                                              Write(domain.DomainName);
 
 #line default
@@ -130,7 +130,7 @@ WriteAttributeValue(" ", 865, domain.Status == "Active" ? "is-active" : "", 866,
 #nullable disable
             WriteLiteral("</strong><small>");
 #nullable restore
-#line 19 "D:\Webs\H-Panel\PelmeFen\Views\Shared\_DomainWorkspace.cshtml"
+#line 19 "/Views/Shared/_DomainWorkspace.cshtml"
                                                                                                                                                                                                                                                Write(app?.Platform ?? "Hosting not configured");
 
 #line default
@@ -138,7 +138,7 @@ WriteAttributeValue(" ", 865, domain.Status == "Active" ? "is-active" : "", 866,
 #nullable disable
             WriteLiteral("</small></div></div>\n            <section class=\"webspace-statistics\"><h2>Statistics <span title=\"Saved panel records\">ⓘ</span></h2><dl><div><dt>Applications</dt><dd>");
 #nullable restore
-#line 20 "D:\Webs\H-Panel\PelmeFen\Views\Shared\_DomainWorkspace.cshtml"
+#line 20 "/Views/Shared/_DomainWorkspace.cshtml"
                                                                                                                                                                               Write(Model.Applications.Count);
 
 #line default
@@ -146,7 +146,7 @@ WriteAttributeValue(" ", 865, domain.Status == "Active" ? "is-active" : "", 866,
 #nullable disable
             WriteLiteral("</dd></div><div><dt>DNS records</dt><dd>");
 #nullable restore
-#line 20 "D:\Webs\H-Panel\PelmeFen\Views\Shared\_DomainWorkspace.cshtml"
+#line 20 "/Views/Shared/_DomainWorkspace.cshtml"
                                                                                                                                                                                                                          Write(Model.DnsRecords.Count);
 
 #line default
@@ -154,7 +154,7 @@ WriteAttributeValue(" ", 865, domain.Status == "Active" ? "is-active" : "", 866,
 #nullable disable
             WriteLiteral("</dd></div><div><dt>Email accounts</dt><dd>");
 #nullable restore
-#line 20 "D:\Webs\H-Panel\PelmeFen\Views\Shared\_DomainWorkspace.cshtml"
+#line 20 "/Views/Shared/_DomainWorkspace.cshtml"
                                                                                                                                                                                                                                                                        Write(Model.Mailboxes.Count);
 
 #line default
@@ -162,7 +162,7 @@ WriteAttributeValue(" ", 865, domain.Status == "Active" ? "is-active" : "", 866,
 #nullable disable
             WriteLiteral("</dd></div><div><dt>SSL certificates</dt><dd>");
 #nullable restore
-#line 20 "D:\Webs\H-Panel\PelmeFen\Views\Shared\_DomainWorkspace.cshtml"
+#line 20 "/Views/Shared/_DomainWorkspace.cshtml"
                                                                                                                                                                                                                                                                                                                Write(Model.Certificates.Count);
 
 #line default
@@ -172,7 +172,7 @@ WriteAttributeValue(" ", 865, domain.Status == "Active" ? "is-active" : "", 866,
             BeginWriteAttribute("href", " href=\"", 1974, "\"", 2008, 2);
             WriteAttributeValue("", 1981, "/Domains/Details/", 1981, 17, true);
 #nullable restore
-#line 20 "D:\Webs\H-Panel\PelmeFen\Views\Shared\_DomainWorkspace.cshtml"
+#line 20 "/Views/Shared/_DomainWorkspace.cshtml"
 WriteAttributeValue("", 1998, domain.Id, 1998, 10, false);
 
 #line default
@@ -181,7 +181,7 @@ WriteAttributeValue("", 1998, domain.Id, 1998, 10, false);
             EndWriteAttribute();
             WriteLiteral(">Domain details <span aria-hidden=\"true\">›</span></a><small>Based on saved panel records</small></section>\n        </aside>\n        <div class=\"webspace-main\" data-workspace-tabs>\n            <div class=\"workspace-setup-actions\"><div><strong>Full configuration</strong><small>");
 #nullable restore
-#line 23 "D:\Webs\H-Panel\PelmeFen\Views\Shared\_DomainWorkspace.cshtml"
+#line 23 "/Views/Shared/_DomainWorkspace.cshtml"
                                                                                                                                                                                                 Write(Model.SetupNeedsContinuation ? "Resume pending items. Completed services are kept." : "Configure selected hosting, DNS, SSL and optional email together.");
 
 #line default
@@ -190,7 +190,7 @@ WriteAttributeValue("", 1998, domain.Id, 1998, 10, false);
             WriteLiteral("</small></div><a class=\"btn\"");
             BeginWriteAttribute("href", " href=\"", 2465, "\"", 2583, 1);
 #nullable restore
-#line 23 "D:\Webs\H-Panel\PelmeFen\Views\Shared\_DomainWorkspace.cshtml"
+#line 23 "/Views/Shared/_DomainWorkspace.cshtml"
 WriteAttributeValue("", 2472, Model.SetupNeedsContinuation ? "/DomainSetup/Details/" + Model.SetupId.ToString() : "/DomainSetup/Create?domainId=" + domain.Id.ToString(), 2472, 111, false);
 
 #line default
@@ -199,7 +199,7 @@ WriteAttributeValue("", 2472, Model.SetupNeedsContinuation ? "/DomainSetup/Detai
             EndWriteAttribute();
             WriteLiteral(">");
 #nullable restore
-#line 23 "D:\Webs\H-Panel\PelmeFen\Views\Shared\_DomainWorkspace.cshtml"
+#line 23 "/Views/Shared/_DomainWorkspace.cshtml"
                                                                                                                                                                                                                                                                                                                  Write(Model.SetupNeedsContinuation ? "Continue setup" : "Full setup");
 
 #line default
@@ -207,7 +207,7 @@ WriteAttributeValue("", 2472, Model.SetupNeedsContinuation ? "/DomainSetup/Detai
 #nullable disable
             WriteLiteral("</a>");
 #nullable restore
-#line 23 "D:\Webs\H-Panel\PelmeFen\Views\Shared\_DomainWorkspace.cshtml"
+#line 23 "/Views/Shared/_DomainWorkspace.cshtml"
                                                                                                                                                                                                                                                                                     if (Model.SetupId.HasValue)
             {
 
@@ -218,7 +218,7 @@ WriteAttributeValue("", 2472, Model.SetupNeedsContinuation ? "/DomainSetup/Detai
             BeginWriteAttribute("href", " href=\"", 2680, "\"", 2722, 2);
             WriteAttributeValue("", 2687, "/DomainSetup/Details/", 2687, 21, true);
 #nullable restore
-#line 23 "D:\Webs\H-Panel\PelmeFen\Views\Shared\_DomainWorkspace.cshtml"
+#line 23 "/Views/Shared/_DomainWorkspace.cshtml"
 WriteAttributeValue("", 2708, Model.SetupId, 2708, 14, false);
 
 #line default
@@ -227,7 +227,7 @@ WriteAttributeValue("", 2708, Model.SetupId, 2708, 14, false);
             EndWriteAttribute();
             WriteLiteral(">Progress &amp; individual steps</a><span class=\"badge\">");
 #nullable restore
-#line 23 "D:\Webs\H-Panel\PelmeFen\Views\Shared\_DomainWorkspace.cshtml"
+#line 23 "/Views/Shared/_DomainWorkspace.cshtml"
                                                                                                                                                           Write(Model.SetupStatus);
 
 #line default
@@ -235,7 +235,7 @@ WriteAttributeValue("", 2708, Model.SetupId, 2708, 14, false);
 #nullable disable
             WriteLiteral("</span>");
 #nullable restore
-#line 23 "D:\Webs\H-Panel\PelmeFen\Views\Shared\_DomainWorkspace.cshtml"
+#line 23 "/Views/Shared/_DomainWorkspace.cshtml"
                                                    }
 
 #line default
@@ -245,7 +245,7 @@ WriteAttributeValue("", 2708, Model.SetupId, 2708, 14, false);
             BeginWriteAttribute("aria-label", " aria-label=\"", 2866, "\"", 2904, 2);
             WriteAttributeValue("", 2879, "Manage", 2879, 6, true);
 #nullable restore
-#line 24 "D:\Webs\H-Panel\PelmeFen\Views\Shared\_DomainWorkspace.cshtml"
+#line 24 "/Views/Shared/_DomainWorkspace.cshtml"
 WriteAttributeValue(" ", 2885, domain.DomainName, 2886, 18, false);
 
 #line default
@@ -254,7 +254,7 @@ WriteAttributeValue(" ", 2885, domain.DomainName, 2886, 18, false);
             EndWriteAttribute();
             WriteLiteral(">\n");
 #nullable restore
-#line 25 "D:\Webs\H-Panel\PelmeFen\Views\Shared\_DomainWorkspace.cshtml"
+#line 25 "/Views/Shared/_DomainWorkspace.cshtml"
                  foreach (var (key, label) in new[] { ("dashboard", "Dashboard"), ("hosting", "Hosting & DNS"), ("mail", "Mail"), ("start", "Get Started") })
 
 #line default
@@ -264,7 +264,7 @@ WriteAttributeValue(" ", 2885, domain.DomainName, 2886, 18, false);
             WriteLiteral(" <button type=\"button\" role=\"tab\"");
             BeginWriteAttribute("id", " id=\"", 3090, "\"", 3117, 3);
 #nullable restore
-#line 26 "D:\Webs\H-Panel\PelmeFen\Views\Shared\_DomainWorkspace.cshtml"
+#line 26 "/Views/Shared/_DomainWorkspace.cshtml"
 WriteAttributeValue("", 3095, prefix, 3095, 7, false);
 
 #line default
@@ -272,7 +272,7 @@ WriteAttributeValue("", 3095, prefix, 3095, 7, false);
 #nullable disable
             WriteAttributeValue("", 3102, "-tab-", 3102, 5, true);
 #nullable restore
-#line 26 "D:\Webs\H-Panel\PelmeFen\Views\Shared\_DomainWorkspace.cshtml"
+#line 26 "/Views/Shared/_DomainWorkspace.cshtml"
 WriteAttributeValue("", 3107, key, 3107, 10, false);
 
 #line default
@@ -281,7 +281,7 @@ WriteAttributeValue("", 3107, key, 3107, 10, false);
             EndWriteAttribute();
             BeginWriteAttribute("aria-controls", " aria-controls=\"", 3118, "\"", 3158, 3);
 #nullable restore
-#line 26 "D:\Webs\H-Panel\PelmeFen\Views\Shared\_DomainWorkspace.cshtml"
+#line 26 "/Views/Shared/_DomainWorkspace.cshtml"
 WriteAttributeValue("", 3134, prefix, 3134, 7, false);
 
 #line default
@@ -289,7 +289,7 @@ WriteAttributeValue("", 3134, prefix, 3134, 7, false);
 #nullable disable
             WriteAttributeValue("", 3141, "-panel-", 3141, 7, true);
 #nullable restore
-#line 26 "D:\Webs\H-Panel\PelmeFen\Views\Shared\_DomainWorkspace.cshtml"
+#line 26 "/Views/Shared/_DomainWorkspace.cshtml"
 WriteAttributeValue("", 3148, key, 3148, 10, false);
 
 #line default
@@ -298,7 +298,7 @@ WriteAttributeValue("", 3148, key, 3148, 10, false);
             EndWriteAttribute();
             BeginWriteAttribute("aria-selected", " aria-selected=\"", 3159, "\"", 3221, 1);
 #nullable restore
-#line 26 "D:\Webs\H-Panel\PelmeFen\Views\Shared\_DomainWorkspace.cshtml"
+#line 26 "/Views/Shared/_DomainWorkspace.cshtml"
 WriteAttributeValue("", 3175, key == "dashboard" ? "true" : "false", 3175, 46, false);
 
 #line default
@@ -307,7 +307,7 @@ WriteAttributeValue("", 3175, key == "dashboard" ? "true" : "false", 3175, 46, f
             EndWriteAttribute();
             BeginWriteAttribute("tabindex", " tabindex=\"", 3222, "\"", 3273, 1);
 #nullable restore
-#line 26 "D:\Webs\H-Panel\PelmeFen\Views\Shared\_DomainWorkspace.cshtml"
+#line 26 "/Views/Shared/_DomainWorkspace.cshtml"
 WriteAttributeValue("", 3233, key == "dashboard" ? "0" : "-1", 3233, 40, false);
 
 #line default
@@ -316,7 +316,7 @@ WriteAttributeValue("", 3233, key == "dashboard" ? "0" : "-1", 3233, 40, false);
             EndWriteAttribute();
             WriteLiteral(" data-workspace-tab=\"");
 #nullable restore
-#line 26 "D:\Webs\H-Panel\PelmeFen\Views\Shared\_DomainWorkspace.cshtml"
+#line 26 "/Views/Shared/_DomainWorkspace.cshtml"
                                                                                                                                                                                                              Write(key);
 
 #line default
@@ -324,7 +324,7 @@ WriteAttributeValue("", 3233, key == "dashboard" ? "0" : "-1", 3233, 40, false);
 #nullable disable
             WriteLiteral("\">");
 #nullable restore
-#line 26 "D:\Webs\H-Panel\PelmeFen\Views\Shared\_DomainWorkspace.cshtml"
+#line 26 "/Views/Shared/_DomainWorkspace.cshtml"
                                                                                                                                                                                                                             Write(label);
 
 #line default
@@ -332,7 +332,7 @@ WriteAttributeValue("", 3233, key == "dashboard" ? "0" : "-1", 3233, 40, false);
 #nullable disable
             WriteLiteral("</button> ");
 #nullable restore
-#line 26 "D:\Webs\H-Panel\PelmeFen\Views\Shared\_DomainWorkspace.cshtml"
+#line 26 "/Views/Shared/_DomainWorkspace.cshtml"
                                                                                                  }
 
 #line default
@@ -341,7 +341,7 @@ WriteAttributeValue("", 3233, key == "dashboard" ? "0" : "-1", 3233, 40, false);
             WriteLiteral("            </div>\n            <section role=\"tabpanel\"");
             BeginWriteAttribute("id", " id=\"", 3384, "\"", 3412, 2);
 #nullable restore
-#line 27 "D:\Webs\H-Panel\PelmeFen\Views\Shared\_DomainWorkspace.cshtml"
+#line 27 "/Views/Shared/_DomainWorkspace.cshtml"
 WriteAttributeValue("", 3389, prefix, 3389, 7, false);
 
 #line default
@@ -351,7 +351,7 @@ WriteAttributeValue("", 3389, prefix, 3389, 7, false);
             EndWriteAttribute();
             BeginWriteAttribute("aria-labelledby", " aria-labelledby=\"", 3413, "\"", 3452, 2);
 #nullable restore
-#line 27 "D:\Webs\H-Panel\PelmeFen\Views\Shared\_DomainWorkspace.cshtml"
+#line 27 "/Views/Shared/_DomainWorkspace.cshtml"
 WriteAttributeValue("", 3431, prefix, 3431, 7, false);
 
 #line default
@@ -361,7 +361,7 @@ WriteAttributeValue("", 3431, prefix, 3431, 7, false);
             EndWriteAttribute();
             WriteLiteral(" data-workspace-panel=\"dashboard\">\n                <h2 class=\"tool-group-title\">Files & Applications</h2><div class=\"workspace-tool-grid\">\n                    ");
 #nullable restore
-#line 29 "D:\Webs\H-Panel\PelmeFen\Views\Shared\_DomainWorkspace.cshtml"
+#line 29 "/Views/Shared/_DomainWorkspace.cshtml"
                Write(await Html.PartialAsync("_WorkspaceTool", new PelmeFen.Models.WorkspaceTool("Connection Info", "/Domains/Details/" + domain.Id.ToString(), "network", "green", "Hosting, IP and domain")));
 
 #line default
@@ -369,7 +369,7 @@ WriteAttributeValue("", 3431, prefix, 3431, 7, false);
 #nullable disable
             WriteLiteral("\n                    ");
 #nullable restore
-#line 30 "D:\Webs\H-Panel\PelmeFen\Views\Shared\_DomainWorkspace.cshtml"
+#line 30 "/Views/Shared/_DomainWorkspace.cshtml"
                Write(await Html.PartialAsync("_WorkspaceTool", new PelmeFen.Models.WorkspaceTool("Files", fileUrl, "folder", "blue")));
 
 #line default
@@ -377,7 +377,7 @@ WriteAttributeValue("", 3431, prefix, 3431, 7, false);
 #nullable disable
             WriteLiteral("\n                    ");
 #nullable restore
-#line 31 "D:\Webs\H-Panel\PelmeFen\Views\Shared\_DomainWorkspace.cshtml"
+#line 31 "/Views/Shared/_DomainWorkspace.cshtml"
                Write(await Html.PartialAsync("_WorkspaceTool", new PelmeFen.Models.WorkspaceTool("Applications", "/HostingApps?domainId=" + domain.Id.ToString(), "server", "purple")));
 
 #line default
@@ -385,7 +385,7 @@ WriteAttributeValue("", 3431, prefix, 3431, 7, false);
 #nullable disable
             WriteLiteral("\n                    ");
 #nullable restore
-#line 32 "D:\Webs\H-Panel\PelmeFen\Views\Shared\_DomainWorkspace.cshtml"
+#line 32 "/Views/Shared/_DomainWorkspace.cshtml"
                Write(await Html.PartialAsync("_WorkspaceTool", new PelmeFen.Models.WorkspaceTool("Hosting Settings", appUrl, "sliders", "purple")));
 
 #line default
@@ -393,7 +393,7 @@ WriteAttributeValue("", 3431, prefix, 3431, 7, false);
 #nullable disable
             WriteLiteral("\n                    ");
 #nullable restore
-#line 33 "D:\Webs\H-Panel\PelmeFen\Views\Shared\_DomainWorkspace.cshtml"
+#line 33 "/Views/Shared/_DomainWorkspace.cshtml"
                Write(await Html.PartialAsync("_WorkspaceTool", new PelmeFen.Models.WorkspaceTool("Hosting Folders", "/HostingFolders", "folder", "green")));
 
 #line default
@@ -401,7 +401,7 @@ WriteAttributeValue("", 3431, prefix, 3431, 7, false);
 #nullable disable
             WriteLiteral("\n                    ");
 #nullable restore
-#line 34 "D:\Webs\H-Panel\PelmeFen\Views\Shared\_DomainWorkspace.cshtml"
+#line 34 "/Views/Shared/_DomainWorkspace.cshtml"
                Write(await Html.PartialAsync("_WorkspaceTool", new PelmeFen.Models.WorkspaceTool("DNS Records", "/SubDomains?domainId=" + domain.Id.ToString(), "network", "blue")));
 
 #line default
@@ -409,7 +409,7 @@ WriteAttributeValue("", 3431, prefix, 3431, 7, false);
 #nullable disable
             WriteLiteral("\n                </div>\n                <h2 class=\"tool-group-title\">Dev Tools</h2><div class=\"workspace-tool-grid\">\n                    ");
 #nullable restore
-#line 36 "D:\Webs\H-Panel\PelmeFen\Views\Shared\_DomainWorkspace.cshtml"
+#line 36 "/Views/Shared/_DomainWorkspace.cshtml"
                Write(await Html.PartialAsync("_WorkspaceTool", new PelmeFen.Models.WorkspaceTool("Runtime Settings", appUrl, "code", "purple", app?.Platform ?? "Create hosting first")));
 
 #line default
@@ -417,7 +417,7 @@ WriteAttributeValue("", 3431, prefix, 3431, 7, false);
 #nullable disable
             WriteLiteral("\n                    ");
 #nullable restore
-#line 37 "D:\Webs\H-Panel\PelmeFen\Views\Shared\_DomainWorkspace.cshtml"
+#line 37 "/Views/Shared/_DomainWorkspace.cshtml"
                Write(await Html.PartialAsync("_WorkspaceTool", new PelmeFen.Models.WorkspaceTool("Website Configuration", appUrl, "sliders", "blue", "HTTP port and application")));
 
 #line default
@@ -425,7 +425,7 @@ WriteAttributeValue("", 3431, prefix, 3431, 7, false);
 #nullable disable
             WriteLiteral("\n                    ");
 #nullable restore
-#line 38 "D:\Webs\H-Panel\PelmeFen\Views\Shared\_DomainWorkspace.cshtml"
+#line 38 "/Views/Shared/_DomainWorkspace.cshtml"
                Write(await Html.PartialAsync("_WorkspaceTool", new PelmeFen.Models.WorkspaceTool("Operation Logs", "/HostingOperations", "file", "blue")));
 
 #line default
@@ -433,7 +433,7 @@ WriteAttributeValue("", 3431, prefix, 3431, 7, false);
 #nullable disable
             WriteLiteral("\n                    ");
 #nullable restore
-#line 39 "D:\Webs\H-Panel\PelmeFen\Views\Shared\_DomainWorkspace.cshtml"
+#line 39 "/Views/Shared/_DomainWorkspace.cshtml"
                Write(await Html.PartialAsync("_WorkspaceTool", new PelmeFen.Models.WorkspaceTool("Server Actions", "/HostingApps?domainId=" + domain.Id.ToString(), "server", "green")));
 
 #line default
@@ -441,7 +441,7 @@ WriteAttributeValue("", 3431, prefix, 3431, 7, false);
 #nullable disable
             WriteLiteral("\n                    ");
 #nullable restore
-#line 40 "D:\Webs\H-Panel\PelmeFen\Views\Shared\_DomainWorkspace.cshtml"
+#line 40 "/Views/Shared/_DomainWorkspace.cshtml"
                Write(await Html.PartialAsync("_WorkspaceTool", new PelmeFen.Models.WorkspaceTool("Site Diagnostics", app is null ? "/Hosting/Create?domainId=" + domain.Id.ToString() : "/SiteDiagnostics/Index/" + app.Id.ToString(), "shield", "purple", "Check and review repairs")));
 
 #line default
@@ -449,7 +449,7 @@ WriteAttributeValue("", 3431, prefix, 3431, 7, false);
 #nullable disable
             WriteLiteral("\n                    ");
 #nullable restore
-#line 41 "D:\Webs\H-Panel\PelmeFen\Views\Shared\_DomainWorkspace.cshtml"
+#line 41 "/Views/Shared/_DomainWorkspace.cshtml"
                Write(await Html.PartialAsync("_WorkspaceTool", new PelmeFen.Models.WorkspaceTool("Create Hosting", "/Hosting/Create?domainId=" + domain.Id.ToString(), "globe", "orange")));
 
 #line default
@@ -457,7 +457,7 @@ WriteAttributeValue("", 3431, prefix, 3431, 7, false);
 #nullable disable
             WriteLiteral("\n                </div>\n                <h2 class=\"tool-group-title\">Security</h2><div class=\"workspace-tool-grid\">\n                    ");
 #nullable restore
-#line 43 "D:\Webs\H-Panel\PelmeFen\Views\Shared\_DomainWorkspace.cshtml"
+#line 43 "/Views/Shared/_DomainWorkspace.cshtml"
                Write(await Html.PartialAsync("_WorkspaceTool", new PelmeFen.Models.WorkspaceTool("SSL/TLS Certificates", "/Certificates?domainId=" + domain.Id.ToString(), "lock", "orange", validCertificate ? "Valid certificate available" : "Certificate needed")));
 
 #line default
@@ -465,7 +465,7 @@ WriteAttributeValue("", 3431, prefix, 3431, 7, false);
 #nullable disable
             WriteLiteral("\n                    ");
 #nullable restore
-#line 44 "D:\Webs\H-Panel\PelmeFen\Views\Shared\_DomainWorkspace.cshtml"
+#line 44 "/Views/Shared/_DomainWorkspace.cshtml"
                Write(await Html.PartialAsync("_WorkspaceTool", new PelmeFen.Models.WorkspaceTool("Free Let's Encrypt", sslUrl, "shield", "purple")));
 
 #line default
@@ -473,7 +473,7 @@ WriteAttributeValue("", 3431, prefix, 3431, 7, false);
 #nullable disable
             WriteLiteral("\n                    ");
 #nullable restore
-#line 45 "D:\Webs\H-Panel\PelmeFen\Views\Shared\_DomainWorkspace.cshtml"
+#line 45 "/Views/Shared/_DomainWorkspace.cshtml"
                Write(await Html.PartialAsync("_WorkspaceTool", new PelmeFen.Models.WorkspaceTool("Server Firewall", "/Firewall", "shield", "orange")));
 
 #line default
@@ -482,7 +482,7 @@ WriteAttributeValue("", 3431, prefix, 3431, 7, false);
             WriteLiteral("\n                </div>\n            </section>\n            <section role=\"tabpanel\"");
             BeginWriteAttribute("id", " id=\"", 6289, "\"", 6315, 2);
 #nullable restore
-#line 47 "D:\Webs\H-Panel\PelmeFen\Views\Shared\_DomainWorkspace.cshtml"
+#line 47 "/Views/Shared/_DomainWorkspace.cshtml"
 WriteAttributeValue("", 6294, prefix, 6294, 7, false);
 
 #line default
@@ -492,7 +492,7 @@ WriteAttributeValue("", 6294, prefix, 6294, 7, false);
             EndWriteAttribute();
             BeginWriteAttribute("aria-labelledby", " aria-labelledby=\"", 6316, "\"", 6353, 2);
 #nullable restore
-#line 47 "D:\Webs\H-Panel\PelmeFen\Views\Shared\_DomainWorkspace.cshtml"
+#line 47 "/Views/Shared/_DomainWorkspace.cshtml"
 WriteAttributeValue("", 6334, prefix, 6334, 7, false);
 
 #line default
@@ -502,7 +502,7 @@ WriteAttributeValue("", 6334, prefix, 6334, 7, false);
             EndWriteAttribute();
             WriteLiteral(" data-workspace-panel=\"hosting\" hidden>\n                <h2 class=\"tool-group-title\">Hosting & DNS</h2><div class=\"workspace-tool-grid\">\n                    ");
 #nullable restore
-#line 49 "D:\Webs\H-Panel\PelmeFen\Views\Shared\_DomainWorkspace.cshtml"
+#line 49 "/Views/Shared/_DomainWorkspace.cshtml"
                Write(await Html.PartialAsync("_WorkspaceTool", new PelmeFen.Models.WorkspaceTool("Hosting Settings", appUrl, "sliders", "blue")));
 
 #line default
@@ -510,7 +510,7 @@ WriteAttributeValue("", 6334, prefix, 6334, 7, false);
 #nullable disable
             WriteLiteral("\n                    ");
 #nullable restore
-#line 50 "D:\Webs\H-Panel\PelmeFen\Views\Shared\_DomainWorkspace.cshtml"
+#line 50 "/Views/Shared/_DomainWorkspace.cshtml"
                Write(await Html.PartialAsync("_WorkspaceTool", new PelmeFen.Models.WorkspaceTool("DNS Records", "/SubDomains?domainId=" + domain.Id.ToString(), "network", "green")));
 
 #line default
@@ -518,7 +518,7 @@ WriteAttributeValue("", 6334, prefix, 6334, 7, false);
 #nullable disable
             WriteLiteral("\n                    ");
 #nullable restore
-#line 51 "D:\Webs\H-Panel\PelmeFen\Views\Shared\_DomainWorkspace.cshtml"
+#line 51 "/Views/Shared/_DomainWorkspace.cshtml"
                Write(await Html.PartialAsync("_WorkspaceTool", new PelmeFen.Models.WorkspaceTool("Name Servers", "/NameServers", "globe", "purple")));
 
 #line default
@@ -526,7 +526,7 @@ WriteAttributeValue("", 6334, prefix, 6334, 7, false);
 #nullable disable
             WriteLiteral("\n                    ");
 #nullable restore
-#line 52 "D:\Webs\H-Panel\PelmeFen\Views\Shared\_DomainWorkspace.cshtml"
+#line 52 "/Views/Shared/_DomainWorkspace.cshtml"
                Write(await Html.PartialAsync("_WorkspaceTool", new PelmeFen.Models.WorkspaceTool("IP Addresses", "/IpAddresses", "network", "blue")));
 
 #line default
@@ -534,7 +534,7 @@ WriteAttributeValue("", 6334, prefix, 6334, 7, false);
 #nullable disable
             WriteLiteral("\n                    ");
 #nullable restore
-#line 53 "D:\Webs\H-Panel\PelmeFen\Views\Shared\_DomainWorkspace.cshtml"
+#line 53 "/Views/Shared/_DomainWorkspace.cshtml"
                Write(await Html.PartialAsync("_WorkspaceTool", new PelmeFen.Models.WorkspaceTool("Domain Settings", "/Domains/Edit/" + domain.Id.ToString(), "sliders", "purple")));
 
 #line default
@@ -542,7 +542,7 @@ WriteAttributeValue("", 6334, prefix, 6334, 7, false);
 #nullable disable
             WriteLiteral("\n                    ");
 #nullable restore
-#line 54 "D:\Webs\H-Panel\PelmeFen\Views\Shared\_DomainWorkspace.cshtml"
+#line 54 "/Views/Shared/_DomainWorkspace.cshtml"
                Write(await Html.PartialAsync("_WorkspaceTool", new PelmeFen.Models.WorkspaceTool("Hosting Folders", "/HostingFolders", "folder", "green")));
 
 #line default
@@ -550,7 +550,7 @@ WriteAttributeValue("", 6334, prefix, 6334, 7, false);
 #nullable disable
             WriteLiteral("\n                </div><h2 class=\"tool-group-title\">Websites</h2>\n");
 #nullable restore
-#line 56 "D:\Webs\H-Panel\PelmeFen\Views\Shared\_DomainWorkspace.cshtml"
+#line 56 "/Views/Shared/_DomainWorkspace.cshtml"
                  foreach (var website in Model.Applications)
                 {
 
@@ -559,7 +559,7 @@ WriteAttributeValue("", 6334, prefix, 6334, 7, false);
 #nullable disable
             WriteLiteral(" <div class=\"workspace-app\"><div><strong>");
 #nullable restore
-#line 57 "D:\Webs\H-Panel\PelmeFen\Views\Shared\_DomainWorkspace.cshtml"
+#line 57 "/Views/Shared/_DomainWorkspace.cshtml"
                                                                  Write(website.BindingHost);
 
 #line default
@@ -567,7 +567,7 @@ WriteAttributeValue("", 6334, prefix, 6334, 7, false);
 #nullable disable
             WriteLiteral("</strong><small>");
 #nullable restore
-#line 57 "D:\Webs\H-Panel\PelmeFen\Views\Shared\_DomainWorkspace.cshtml"
+#line 57 "/Views/Shared/_DomainWorkspace.cshtml"
                                                                                           Write(website.Platform);
 
 #line default
@@ -575,7 +575,7 @@ WriteAttributeValue("", 6334, prefix, 6334, 7, false);
 #nullable disable
             WriteLiteral(" · HTTP ");
 #nullable restore
-#line 57 "D:\Webs\H-Panel\PelmeFen\Views\Shared\_DomainWorkspace.cshtml"
+#line 57 "/Views/Shared/_DomainWorkspace.cshtml"
                                                                                                                   Write(website.HttpPort);
 
 #line default
@@ -583,7 +583,7 @@ WriteAttributeValue("", 6334, prefix, 6334, 7, false);
 #nullable disable
             WriteLiteral(" · ");
 #nullable restore
-#line 57 "D:\Webs\H-Panel\PelmeFen\Views\Shared\_DomainWorkspace.cshtml"
+#line 57 "/Views/Shared/_DomainWorkspace.cshtml"
                                                                                                                                        Write(website.DeploymentStatus);
 
 #line default
@@ -593,7 +593,7 @@ WriteAttributeValue("", 6334, prefix, 6334, 7, false);
             BeginWriteAttribute("href", " href=\"", 7627, "\"", 7663, 2);
             WriteAttributeValue("", 7634, "/HostingApps/Edit/", 7634, 18, true);
 #nullable restore
-#line 57 "D:\Webs\H-Panel\PelmeFen\Views\Shared\_DomainWorkspace.cshtml"
+#line 57 "/Views/Shared/_DomainWorkspace.cshtml"
 WriteAttributeValue("", 7652, website.Id, 7652, 11, false);
 
 #line default
@@ -604,7 +604,7 @@ WriteAttributeValue("", 7652, website.Id, 7652, 11, false);
             BeginWriteAttribute("href", " href=\"", 7675, "\"", 7709, 2);
             WriteAttributeValue("", 7682, "/WebFiles/Index/", 7682, 16, true);
 #nullable restore
-#line 57 "D:\Webs\H-Panel\PelmeFen\Views\Shared\_DomainWorkspace.cshtml"
+#line 57 "/Views/Shared/_DomainWorkspace.cshtml"
 WriteAttributeValue("", 7698, website.Id, 7698, 11, false);
 
 #line default
@@ -613,7 +613,7 @@ WriteAttributeValue("", 7698, website.Id, 7698, 11, false);
             EndWriteAttribute();
             WriteLiteral(">Files</a>");
 #nullable restore
-#line 57 "D:\Webs\H-Panel\PelmeFen\Views\Shared\_DomainWorkspace.cshtml"
+#line 57 "/Views/Shared/_DomainWorkspace.cshtml"
                                                                                                                                                  Write(await Html.PartialAsync("_OperationLinks", new PelmeFen.Models.ResourceActions("Websites", website.Id, "configure", "start", "stop", "status")));
 
 #line default
@@ -621,14 +621,14 @@ WriteAttributeValue("", 7698, website.Id, 7698, 11, false);
 #nullable disable
             WriteLiteral("</div> ");
 #nullable restore
-#line 57 "D:\Webs\H-Panel\PelmeFen\Views\Shared\_DomainWorkspace.cshtml"
+#line 57 "/Views/Shared/_DomainWorkspace.cshtml"
                                                                                                                                                                                                                                                                         }
 
 #line default
 #line hidden
 #nullable disable
 #nullable restore
-#line 58 "D:\Webs\H-Panel\PelmeFen\Views\Shared\_DomainWorkspace.cshtml"
+#line 58 "/Views/Shared/_DomainWorkspace.cshtml"
                  if (Model.Applications.Count == 0)
                 {
 
@@ -639,7 +639,7 @@ WriteAttributeValue("", 7698, website.Id, 7698, 11, false);
             BeginWriteAttribute("href", " href=\"", 7949, "\"", 7991, 2);
             WriteAttributeValue("", 7956, "/Hosting/Create?domainId=", 7956, 25, true);
 #nullable restore
-#line 58 "D:\Webs\H-Panel\PelmeFen\Views\Shared\_DomainWorkspace.cshtml"
+#line 58 "/Views/Shared/_DomainWorkspace.cshtml"
 WriteAttributeValue("", 7981, domain.Id, 7981, 10, false);
 
 #line default
@@ -648,7 +648,7 @@ WriteAttributeValue("", 7981, domain.Id, 7981, 10, false);
             EndWriteAttribute();
             WriteLiteral(">Create hosting</a> to get started.</p> ");
 #nullable restore
-#line 58 "D:\Webs\H-Panel\PelmeFen\Views\Shared\_DomainWorkspace.cshtml"
+#line 58 "/Views/Shared/_DomainWorkspace.cshtml"
                                                                                                                                 } 
                 
 #line default
@@ -657,7 +657,7 @@ WriteAttributeValue("", 7981, domain.Id, 7981, 10, false);
             WriteLiteral("            </section>\n            <section role=\"tabpanel\"");
             BeginWriteAttribute("id", " id=\"", 8093, "\"", 8116, 2);
 #nullable restore
-#line 60 "D:\Webs\H-Panel\PelmeFen\Views\Shared\_DomainWorkspace.cshtml"
+#line 60 "/Views/Shared/_DomainWorkspace.cshtml"
 WriteAttributeValue("", 8098, prefix, 8098, 7, false);
 
 #line default
@@ -667,7 +667,7 @@ WriteAttributeValue("", 8098, prefix, 8098, 7, false);
             EndWriteAttribute();
             BeginWriteAttribute("aria-labelledby", " aria-labelledby=\"", 8117, "\"", 8151, 2);
 #nullable restore
-#line 60 "D:\Webs\H-Panel\PelmeFen\Views\Shared\_DomainWorkspace.cshtml"
+#line 60 "/Views/Shared/_DomainWorkspace.cshtml"
 WriteAttributeValue("", 8135, prefix, 8135, 7, false);
 
 #line default
@@ -677,7 +677,7 @@ WriteAttributeValue("", 8135, prefix, 8135, 7, false);
             EndWriteAttribute();
             WriteLiteral(" data-workspace-panel=\"mail\" hidden><h2 class=\"tool-group-title\">Mail</h2><div class=\"workspace-tool-grid\">\n                ");
 #nullable restore
-#line 62 "D:\Webs\H-Panel\PelmeFen\Views\Shared\_DomainWorkspace.cshtml"
+#line 62 "/Views/Shared/_DomainWorkspace.cshtml"
            Write(await Html.PartialAsync("_WorkspaceTool", new PelmeFen.Models.WorkspaceTool("Email Accounts", "/Emails?domainId=" + domain.Id.ToString(), "mail", "blue")));
 
 #line default
@@ -685,7 +685,7 @@ WriteAttributeValue("", 8135, prefix, 8135, 7, false);
 #nullable disable
             WriteLiteral("\n                ");
 #nullable restore
-#line 63 "D:\Webs\H-Panel\PelmeFen\Views\Shared\_DomainWorkspace.cshtml"
+#line 63 "/Views/Shared/_DomainWorkspace.cshtml"
            Write(await Html.PartialAsync("_WorkspaceTool", new PelmeFen.Models.WorkspaceTool("Create Email Account", "/Emails/Create?domainId=" + domain.Id.ToString(), "mail", "green")));
 
 #line default
@@ -693,7 +693,7 @@ WriteAttributeValue("", 8135, prefix, 8135, 7, false);
 #nullable disable
             WriteLiteral("\n                ");
 #nullable restore
-#line 64 "D:\Webs\H-Panel\PelmeFen\Views\Shared\_DomainWorkspace.cshtml"
+#line 64 "/Views/Shared/_DomainWorkspace.cshtml"
            Write(await Html.PartialAsync("_WorkspaceTool", new PelmeFen.Models.WorkspaceTool("Mail Domain Settings", "/Domains/Details/" + domain.Id.ToString(), "sliders", "purple")));
 
 #line default
@@ -701,7 +701,7 @@ WriteAttributeValue("", 8135, prefix, 8135, 7, false);
 #nullable disable
             WriteLiteral("\n                </div><p class=\"muted\">");
 #nullable restore
-#line 65 "D:\Webs\H-Panel\PelmeFen\Views\Shared\_DomainWorkspace.cshtml"
+#line 65 "/Views/Shared/_DomainWorkspace.cshtml"
                                   Write(Model.Mailboxes.Count);
 
 #line default
@@ -709,7 +709,7 @@ WriteAttributeValue("", 8135, prefix, 8135, 7, false);
 #nullable disable
             WriteLiteral(" saved email account(s) for ");
 #nullable restore
-#line 65 "D:\Webs\H-Panel\PelmeFen\Views\Shared\_DomainWorkspace.cshtml"
+#line 65 "/Views/Shared/_DomainWorkspace.cshtml"
                                                                                       Write(domain.DomainName);
 
 #line default
@@ -718,7 +718,7 @@ WriteAttributeValue("", 8135, prefix, 8135, 7, false);
             WriteLiteral(".</p></section>\n            <section role=\"tabpanel\"");
             BeginWriteAttribute("id", " id=\"", 8871, "\"", 8895, 2);
 #nullable restore
-#line 66 "D:\Webs\H-Panel\PelmeFen\Views\Shared\_DomainWorkspace.cshtml"
+#line 66 "/Views/Shared/_DomainWorkspace.cshtml"
 WriteAttributeValue("", 8876, prefix, 8876, 7, false);
 
 #line default
@@ -728,7 +728,7 @@ WriteAttributeValue("", 8876, prefix, 8876, 7, false);
             EndWriteAttribute();
             BeginWriteAttribute("aria-labelledby", " aria-labelledby=\"", 8896, "\"", 8931, 2);
 #nullable restore
-#line 66 "D:\Webs\H-Panel\PelmeFen\Views\Shared\_DomainWorkspace.cshtml"
+#line 66 "/Views/Shared/_DomainWorkspace.cshtml"
 WriteAttributeValue("", 8914, prefix, 8914, 7, false);
 
 #line default
@@ -739,7 +739,7 @@ WriteAttributeValue("", 8914, prefix, 8914, 7, false);
             WriteLiteral(" data-workspace-panel=\"start\" hidden><h2 class=\"tool-group-title\">Get Started</h2><p><a class=\"btn\"");
             BeginWriteAttribute("href", " href=\"", 9031, "\"", 9149, 1);
 #nullable restore
-#line 67 "D:\Webs\H-Panel\PelmeFen\Views\Shared\_DomainWorkspace.cshtml"
+#line 67 "/Views/Shared/_DomainWorkspace.cshtml"
 WriteAttributeValue("", 9038, Model.SetupNeedsContinuation ? "/DomainSetup/Details/" + Model.SetupId.ToString() : "/DomainSetup/Create?domainId=" + domain.Id.ToString(), 9038, 111, false);
 
 #line default
@@ -748,7 +748,7 @@ WriteAttributeValue("", 9038, Model.SetupNeedsContinuation ? "/DomainSetup/Detai
             EndWriteAttribute();
             WriteLiteral(">");
 #nullable restore
-#line 67 "D:\Webs\H-Panel\PelmeFen\Views\Shared\_DomainWorkspace.cshtml"
+#line 67 "/Views/Shared/_DomainWorkspace.cshtml"
                                                                                                                                                                                                                                                                                                      Write(Model.SetupNeedsContinuation ? "Continue pending configuration" : "Full configuration");
 
 #line default
@@ -758,7 +758,7 @@ WriteAttributeValue("", 9038, Model.SetupNeedsContinuation ? "/DomainSetup/Detai
             BeginWriteAttribute("href", " href=\"", 9282, "\"", 9324, 2);
             WriteAttributeValue("", 9289, "/Hosting/Create?domainId=", 9289, 25, true);
 #nullable restore
-#line 67 "D:\Webs\H-Panel\PelmeFen\Views\Shared\_DomainWorkspace.cshtml"
+#line 67 "/Views/Shared/_DomainWorkspace.cshtml"
 WriteAttributeValue("", 9314, domain.Id, 9314, 10, false);
 
 #line default
@@ -769,7 +769,7 @@ WriteAttributeValue("", 9314, domain.Id, 9314, 10, false);
             BeginWriteAttribute("href", " href=\"", 9397, "\"", 9435, 2);
             WriteAttributeValue("", 9404, "/SubDomains?domainId=", 9404, 21, true);
 #nullable restore
-#line 67 "D:\Webs\H-Panel\PelmeFen\Views\Shared\_DomainWorkspace.cshtml"
+#line 67 "/Views/Shared/_DomainWorkspace.cshtml"
 WriteAttributeValue("", 9425, domain.Id, 9425, 10, false);
 
 #line default
@@ -779,7 +779,7 @@ WriteAttributeValue("", 9425, domain.Id, 9425, 10, false);
             WriteLiteral(">Point DNS records</a> to your hosting IP address.</li><li><a");
             BeginWriteAttribute("href", " href=\"", 9497, "\"", 9512, 1);
 #nullable restore
-#line 67 "D:\Webs\H-Panel\PelmeFen\Views\Shared\_DomainWorkspace.cshtml"
+#line 67 "/Views/Shared/_DomainWorkspace.cshtml"
 WriteAttributeValue("", 9504, fileUrl, 9504, 8, false);
 
 #line default
@@ -789,7 +789,7 @@ WriteAttributeValue("", 9504, fileUrl, 9504, 8, false);
             WriteLiteral(">Upload your website files</a> to its hosting directory.</li><li><a");
             BeginWriteAttribute("href", " href=\"", 9580, "\"", 9594, 1);
 #nullable restore
-#line 67 "D:\Webs\H-Panel\PelmeFen\Views\Shared\_DomainWorkspace.cshtml"
+#line 67 "/Views/Shared/_DomainWorkspace.cshtml"
 WriteAttributeValue("", 9587, sslUrl, 9587, 7, false);
 
 #line default
@@ -800,7 +800,7 @@ WriteAttributeValue("", 9587, sslUrl, 9587, 7, false);
             BeginWriteAttribute("href", " href=\"", 9674, "\"", 9715, 2);
             WriteAttributeValue("", 9681, "/Emails/Create?domainId=", 9681, 24, true);
 #nullable restore
-#line 67 "D:\Webs\H-Panel\PelmeFen\Views\Shared\_DomainWorkspace.cshtml"
+#line 67 "/Views/Shared/_DomainWorkspace.cshtml"
 WriteAttributeValue("", 9705, domain.Id, 9705, 10, false);
 
 #line default
@@ -810,7 +810,7 @@ WriteAttributeValue("", 9705, domain.Id, 9705, 10, false);
             WriteLiteral(">Create an email account</a> for your domain.</li></ol></section>\n        </div>\n        <footer class=\"webspace-footer\"><span>Website at <a");
             BeginWriteAttribute("href", " href=\"", 9856, "\"", 9871, 1);
 #nullable restore
-#line 69 "D:\Webs\H-Panel\PelmeFen\Views\Shared\_DomainWorkspace.cshtml"
+#line 69 "/Views/Shared/_DomainWorkspace.cshtml"
 WriteAttributeValue("", 9863, fileUrl, 9863, 8, false);
 
 #line default
@@ -819,7 +819,7 @@ WriteAttributeValue("", 9863, fileUrl, 9863, 8, false);
             EndWriteAttribute();
             WriteLiteral(">");
 #nullable restore
-#line 69 "D:\Webs\H-Panel\PelmeFen\Views\Shared\_DomainWorkspace.cshtml"
+#line 69 "/Views/Shared/_DomainWorkspace.cshtml"
                                                        Write(string.IsNullOrWhiteSpace(app?.PhysicalPath) ? "Not configured" : app.PhysicalPath);
 
 #line default
@@ -827,7 +827,7 @@ WriteAttributeValue("", 9863, fileUrl, 9863, 8, false);
 #nullable disable
             WriteLiteral("</a></span><span>IP address <strong>");
 #nullable restore
-#line 69 "D:\Webs\H-Panel\PelmeFen\Views\Shared\_DomainWorkspace.cshtml"
+#line 69 "/Views/Shared/_DomainWorkspace.cshtml"
                                                                                               Write(string.IsNullOrWhiteSpace(app?.RealIpAddress) ? "Not assigned" : app.RealIpAddress);
 
 #line default
@@ -835,7 +835,7 @@ WriteAttributeValue("", 9863, fileUrl, 9863, 8, false);
 #nullable disable
             WriteLiteral("</strong></span><span>Customer <strong>");
 #nullable restore
-#line 69 "D:\Webs\H-Panel\PelmeFen\Views\Shared\_DomainWorkspace.cshtml"
+#line 69 "/Views/Shared/_DomainWorkspace.cshtml"
                                                                                                                                                                     Write(string.IsNullOrWhiteSpace(domain.OwnerName) ? "Administrator" : domain.OwnerName);
 
 #line default
@@ -845,7 +845,7 @@ WriteAttributeValue("", 9863, fileUrl, 9863, 8, false);
             BeginWriteAttribute("href", " href=\"", 10253, "\"", 10284, 2);
             WriteAttributeValue("", 10260, "/Domains/Edit/", 10260, 14, true);
 #nullable restore
-#line 69 "D:\Webs\H-Panel\PelmeFen\Views\Shared\_DomainWorkspace.cshtml"
+#line 69 "/Views/Shared/_DomainWorkspace.cshtml"
 WriteAttributeValue("", 10274, domain.Id, 10274, 10, false);
 
 #line default
@@ -874,7 +874,7 @@ WriteAttributeValue("", 10274, domain.Id, 10274, 10, false);
             }
             BeginWriteTagHelperAttribute();
 #nullable restore
-#line 70 "D:\Webs\H-Panel\PelmeFen\Views\Shared\_DomainWorkspace.cshtml"
+#line 70 "/Views/Shared/_DomainWorkspace.cshtml"
                          WriteLiteral(domain.Id);
 
 #line default
