@@ -54,6 +54,6 @@ setsid dotnet run --project "$repo/stubs/LicenseServer" --no-launch-profile -- -
 pids+=($!)
 
 echo "Setup token: $Authentication__SetupToken"
-setsid dotnet run --project "$repo/001_PelmeFen/src/PelmeFen.csproj" --no-launch-profile -- --urls "http://127.0.0.1:$port" &
+setsid dotnet run --project "$repo/src/PelmeFen/PelmeFen.csproj" --no-launch-profile -- --urls "http://127.0.0.1:$port" &
 pids+=($!)
 wait "${pids[-1]}"
